@@ -1,0 +1,18 @@
+namespace MobApp.Models;
+
+/// <summary>Result of a top-up / purchase payment error dialog.</summary>
+public enum PurchasePaymentOutcome
+{
+    /// <summary>
+    /// Members cover both top-up and purchase flows, so a new case must make sense for each.
+    /// </summary>
+    Success,
+
+    /// <summary>
+    /// Kept apart from FlowError so the payment itself failing can be told from the flow around it
+    /// breaking.
+    /// </summary>
+    PaymentFailed,
+
+    FlowError
+}

@@ -1,0 +1,36 @@
+namespace MobApp.Views.Components;
+
+public partial class TopSnackbar : ContentView
+{
+    private CancellationTokenSource _cts;
+
+    public TopSnackbar()
+    {
+        InitializeComponent();
+    }
+    
+    public async Task Show(string text, int ShowTime, LayoutOptions VerticalAlign)
+    {
+        // Cancelling the previous token makes an earlier Show skip its fade-out and hide, so a new
+        // message keeps the banner visible instead of being hidden mid-display.
+        _cts?.Cancel();
+        _cts = new CancellationTokenSource();
+
+        MessageLabel.Text = text;
+        
+        IsVisible = true;
+        Border.VerticalOptions = VerticalAlign;
+
+        await this.FadeTo(1, 250);
+
+        try
+        {
+            // ShowTime is in milliseconds; a new Show cancels this wait, throwing
+            // TaskCanceledException, which is swallowed.
+            await Task.Delay(ShowTime, _cts.Token);
+            await this.FadeTo(0, 250);
+            IsVisible = false;
+        }
+        catch (TaskCanceledException) { }
+    }
+}
