@@ -1,0 +1,27 @@
+// Stand-in for CommunityToolkit.Maui.Behaviors.StatusBarBehavior (status bar colour and style of a page).
+using CommunityToolkit.Maui.Core;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+
+namespace CommunityToolkit.Maui.Behaviors;
+
+public class StatusBarBehavior : Behavior<Page>
+{
+    public static readonly BindableProperty StatusBarColorProperty =
+        BindableProperty.Create(nameof(StatusBarColor), typeof(Color), typeof(StatusBarBehavior), Colors.Transparent);
+
+    public static readonly BindableProperty StatusBarStyleProperty =
+        BindableProperty.Create(nameof(StatusBarStyle), typeof(StatusBarStyle), typeof(StatusBarBehavior), StatusBarStyle.Default);
+
+    public Color StatusBarColor
+    {
+        get => (Color)GetValue(StatusBarColorProperty);
+        set => SetValue(StatusBarColorProperty, value);
+    }
+
+    public StatusBarStyle StatusBarStyle
+    {
+        get => (StatusBarStyle)GetValue(StatusBarStyleProperty);
+        set => SetValue(StatusBarStyleProperty, value);
+    }
+}
