@@ -76,15 +76,15 @@ public partial class App : Application
                 var popup = new Views.Popups.CustomAlertPopup(
                     title: "خطا",
                     message: message,
-                    showConfirmButton: true,
-                    showCancelButton: false,
-                    confirmText: "باشه",
-                    cancelText: "خیر",
-                    confirmButtonColor: Color.FromArgb("#FFC62828"),
-                    cancelButtonColor: null,
+                    showYes: true,
+                    showNo: false,
+                    yesText: "باشه",
+                    noText: "خیر",
+                    yesColor: Color.FromArgb("#FFC62828"),
+                    noColor: null,
                     titleColor: Color.FromArgb("#FFC62828"),
                     messageColor: null,
-                    animationFile: null
+                    lottieSource: null
                 );
 
                 // لغو JWT فقط روی درخواست‌های مجوزدار
@@ -98,7 +98,7 @@ public partial class App : Application
                     Utilities.JwtAccess.Invalidate();
                     MobApp.Services.LastKnownProfileStore.Clear();
                     await UserSessionCleanup.ClearPurchasedProductsCacheAsync();
-                    await SwitchMainPageWithFadeAsync(Services.GetRequiredService<LoginPage>(), 300);
+                    await SwitchMainPageWithFadeAsync(new NavigationPage(Services.GetRequiredService<LoginPage>()), 300);
                     return;
                 }
 
@@ -156,15 +156,15 @@ public partial class App : Application
                 var popup = new Views.Popups.CustomAlertPopup(
                     title: "",
                     message: "برای ادامه، لطفاً VPN را خاموش کنید.",
-                    showConfirmButton: true,
-                    showCancelButton: false,
-                    confirmText: "باشه",
-                    cancelText: "خیر",
-                    confirmButtonColor: Colors.DarkRed,
-                    cancelButtonColor: null,
+                    showYes: true,
+                    showNo: false,
+                    yesText: "باشه",
+                    noText: "خیر",
+                    yesColor: Colors.DarkRed,
+                    noColor: null,
                     titleColor: Color.FromArgb("#FF555555"),
                     messageColor: null,
-                    animationFile: "warning.json");
+                    lottieSource: "warning.json");
                 await Application.Current!.MainPage!.ShowPopupAsync(popup,
                     new CommunityToolkit.Maui.PopupOptions
                     {
@@ -695,7 +695,7 @@ public partial class App : Application
 
         var profileResult = await apiService.TryGetAsync<Shared.Auth.AuthUserDTO>(
             "api/users/getProfile",
-            useWeb: true,
+            showErrors: false,
             authMode: MobApp.Services.ApiService.ApiAuthMode.Authorized);
 
         switch (profileResult.Outcome)
@@ -848,7 +848,7 @@ public partial class App : Application
         // login.
         if (userId is > 0)
         {
-            userService.SetUser(userId.Value, string.Empty, 0, null,
+            userService.SetUser(userId.Value, string.Empty, 0, string.Empty,
                 Utilities.JwtHelper.GetUserName(jwt) ?? string.Empty);
             return true;
         }

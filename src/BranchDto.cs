@@ -1,5 +1,3 @@
-using SharedProductDetailsData = Shared.ProductDetailsData;
-
 namespace MobApp
 {
     /// <summary>

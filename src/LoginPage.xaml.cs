@@ -1,3 +1,4 @@
+using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
@@ -115,7 +116,7 @@ public partial class LoginPage : ContentPage
         var loginResult = await _apiService.TryPostAsync<
             Shared.Auth.LoginRequest,
             MobApp.Models.LoginResponse>(
-            "api/auth/login", loginRequest, true, default,
+            "api/auth/login", loginRequest, false, default,
             ApiService.ApiAuthMode.Anonymous, false);
         // The overlay is hidden before any popup opens, so the popup is not shown behind it.
         await HideLoading();

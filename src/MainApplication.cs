@@ -22,10 +22,10 @@ namespace MobApp
                 if (view is Microsoft.Maui.Controls.Entry)
                 {
                     // حذف خط زیر در حالت عادی و فوکوس (Underline removal)
-                    handler.PlatformView.BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(Color.Transparent);
+                    ((Android.Widget.EditText)handler.PlatformView).BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(Color.Transparent);
 
                     // تغییر رنگ پیامک راهنما (Hint) به خاکستری
-                    handler.PlatformView.SetHintTextColor(Android.Content.Res.ColorStateList.ValueOf(Color.Gray));
+                    ((Android.Widget.EditText)handler.PlatformView).SetHintTextColor(Android.Content.Res.ColorStateList.ValueOf(Color.Gray));
                 }
             });
         }

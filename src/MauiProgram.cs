@@ -19,7 +19,6 @@ using MobApp.Utilities;
 using MobApp.ViewModels;
 using MobApp.Views;
 using Shared;
-using ProductDetailsModel = MobApp.Views.ProductDetailsModel;
 #if ANDROID
 using AndroidX.Activity;
 using Activity = Android.App.Activity;
@@ -32,7 +31,7 @@ namespace MobApp
         public static MauiApp CreateMauiApp()
         {
             var builder = MauiApp.CreateBuilder();
-            var containerBuilder = new ServiceCollection();
+            var containerBuilder = builder.Services;
             builder
                 .UseMauiApp<App>()
                 .UseMauiCommunityToolkit()
@@ -41,7 +40,7 @@ namespace MobApp
                 .ConfigureMauiHandlers(handlers =>
                 {
 #if ANDROID
-                    handlers.AddHandler<DicomDragDropView, DicomDragDropViewHandler>();
+                    MobApp.Platforms.Android.SliderHandlerExtensions.Configure();
 #endif
                 })
                 .ConfigureFonts(Fonts =>
@@ -62,93 +61,65 @@ namespace MobApp
             containerBuilder.AddSingleton<ApiService>();
             containerBuilder.AddSingleton<IConnectivity>(Connectivity.Current);
             containerBuilder.AddSingleton<ConnectivityStateService>();
-            containerBuilder.AddSingleton<AuthService>();
-            containerBuilder.AddSingleton<CartService>();
-            containerBuilder.AddSingleton<ShopService>();
-            containerBuilder.AddSingleton<OrderService>();
-            containerBuilder.AddSingleton<EpolService>();
-            containerBuilder.AddSingleton<ProductService>();
-            containerBuilder.AddSingleton<RegisterService>();
-            containerBuilder.AddSingleton<BarCodeService>();
-            containerBuilder.AddSingleton<StaticDataService>();
-            containerBuilder.AddSingleton<ImageLoaderService>();
+            containerBuilder.AddSingleton<ConfigService>();
+            containerBuilder.AddSingleton<IUserService, UserService>();
+            containerBuilder.AddSingleton<AppUpdateDownloadService>();
+            containerBuilder.AddSingleton<PaymentApiService>();
+            containerBuilder.AddSingleton<MellatPaymentFlowService>();
+            containerBuilder.AddSingleton<SamanPaymentFlowService>();
+            containerBuilder.AddSingleton<PaymentRecoveryService>();
+            containerBuilder.AddSingleton<ITransactionService, TransactionService>();
+            containerBuilder.AddSingleton<IProductImageCacheService, ProductImageCacheService>();
+            containerBuilder.AddSingleton<IProductsCatalogService, ProductsCatalogService>();
+            containerBuilder.AddSingleton<IPurchasedProductsCacheService, PurchasedProductsCacheService>();
+            containerBuilder.AddSingleton<IJsonCacheService, JsonCacheService>();
+            containerBuilder.AddSingleton<IFileStorageService, FileStorageService>();
+            containerBuilder.AddSingleton<IEncryptionService, AesEncryptionService>();
+            containerBuilder.AddSingleton<PlaybackStateService>();
+            containerBuilder.AddSingleton<ProductsNavigationIntent>();
+            containerBuilder.AddSingleton<ProductsListSessionStore>();
+#if ANDROID
+            containerBuilder.AddSingleton<IAppUpdateInstaller, MobApp.Platforms.Android.AppUpdateInstaller>();
+            containerBuilder.AddSingleton<IAudioFocusService, MobApp.Platforms.Android.AndroidAudioFocusService>();
+            containerBuilder.AddSingleton<IMediaNotificationService, MobApp.Platforms.Android.AndroidMediaNotificationService>();
+            containerBuilder.AddSingleton<IPlaybackWaveformProbe, MobApp.Platforms.Android.AndroidPlaybackWaveformProbe>();
+            containerBuilder.AddSingleton<Shared.Users.IDeviceService, MobApp.Platforms.Android.DeviceService>();
+#endif
             
 
             
 
 
-            #endregion
-
-            #region Circular Log
-            containerBuilder.AddSingleton<CircularLogService>();
-            containerBuilder.AddSingleton<HttpService>();
             #endregion
 
             #region ViewModels
 
-            containerBuilder.AddTransient<CartViewModel>();
-            containerBuilder.AddTransient<ApproveViewModel>();
-            containerBuilder.AddTransient<SupplierSelectionViewModel>();
-            containerBuilder.AddTransient<SplashScreenViewModel>();
-            containerBuilder.AddTransient<PlayerViewModel>();
-            containerBuilder.AddTransient<DepartmentViewModel>();
-            containerBuilder.AddTransient<ProfileViewModel>();
-            containerBuilder.AddTransient<ReturnedGoodsViewModel>();
-            containerBuilder.AddSingleton<OrdersBaseViewModel>();
-            containerBuilder.AddTransient<MyOrdersViewModel>();
-            containerBuilder.AddTransient<PendingApprovalsViewModel>();
-            containerBuilder.AddTransient<HomePageViewModel>(sp => new HomePageViewModel(shopService: sp.GetRequiredService<ShopService>(),
-                connectivityState: sp.GetRequiredService<ConnectivityStateService>(),
-                imageLoader: sp.GetRequiredService<ImageLoaderService>(),
-                cart: sp.GetRequiredService<CartService>()));
-            containerBuilder.AddTransient<ShopsViewModel>(sp => new ShopsViewModel(sp.GetRequiredService<ShopService>(),
-                connectivityState: sp.GetRequiredService<ConnectivityStateService>(),
-                productService: sp.GetRequiredService<ProductService>()
-                ));
-            containerBuilder.AddTransient<ProductOptionModalViewModel>();
-            containerBuilder.AddTransient<ProductListViewModel>(sp => new ProductListViewModel(productService: sp.GetRequiredService<ProductService>()));
-            containerBuilder.AddTransient<LoginViewModel>();
-            containerBuilder.AddSingleton<VersionUpdateService>();
+            containerBuilder.AddSingleton<MainTabsViewModel>();
+            containerBuilder.AddTransient<ProfilePageViewModel>();
+            containerBuilder.AddTransient<HomePageViewModel>();
+            containerBuilder.AddTransient<ProductsViewModel>();
+            containerBuilder.AddTransient<PurchaseHistoryViewModel>();
+            containerBuilder.AddTransient<StorageManagementViewModel>();
+            containerBuilder.AddSingleton<AppUpdateService>();
 
             #endregion
 
             #region Views
-            containerBuilder.AddSingleton<App.LoginModal>();
-            containerBuilder.AddTransient<ApprovePage>();
-            containerBuilder.AddTransient<SupplierSelectionPage>();
-            containerBuilder.AddSingleton<SplashScreenPage>();
-            containerBuilder.AddSingleton<ConnectionFailurePage>();
-            containerBuilder.AddSingleton<ForceUpdatePage>();
-            containerBuilder.AddSingleton<BannerContentPage>();
-            containerBuilder.AddTransient<ShopsPage>();
-            containerBuilder.AddTransient<ProductListPage>();
-            containerBuilder.AddTransient<PlayerPage>();
-            containerBuilder.AddTransient<ReturnedGoodsPage>();
-            containerBuilder.AddSingleton<CartPage>();
-            containerBuilder.AddTransient<BarCodePage>();
-            #endregion
-
-            #region DI
-
-            var container = containerBuilder.BuildServiceProvider();
-            App.ConfigureServices(container);
-
+            containerBuilder.AddTransient<StartupLoadingPage>();
+            containerBuilder.AddTransient<LoginPage>();
+            containerBuilder.AddTransient<OtpPage>();
+            containerBuilder.AddTransient<RegisterPage>();
+            containerBuilder.AddTransient<AppShell>();
+            containerBuilder.AddTransient<HomePage>();
+            containerBuilder.AddTransient<ProductsPage>();
+            containerBuilder.AddTransient<ProfilePage>();
+            containerBuilder.AddTransient<BranchesPage>();
+            containerBuilder.AddTransient<PurchaseHistoryPage>();
+            containerBuilder.AddTransient<StorageManagementPage>();
             #endregion
 
             var app = builder.Build();
-
-            if (OperatingSystem.IsAndroid())
-            {
-                FlyoutPage = app.Services.GetRequiredService<MainFlyoutPage>();
-            }
-            if (OperatingSystem.IsIOS() || OperatingSystem.IsMacOS())
-            {
-                var mainPage = app.Services.GetRequiredService<MainPage>();
-                FlyoutPage?.SetBesideFlyoutPage(mainPage);
-                FlyoutPage = app.Services.GetRequiredService<MainFlyoutPage>();
-            }
             return app;
         }
-        public static BaseFlyoutPage? FlyoutPage { get; private set; }
     }
 }

@@ -55,7 +55,7 @@ namespace MobApp.Behaviors
                     _editText.SetOnClickListener(null);
                 }
 
-                _editText = handler.PlatformView;
+                _editText = (EditText)handler.PlatformView;
 
                 // ایجاد و اضافه کردن listener جدید
                 _watcher = new CursorLockTextWatcher(_editText);

@@ -60,7 +60,7 @@ namespace MobApp.Behaviors
                     _editText.SetOnClickListener(null);
                 }
 
-                _editText = handler.PlatformView;
+                _editText = (EditText)handler.PlatformView;
 
                 // ایجاد و اضافه کردن listener جدید
                 _watcher = new ThousandsTextWatcher(_editText, () => Suffix);
@@ -83,6 +83,37 @@ namespace MobApp.Behaviors
 
             public void BeforeTextChanged(Java.Lang.ICharSequence? s, int start, int count, int after) { }
             public void OnTextChanged(Java.Lang.ICharSequence? s, int start, int before, int count) { }
+            /// <summary>
+            /// Rewrites the text as the number grouped by thousands, followed by the suffix, and puts
+            /// the caret before the suffix. Persian and Arabic digits are read as digits; any other
+            /// character is dropped. The flag stops the rewrite from formatting itself again.
+            /// </summary>
+            public void AfterTextChanged(IEditable? s)
+            {
+                if (_isFormatting || s == null) return;
+
+                try
+                {
+                    _isFormatting = true;
+                    var suffix = _getSuffix?.Invoke() ?? "";
+                    var text = _editText.Text ?? "";
+                    if (suffix.Length > 0 && text.EndsWith(suffix, StringComparison.Ordinal))
+                        text = text[..^suffix.Length];
+
+                    var digits = new string(text.Select(NormalizeDigit).Where(char.IsAsciiDigit).ToArray()).TrimStart('0');
+                    var formatted = digits.Length == 0
+                        ? ""
+                        : decimal.Parse(digits, System.Globalization.CultureInfo.InvariantCulture).ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + suffix;
+
+                    if (formatted != _editText.Text)
+                        _editText.Text = formatted;
+                    _editText.SetSelection(Math.Max(0, formatted.Length - (formatted.Length == 0 ? 0 : suffix.Length)));
+                }
+                finally
+                {
+                    _isFormatting = false;
+                }
+            }
             /// <summary>
             /// Places the caret just before the suffix, so typing lands in the number. For example,
             /// text "1,250 kg" with suffix " kg" gives 8 - 3 = 5. A suffix longer than the text

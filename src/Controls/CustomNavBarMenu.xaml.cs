@@ -8,7 +8,7 @@ public partial class CustomNavBarMenu : ContentView
 {
     public static readonly BindableProperty TitleProperty =
         BindableProperty.Create(
-            nameof(Title), typeof(string), typeof(CustomNavBar),
+            nameof(Title), typeof(string), typeof(CustomNavBarMenu),
             defaultValue: null, defaultBindingMode: BindingMode.OneWay);
 
     public static readonly BindableProperty SettingColorProperty =

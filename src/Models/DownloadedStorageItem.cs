@@ -54,17 +54,16 @@ public class DownloadedStorageItem : BindableObject
             if (_isCurrentlyPlaying == value)
                 return;
 
+            // Clears selection before the playing flag is set, while IsSelectable is still true
+            // and the setter still accepts the change.
+            if (value)
+                IsSelected = false;
+
             // IsSelectable and ItemOpacity derive from this flag, so they are notified too.
             _isCurrentlyPlaying = value;
             OnPropertyChanged(nameof(IsCurrentlyPlaying));
             OnPropertyChanged(nameof(IsSelectable));
             OnPropertyChanged(nameof(ItemOpacity));
-
-            // Clears selection only after the playing flag is set; IsSelectable is then already
-            // false and the setter would return early without touching _isSelected, so the
-            // selection stays set.
-            if (value)
-                IsSelected = false;
         }
     }
 

@@ -14,5 +14,15 @@ public enum PurchasePaymentOutcome
     /// </summary>
     PaymentFailed,
 
-    FlowError
+    FlowError,
+
+    /// <summary>
+    /// The wallet top-up went through but the purchase with the new credit did not.
+    /// </summary>
+    PurchaseFailed,
+
+    /// <summary>
+    /// The user left the payment wait; nothing is reported as failed.
+    /// </summary>
+    OperationCanceled
 }

@@ -27,7 +27,7 @@ public interface IFileStorageService
     Task<bool> IsDownloadedForCurrentUserAsync(int productId);
 
     /// <summary>
-    /// Returns whether the manifest and the file on disk agree for this product.
+    /// Brings the manifest in line with the file on disk for this product; returns whether it changed.
     /// </summary>
     Task<bool> EnsureManifestConsistencyAsync(int productId);
 

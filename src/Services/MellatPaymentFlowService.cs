@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Microsoft.Maui.ApplicationModel;
 using MobApp.Models;
+using Shared.Payments;
 using System;
 using System.Collections.Generic;
 using System.Linq;

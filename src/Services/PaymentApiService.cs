@@ -16,7 +16,7 @@ namespace MobApp.Services
         }
 
         /// <summary>
-        /// Failures come back as a result outcome instead of an exception because throwOnError is
+        /// Failures come back as a result outcome instead of an exception because showErrors is
         /// false.
         /// </summary>
         public async Task<ApiGetResult<MellatInitiateResponse>> InitiateMellatPaymentAsync(
@@ -35,8 +35,8 @@ namespace MobApp.Services
             return await _apiService.TryPostAsync<MellatInitiateRequest, MellatInitiateResponse>(
                 "api/mellat/initiate",
                 request,
-                throwOnError: false,
-                token: token,
+                showErrors: false,
+                ct: token,
                 authMode: ApiService.ApiAuthMode.Authorized,
                 unauthorizedCheckOnlyWhenAuthenticated: true);
         }
@@ -57,8 +57,8 @@ namespace MobApp.Services
             return await _apiService.TryPostAsync<SamanInitiateRequest, SamanInitiateResponse>(
                 "api/saman/initiate",
                 request,
-                throwOnError: false,
-                token: token,
+                showErrors: false,
+                ct: token,
                 authMode: ApiService.ApiAuthMode.Authorized,
                 unauthorizedCheckOnlyWhenAuthenticated: true);
         }
@@ -73,7 +73,7 @@ namespace MobApp.Services
         {
             return await _apiService.TryGetAsync<PaymentStatusResponse>(
                 $"api/saman/status/{Uri.EscapeDataString(saleOrderId)}",
-                throwOnError: false,
+                showErrors: false,
                 token: token,
                 authMode: ApiService.ApiAuthMode.Authorized);
         }
@@ -84,7 +84,7 @@ namespace MobApp.Services
         {
             return await _apiService.TryGetAsync<PaymentStatusResponse>(
                 $"api/mellat/status/{Uri.EscapeDataString(saleOrderId)}",
-                throwOnError: false,
+                showErrors: false,
                 token: token,
                 authMode: ApiService.ApiAuthMode.Authorized);
         }

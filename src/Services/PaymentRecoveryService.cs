@@ -171,7 +171,7 @@ public class PaymentRecoveryService
         {
             var userResult = await _apiService.TryGetAsync<AuthUserDTO>(
                 "api/users/getProfile",
-                throwOnError: false,
+                showErrors: false,
                 authMode: ApiService.ApiAuthMode.Authorized);
 
             if (userResult.Outcome == ApiCallOutcome.Success && userResult.Data is not null)

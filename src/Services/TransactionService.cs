@@ -89,8 +89,8 @@ public class TransactionService : ITransactionService
         return new TransactionItem
         {
             Id = dto.Id,
-            Type = dto.Type,
-            Status = dto.Status,
+            Type = (TransactionType)dto.Type,
+            Status = (TransactionStatus)dto.Status,
             Date = dto.Date,
             Amount = dto.Amount,
             ProductName = dto.ProductName,

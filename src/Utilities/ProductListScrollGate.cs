@@ -10,6 +10,7 @@ public static class ProductListScrollGate
 {
     private const int FlushChunkSize = 3;
     private const int FlushChunkDelayMs = 16;
+    public const double FlushIdleSeconds = 0.18;
     private static readonly object Lock = new();
     private static readonly List<(ProductsDto product, object? source, int sizeDip)> Pending = new();
     private static int _flushGeneration;

@@ -64,7 +64,7 @@ public static class ProductThumbnailHelper
         if (pairs.Count == 0)
             return Task.CompletedTask;
 
-        return cache.ApplyDisplayPathsAsync(pairs.Select(p => p.Dto), targetSizeDip, cancellationToken, updateResolved: false);
+        return cache.ApplyDisplayPathsAsync(pairs.Select(p => p.Dto), targetSizeDip, cancellationToken, assignResolvedSources: false);
     }
 
     /// <summary>Готовит пути миниатюр и применяет картинки на главном потоке.</summary>
@@ -78,7 +78,7 @@ public static class ProductThumbnailHelper
             return;
 
         // Completes on a background thread because of ConfigureAwait(false).
-        await cache.ApplyDisplayPathsAsync(pairs.Select(p => p.Dto), targetSizeDip, cancellationToken, updateResolved: true).ConfigureAwait(false);
+        await cache.ApplyDisplayPathsAsync(pairs.Select(p => p.Dto), targetSizeDip, cancellationToken, assignResolvedSources: true).ConfigureAwait(false);
 
         // ApplyDisplayPathsAsync (ConfigureAwait false) завершается на фоновом потоке.
         // Обновляем UI-элементы через MainThread, не блокируя фоновый поток.

@@ -188,8 +188,8 @@ public static class SafeAreaInsetsHelper
 
             var androidContent = root.FindViewById(Android.Resource.Id.Content) as ViewGroup;
             var contentChild = androidContent?.GetChildAt(0);
-            var contentTopPad = (contentChild?.PaddingTop ?? 0) / density;
-            var contentBottomPad = (contentChild?.PaddingBottom ?? 0) / density;
+            double contentTopPad = (contentChild?.PaddingTop ?? 0) / density;
+            double contentBottomPad = (contentChild?.PaddingBottom ?? 0) / density;
 
             var decorLocation = new int[2];
             root.GetLocationOnScreen(decorLocation);

@@ -197,7 +197,7 @@ namespace MobApp.ViewModels
 
                 var productsUrl = $"api/Products/GetProducts?userId={userId}&searchTerm=&page=1&pageSize=4";
 
-                var productsTask = _apiService.TryGetAsync<List<ProductsDto>>(productsUrl, authenticated: false);
+                var productsTask = _apiService.TryGetAsync<List<ProductsDto>>(productsUrl, authMode: ApiService.ApiAuthMode.Anonymous);
                 var newsTask = _apiService.TryGetAsync<List<AppNewsItem>>("api/AppNews/GetLatest");
 
                 // Both sections load concurrently and each sets its own state. Any exception from
@@ -256,7 +256,7 @@ namespace MobApp.ViewModels
                         IsProductsUnavailable = true;
                 }
             }
-            else if (!IsProductsReady && r.Outcome is ApiCallOutcome.Timeout or ApiCallOutcome.NetworkError or ApiCallOutcome.Unauthorized or ApiCallOutcome.ServerError)
+            else if (!IsProductsReady && r.Outcome is ApiCallOutcome.NetworkError or ApiCallOutcome.Unauthorized or ApiCallOutcome.ServerError)
                 IsProductsUnavailable = true;
         }
 
@@ -295,7 +295,7 @@ namespace MobApp.ViewModels
                         IsNewsUnavailable = true;
                 }
             }
-            else if (!IsNewsReady && r.Outcome is ApiCallOutcome.Timeout or ApiCallOutcome.NetworkError or ApiCallOutcome.Unauthorized or ApiCallOutcome.ServerError)
+            else if (!IsNewsReady && r.Outcome is ApiCallOutcome.NetworkError or ApiCallOutcome.Unauthorized or ApiCallOutcome.ServerError)
                 IsNewsUnavailable = true;
         }
 
@@ -325,10 +325,9 @@ namespace MobApp.ViewModels
                         var popup = new CustomAlertPopup(
                             "نیاز به اینترنت",
                             "برای پخش یا دانلود این محصول به اینترنت نیاز دارید.",
-                            showCancel: true,
-                            isProductConfirm: false,
-                            confirmText: "باشه",
-                            cancelText: "خیر");
+                            showNo: true,
+                            yesText: "باشه",
+                            noText: "خیر");
                         await page.ShowPopupAsync(popup);
                     }
                     return;

@@ -8,7 +8,7 @@ using Microsoft.Maui.Controls;
 using Application = Microsoft.Maui.Controls.Application;
 using Command = Microsoft.Maui.Controls.Command;
 
-using ColorConverter = Microsoft.Maui.Graphics.ColorTypeConverter;
+using ColorConverter = Microsoft.Maui.Graphics.Converters.ColorTypeConverter;
 
 using Brush = Microsoft.Maui.Controls.Brush;
 using Colors = Microsoft.Maui.Graphics.Colors;

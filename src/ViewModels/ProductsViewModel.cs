@@ -155,7 +155,7 @@ namespace MobApp.ViewModels
             MessagingCenter.Subscribe<PaymentRecoveryService, int[]>(
                 this,
                 "ProductPurchaseRecovered",
-                (_, productIds) => MainThread.BeginInvokeOnMainThread(() =>
+                (sender, productIds) => MainThread.BeginInvokeOnMainThread(() =>
                 {
                     try
                     {
@@ -1634,7 +1634,7 @@ namespace MobApp.ViewModels
                     pageItems,
                     CurrentCoverDip,
                     cancellationToken,
-                    updateLoadPendingUi: false);
+                    assignResolvedSources: false);
 
             if (IsLoadStale(versionAtStart, cancellationToken))
                 return;
@@ -1714,7 +1714,7 @@ namespace MobApp.ViewModels
             var sortStr = _currentSort == SortMode.Purchased ? "purchased" : "newest";
             var endpoint = $"api/Products/GetProducts?userId={userId}&searchTerm={Uri.EscapeDataString(_searchText)}&page={_currentPage}&pageSize={_pageSize}&sortBy={sortStr}";
             var apiResult = await _apiService.TryGetAsync<List<Shared.Products.ProductsDto>>(
-                endpoint, showConnectionError: false, cancellationToken, ApiService.ApiAuthMode.Authorized);
+                endpoint, showErrors: false, cancellationToken, ApiService.ApiAuthMode.Authorized);
 
             if (IsLoadStale(versionAtStart, cancellationToken))
                 return;
@@ -1768,7 +1768,7 @@ namespace MobApp.ViewModels
                         newProducts,
                         CurrentCoverDip,
                         cancellationToken,
-                        updateLoadPendingUi: false);
+                        assignResolvedSources: false);
 
                 if (IsLoadStale(versionAtStart, cancellationToken))
                     return;
@@ -2221,7 +2221,7 @@ namespace MobApp.ViewModels
                             var page = Shell.Current?.CurrentPage ?? Application.Current?.MainPage;
                             if (page != null)
                             {
-                                var alertPopup = new CustomAlertPopup("خطا", result.Message, isAlert: true);
+                                var alertPopup = new CustomAlertPopup("خطا", result.Message, showNo: false, yesText: "باشه");
                                 await page.ShowPopupAsync(alertPopup);
                             }
                         }
@@ -2241,7 +2241,7 @@ namespace MobApp.ViewModels
             var page = Shell.Current?.CurrentPage ?? Application.Current?.MainPage;
             if (page == null) return;
 
-            var alertPopup = new CustomAlertPopup(title, message, isAlert: true);
+            var alertPopup = new CustomAlertPopup(title, message, showNo: false, yesText: "باشه");
             await page.ShowPopupAsync(alertPopup, new PopupOptions { PageOverlayColor = Colors.Black.WithAlpha(0.7f) });
         }
 

@@ -86,7 +86,7 @@ public partial class ProfilePageViewModel : ObservableObject
 
             // A success outcome with an empty or whitespace body still counts as failure. The
             // local member code changes only after the server accepts it.
-            if (result.Outcome != ApiOutcome.Success || string.IsNullOrWhiteSpace(result.Data))
+            if (result.Outcome != ApiCallOutcome.Success || string.IsNullOrWhiteSpace(result.Data))
                 return (false, ApiErrorMessages.FromOutcome(result.Outcome));
 
             _userService.UpdateMemberCode(code);
@@ -109,7 +109,7 @@ public partial class ProfilePageViewModel : ObservableObject
             var request = new { password = newPassword };
             ApiGetResult<string> result = await _apiService.TryPutJsonAsync("api/Users/changePassword", request);
 
-            if (result.Outcome != ApiOutcome.Success || string.IsNullOrWhiteSpace(result.Data))
+            if (result.Outcome != ApiCallOutcome.Success || string.IsNullOrWhiteSpace(result.Data))
                 return (false, ApiErrorMessages.FromOutcome(result.Outcome));
 
             return (true, null);
@@ -201,7 +201,7 @@ public partial class ProfilePageViewModel : ObservableObject
         {
             ApiGetResult<AuthUserDTO> profileResult =
                 await _apiService.TryGetAsync<AuthUserDTO>("api/users/getProfile");
-            if (profileResult.Outcome == ApiOutcome.Success && profileResult.Data is not null)
+            if (profileResult.Outcome == ApiCallOutcome.Success && profileResult.Data is not null)
             {
                 // The view model and the user service are updated together so a later
                 // LoadUserProfileAsync shows the same value.

@@ -409,11 +409,11 @@ public class PurchaseHistoryViewModel : BindableObject
             // The server is always asked for every type and status. Filtering happens on the
             // client, so changing the filter never needs a reload.
             var result = await _transactionService.GetTransactionsAsync(
-                pageNumber: pageNumber,
+                page: pageNumber,
                 pageSize: PageSize,
                 filter: TransactionFilter.All);
 
-            if (result.Outcome != ApiGetOutcome.Success || result.Data == null)
+            if (result.Outcome != ApiCallOutcome.Success || result.Data == null)
             {
                 _allPagesLoaded = true;
                 if (_allTransactions.Count == 0)
@@ -589,7 +589,7 @@ public class PurchaseHistoryViewModel : BindableObject
         try
         {
             var result = await _transactionService.GetSummaryAsync();
-            if (result.Outcome == ApiGetOutcome.Success && result.Data != null)
+            if (result.Outcome == ApiCallOutcome.Success && result.Data != null)
                 Summary = result.Data;
         }
         catch (Exception ex)

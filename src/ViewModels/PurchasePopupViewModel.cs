@@ -268,6 +268,29 @@ public partial class PurchasePopupViewModel : ObservableObject
         return CreditIncreaseResult.Succeeded((long)WalletBalance);
     }
 
+    /// <summary>
+    /// Tops the wallet up by amount through the selected gateway, then buys the product with the
+    /// new credit.
+    /// </summary>
+    public async Task<PurchasePaymentResult> ProcessPaymentAndPurchaseAsync(long amount, CancellationToken cancellationToken = default)
+    {
+        var increase = await IncreaseCreditForPurchaseAsync(amount, cancellationToken);
+
+        if (cancellationToken.IsCancellationRequested)
+            return new PurchasePaymentResult { Outcome = PurchasePaymentOutcome.OperationCanceled };
+
+        if (increase.Outcome == CreditIncreaseOutcome.PaymentFailed)
+            return PurchasePaymentResult.Failed(increase.Message);
+
+        if (increase.Outcome != CreditIncreaseOutcome.Success)
+            return PurchasePaymentResult.Error(increase.Message);
+
+        var purchase = await BuyFileAsync();
+        return purchase.Outcome == PurchasePaymentOutcome.Success
+            ? purchase
+            : new PurchasePaymentResult { Outcome = PurchasePaymentOutcome.PurchaseFailed, Message = purchase.Message };
+    }
+
     [RelayCommand]
     private void SelectGateway(string gateway) => SelectedGateway = gateway;
 

@@ -229,9 +229,9 @@ public class StorageManagementViewModel : BindableObject
             var purchasedCache = await _jsonCacheService
                 .LoadAsync<PurchasedProductsCache>("purchased_products")
                 .ConfigureAwait(false);
-            // ToDictionary throws on duplicate ProductId values in the cached purchase list. If
+            // Duplicate ProductId values in the cached purchase list keep their first entry. If
             // the cache is missing, an empty map is used and every item becomes a stub.
-            var purchasedById = purchasedCache?.Products?.ToDictionary(p => p.ProductId)
+            var purchasedById = purchasedCache?.Products?.DistinctBy(p => p.ProductId).ToDictionary(p => p.ProductId)
                                 ?? new Dictionary<int, ProductsDto>();
 
             var items = new List<DownloadedStorageItem>();

@@ -135,6 +135,15 @@ public partial class OtpPage : ContentPage
     }
     private async void PhoneNumberEntry_TextChanged(object sender, TextChangedEventArgs e)
     {
+        // Only an 11-digit number starting with 09 enables the next step; a full-length number of
+        // any other shape is marked invalid.
+        var phone = e.NewTextValue ?? string.Empty;
+        if (phone.Length == 11 && phone.StartsWith("09") && phone.All(char.IsAsciiDigit))
+            ValidPhoneNumber();
+        else if (phone.Length == 11)
+            InvalidPhoneNumber();
+        else
+            ClearPhoneNumberStyle();
     }
 
     private async void btnNextStepToTwo_Clicked(object sender, EventArgs e)
@@ -224,9 +233,9 @@ public partial class OtpPage : ContentPage
             await ShowLoading();
             StartSMSTimer();
             var existResult = await _apiService.TryPostAsync<ExistsUserName, ExistsUserNameResponse>(
-                "api/users/ExistsUserName", existUserName, requireAuth: false);
+                "api/users/ExistsUserName", existUserName, authMode: ApiService.ApiAuthMode.Anonymous);
 
-            if (existResult.Outcome != ApiGetOutcome.Success || existResult.Data is null)
+            if (existResult.Outcome != ApiCallOutcome.Success || existResult.Data is null)
             {
                 await ShowMessageAlert(ApiErrorMessages.FromOutcome(existResult.Outcome));
                 PhoneNumberEntry.IsReadOnly = false;
@@ -274,9 +283,9 @@ public partial class OtpPage : ContentPage
         };
 
         var updateResult = await _apiService.TryPostAsync<VerificationCodeCheckAndUpdate, bool>(
-            "api/Users/updateUserVerificationCode", vC, requireAuth: false);
+            "api/Users/updateUserVerificationCode", vC, authMode: ApiService.ApiAuthMode.Anonymous);
 
-        if (updateResult.Outcome != ApiGetOutcome.Success)
+        if (updateResult.Outcome != ApiCallOutcome.Success)
         {
             await HideLoading();
             await ShowMessageAlert(ApiErrorMessages.FromOutcome(updateResult.Outcome));
@@ -304,9 +313,9 @@ public partial class OtpPage : ContentPage
         };
 
         var requestResult = await _apiService.TryPostAsync<object, bool>(
-            "api/users/otpRequest", otpRequest, requireAuth: false);
+            "api/users/otpRequest", otpRequest, authMode: ApiService.ApiAuthMode.Anonymous);
 
-        if (requestResult.Outcome != ApiGetOutcome.Success)
+        if (requestResult.Outcome != ApiCallOutcome.Success)
         {
             await ShowMessageAlert(ApiErrorMessages.FromOutcome(requestResult.Outcome));
             await HandelTimer();
@@ -386,9 +395,9 @@ public partial class OtpPage : ContentPage
                     vC.Time = DateTime.MaxValue;
 
                     var verificationCodeResult = await _apiService.TryPostAsync<VerificationCodeCheckAndUpdate, bool>(
-                        "api/Users/checkUserVerificationCode", vC, requireAuth: false);
+                        "api/Users/checkUserVerificationCode", vC, authMode: ApiService.ApiAuthMode.Anonymous);
 
-                    if (verificationCodeResult.Outcome != ApiGetOutcome.Success)
+                    if (verificationCodeResult.Outcome != ApiCallOutcome.Success)
                     {
                         await HideLoading();
                         await ShowMessageAlert(ApiErrorMessages.FromOutcome(verificationCodeResult.Outcome));
@@ -406,9 +415,9 @@ public partial class OtpPage : ContentPage
                         };
 
                         var response = await _apiService.TryPostAsync<IsVerifyUser, AuthResponse>(
-                            "api/Users/isVerifyUser", isVerifyUser, requireAuth: false);
+                            "api/Users/isVerifyUser", isVerifyUser, authMode: ApiService.ApiAuthMode.Anonymous);
 
-                        if (response.Outcome != ApiGetOutcome.Success || response.Data == null)
+                        if (response.Outcome != ApiCallOutcome.Success || response.Data == null)
                         {
                             await ShowMessageAlert(ApiErrorMessages.FromOutcome(response.Outcome));
                             return;
@@ -690,6 +699,7 @@ public partial class OtpPage : ContentPage
     {
         MainActivity.StopOtpListener();
         MessagingCenter.Unsubscribe<object, string>(this, "OtpReceived");
+        _isOtpSubscribed = false;
     }
 
     private async Task HandleOtpUnexpectedErrorAsync(Exception ex, string context)
@@ -708,7 +718,7 @@ public partial class OtpPage : ContentPage
                  "باشه",
                  "خیر",
                  Colors.DarkRed,
-                 borderColor: Color.FromArgb("#FFC62828"));
+                 yesColor: Color.FromArgb("#FFC62828"));
         await this.ShowPopupAsync(popup, new CommunityToolkit.Maui.PopupOptions
         {
             PageOverlayColor = Colors.Black.WithAlpha(0.7f)

@@ -632,7 +632,7 @@ public partial class PlayerPage : BannerContentPage
         {
             try
             {
-                await StreamOnlineAndDownloadAsync();
+                await OnAppearingAsync();
             }
             catch
             {
@@ -678,7 +678,7 @@ public partial class PlayerPage : BannerContentPage
             StopPoorConnectionMonitorsOnDownloadComplete();
             _ = FinalizeProxyDownloadAsync();
         };
-        _localMediaProxy.OnFatalDownloadError = _ =>
+        _localMediaProxy.OnFatalDownloadError = reason =>
         {
             _ = Task.Run(async () =>
             {

@@ -19,6 +19,10 @@ namespace MobApp.Views
         {
             base.OnDisappearing();
             AppStartupState.SetPlayerPageActive(false);
+            // Position must be saved before Stop, which would reset the native position that
+            // FlushPlaybackPosition reads, and before the disappearing flag makes it skip.
+            if (_isExplicitClose)
+                FlushPlaybackPosition();
             _isDisappearing = true;
             // Bumping these generation counters invalidates any appear or fade work still in
             // flight, which compares its captured generation before touching the UI.
@@ -68,9 +72,6 @@ namespace MobApp.Views
             if (_isExplicitClose)
             {
                 _playbackStartRequested = false;
-                // Position must be saved before Stop, which would reset the native position that
-                // FlushPlaybackPosition reads.
-                FlushPlaybackPosition();
                 AudioPlayer.Stop();
                 _playbackStateService?.EndSession(_productId);
                 CancelAutoStart();

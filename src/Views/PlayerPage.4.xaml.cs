@@ -29,7 +29,7 @@ namespace MobApp.Views
 					// instead of at the end.
 					if (_playbackReachedEnd)
 					{
-						_ = _fileStorageService.SavePlaybackPosition(_productId, 0);
+						_fileStorageService.SavePlaybackPosition(_productId, 0);
 					}
 					else
 					{
@@ -37,7 +37,7 @@ namespace MobApp.Views
 						// A position of zero or at the very end gives nothing useful to resume
 						// from, so the stored value is left as it was.
 						if (position > TimeSpan.Zero && position < AudioPlayer.Duration)
-							_ = _fileStorageService.SavePlaybackPosition(_productId, position.TotalSeconds);
+							_fileStorageService.SavePlaybackPosition(_productId, position.TotalSeconds);
 					}
 				}
 			}

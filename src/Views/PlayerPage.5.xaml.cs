@@ -1,5 +1,3 @@
-using MobApp.Helpers;
-using MobApp.LocalStore.Services;
 using MobApp.Services;
 using MobApp.Utilities;
 using MobApp.Views.Popups;
@@ -11,7 +9,7 @@ using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Core.Primitives;
 using Font = Microsoft.Maui.Font;
-using FontAttributes = Microsoft.Maui.FontAttributes;
+using FontAttributes = Microsoft.Maui.Controls.FontAttributes;
 using ImageSource = Microsoft.Maui.Controls.ImageSource;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using UriImageSource = Microsoft.Maui.Controls.UriImageSource;
@@ -33,13 +31,9 @@ using Microsoft.Maui.Hosting;
 using Microsoft.Maui.LifecycleEvents;
 using Microsoft.Maui.Media;
 using CommunityToolkit.Maui.Core;
-#if ANDROID
-using CommunityToolkit.Maui.Core.Views;
-#endif
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Platform;
 using Microsoft.Maui.Primitives;
-using MobileApp = MobApp.Models.Model.Mobile.Home.ContentModel;
 
 namespace MobApp.Views;
 
@@ -89,7 +83,7 @@ public partial class PlayerPage : BannerContentPage
         await ApplyCoverImageUrlFallbackAsync().ConfigureAwait(true);
     }
 
-    private async Task LoadCoverImageAsync()
+    private async Task LoadCoverImagesAsync()
     {
         if (string.IsNullOrWhiteSpace(_coverImageUrl))
         {

@@ -113,7 +113,11 @@ public partial class PlayerPage : BannerContentPage
                     _playbackAudioPath = _localMediaProxy?.CacheFilePath;
 
                     var _source = new UriMediaSource { Uri = new Uri(_localPlaybackUrl) };
-                    await MainThread.InvokeOnMainThreadAsync(() => MediaPlayer.Source = _source);
+                    await MainThread.InvokeOnMainThreadAsync(() =>
+                    {
+                        AudioPlayer.Source = _source;
+                        RequestAutoStartPlayback(refreshPosition: false);
+                    });
                 }
             }
             catch (Exception)

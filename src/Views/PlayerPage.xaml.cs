@@ -43,7 +43,7 @@ public partial class PlayerPage : BannerContentPage
     private bool _initialLoadMarkedSlow;
     private bool _downloadMarkedSlow;
     private DateTime? _slowDownloadSinceUtc;
-    private readonly Queue<(DateTime TimestampUtc, long Bytes)> _downloadRateSamples = new();
+    private readonly Queue<(DateTime UtcTime, long Bytes)> _downloadRateSamples = new();
 
     private void SetPlayerStatusBadgeState(PlayerStatusBadgeState state)
     {
@@ -142,6 +142,7 @@ public partial class PlayerPage : BannerContentPage
     private readonly IMediaNotificationService? _notificationService;
     private readonly IAudioFocusService? _audioFocusService;
     private readonly PlaybackStateService? _playbackStateService;
+    private Func<MediaElementState?>? _playbackStateProvider;
     private bool _wasAutoPausedByFocusLoss;
     private readonly int _productId;
     private readonly string? _coverImageUrl;
@@ -261,7 +262,8 @@ public partial class PlayerPage : BannerContentPage
         if (_playbackStateService == null)
             return;
 
-        _playbackStateService.RegisterSession(_productId, () => AudioPlayer.CurrentState);
+        // The page holds the provider, since the service keeps it only through a weak reference.
+        _playbackStateService.RegisterSession(_productId, _playbackStateProvider ??= () => AudioPlayer.CurrentState);
     }
 
     #endregion
@@ -282,6 +284,33 @@ public partial class PlayerPage : BannerContentPage
         var background = PageLayoutHelper.GetThemePageBackground();
         BackgroundColor = background;
         RootGrid.BackgroundColor = background;
+    }
+
+    private void ApplyBannerLayoutOffset()
+    {
+        // The offline banner already sits below the status bar; without it the content is kept
+        // clear of the status bar by the top inset.
+        PortraitScrollView.Padding = PageLayoutHelper.GetContentChromePadding(0, 0);
+    }
+
+    private void SetPlayerMessage(string message)
+    {
+        MediaErrorBadgeLabel.Text = message;
+    }
+
+    private static string GetPlaybackFailureMessage(Exception ex) => ex switch
+    {
+        HttpRequestException or TimeoutException or TaskCanceledException => "اتصال به سرور برقرار نشد",
+        FileNotFoundException => "فایل ذخیره‌شده پیدا نشد",
+        _ => "پخش فایل ممکن نشد"
+    };
+
+    private void ShowErrorBadge()
+    {
+        HideInitialLoadingImmediate();
+        SetPlayerStatusBadgeState(PlayerStatusBadgeState.MediaError);
+        MediaErrorBadge.Opacity = 1;
+        MediaErrorBadge.IsVisible = true;
     }
 
     internal void NotifyNavigationTransitionCompleted()
@@ -397,7 +426,7 @@ public partial class PlayerPage : BannerContentPage
         {
             try
             {
-                await PlayFromLocalAsync();
+                await OnAppearingAsync();
             }
             catch (Exception ex)
             {
@@ -437,7 +466,7 @@ public partial class PlayerPage : BannerContentPage
 
             _playbackStartRequested = false;
             AudioPlayer.Source = MediaSource.FromFile(tempPath);
-            RequestAutoStartPlayback(resetAttempts: false, bypassReadinessWindow: true);
+            RequestAutoStartPlayback(refreshPosition: false);
             HideDownloadProgress();
         });
     }
@@ -463,7 +492,7 @@ public partial class PlayerPage : BannerContentPage
             SavingBadge.Opacity = 1;
             HidePoorConnectionBadgeImmediate();
 
-            if (_badgeState is PlayerStatusBadgeState.Connecting or PlayerStatusBadgeState.Slow)
+            if (_badgeState is PlayerStatusBadgeState.Saving or PlayerStatusBadgeState.PoorConnection)
                 SetPlayerStatusBadgeState(PlayerStatusBadgeState.None);
         });
     }

@@ -47,7 +47,7 @@ public partial class ProductsPage : BannerContentPage
             // ať nebindujeme stejnou kolekci dvakrát.
             if (_boundSorts.Contains(mode) && !_itemsSourceDetachedForReload)
             {
-                ScheduleImagesForSort(vm, mode, forceRebind: true);
+                ScheduleImagesForSort(vm, mode, schedulePrewarm: true);
                 if (scrollAfter)
                     await DeferredScrollToTopAsync(200);
 
@@ -112,7 +112,7 @@ public partial class ProductsPage : BannerContentPage
             if (gen != _bindGeneration)
             {
                 await MainThread.InvokeOnMainThreadAsync(() =>
-                    ScheduleImagesForSort(vm, mode, forceRebind: true));
+                    ScheduleImagesForSort(vm, mode, schedulePrewarm: true));
                 return;
             }
 
@@ -123,7 +123,7 @@ public partial class ProductsPage : BannerContentPage
             if (gen != _bindGeneration)
             {
                 await MainThread.InvokeOnMainThreadAsync(() =>
-                    ScheduleImagesForSort(vm, mode, forceRebind: true));
+                    ScheduleImagesForSort(vm, mode, schedulePrewarm: true));
                 return;
             }
 
@@ -155,7 +155,7 @@ public partial class ProductsPage : BannerContentPage
                 if (gen != _bindGeneration)
                 {
                     await MainThread.InvokeOnMainThreadAsync(() =>
-                        ScheduleImagesForSort(vm, mode, forceRebind: true));
+                        ScheduleImagesForSort(vm, mode, schedulePrewarm: true));
                     return;
                 }
 
@@ -176,7 +176,7 @@ public partial class ProductsPage : BannerContentPage
                 cache.WarmImageCache(snapshot, dip);
             else
                 await MainThread.InvokeOnMainThreadAsync(() =>
-                    ScheduleImagesForSort(vm, mode, forceRebind: true));
+                    ScheduleImagesForSort(vm, mode, schedulePrewarm: true));
 
             await MainThread.InvokeOnMainThreadAsync(() =>
             {
@@ -226,7 +226,7 @@ public partial class ProductsPage : BannerContentPage
                 && _boundSorts.Contains(mode))
             {
                 MainThread.BeginInvokeOnMainThread(() =>
-                    ScheduleImagesForSort(doneVm, mode, forceRebind: false));
+                    ScheduleImagesForSort(doneVm, mode, schedulePrewarm: false));
             }
         }
     }
@@ -344,7 +344,7 @@ public partial class ProductsPage : BannerContentPage
                     && !_itemsSourceDetachedForReload
                     && _boundSorts.Contains(viewModel.CurrentSort))
                 {
-                    ScheduleImagesForSort(viewModel, viewModel.CurrentSort, forceRebind: !alreadyBoundAfterAppear);
+                    ScheduleImagesForSort(viewModel, viewModel.CurrentSort, schedulePrewarm: !alreadyBoundAfterAppear);
                 }
 
                 if (alreadyBoundAfterAppear)
@@ -381,7 +381,7 @@ public partial class ProductsPage : BannerContentPage
             {
                 if (!ReferenceEquals(BindingContext, viewModel))
                     return;
-                await viewModel.RefreshDownloadStatusForVisibleProductsAsync(forceCacheCheck: false);
+                await viewModel.RefreshDownloadStatusForVisibleProductsAsync(forceNotify: false);
             });
         }
         catch { }
@@ -442,7 +442,7 @@ public partial class ProductsPage : BannerContentPage
                     if (!_boundSorts.Contains(vm.CurrentSort))
                     {
                         EnsureSortBoundIfReady(vm, vm.CurrentSort);
-                        ScheduleImagesForSort(vm, vm.CurrentSort, forceRebind: true);
+                        ScheduleImagesForSort(vm, vm.CurrentSort, schedulePrewarm: true);
                     }
                 }
                 else

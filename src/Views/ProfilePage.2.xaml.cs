@@ -2,7 +2,6 @@ using CommunityToolkit.Maui.Views;
 using MobApp.ViewModels;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Dispatching;
-using Shared.Models.DTOs.CreditManagement;
 using Microsoft.Maui.Controls;
 
 using CommunityToolkit.Maui.Extensions;

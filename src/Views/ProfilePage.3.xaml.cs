@@ -7,7 +7,6 @@ using MobApp.Utilities;
 using MobApp.ViewModels;
 using MobApp.Models;
 using Shared.Branches;
-using Shared.Gymnasium;
 
 namespace MobApp.Views;
 
@@ -57,6 +56,21 @@ public partial class ProfilePage : BannerContentPage
             UpdateGatewaysState();
             UpdatePayButtonState();
         }
+    }
+
+    private void OnPriceEntryTextChanged(object sender, TextChangedEventArgs e)
+    {
+        // A quick-amount tap writes its own formatted text and has already set the amount.
+        if (_isQuickAmountTap)
+            return;
+
+        var digits = new string(InputHelper.ConvertToEnglishNumbers(e.NewTextValue ?? "").Where(char.IsAsciiDigit).ToArray());
+        if (!long.TryParse(digits, out _enteredAmount))
+            _enteredAmount = 0;
+
+        ResetQuickAmountButtons();
+        UpdateGatewaysState();
+        UpdatePayButtonState();
     }
 
     private async void OnSamanGatewayTapped(object sender, EventArgs e)
@@ -263,8 +277,8 @@ public partial class ProfilePage : BannerContentPage
                     animationHandled = true;
                     await ShowAndAutoHideSuccessAsync(increase.NewBalance);
                     break;
-                case CreditIncreaseOutcome.Declined:
-                case CreditIncreaseOutcome.NetworkOrServerFailure:
+                case CreditIncreaseOutcome.PaymentFailed:
+                case CreditIncreaseOutcome.FlowError:
                     animationHandled = true;
                     await ShowAndAutoHideFailureAsync(increase.Message ?? "افزایش اعتبار ناموفق بود.");
                     break;
@@ -486,7 +500,7 @@ public partial class ProfilePage : BannerContentPage
 
         ApiGetResult<List<BranchList>> res = await _apiService.TryGetAsync<List<BranchList>>(
             "api/Branches",
-            isAuth: false,
+            showErrors: false,
             CancellationToken.None,
             ApiService.ApiAuthMode.Anonymous);
         if (res.Outcome != ApiCallOutcome.Success || res.Data == null || res.Data.Count == 0 ||

@@ -1,6 +1,4 @@
-using MobApp.Converters.Profile;
 using MobApp.ViewModels;
-using MobApp.ViewModels.Profile;
 using Microsoft.Extensions.DependencyInjection;
 using Controls = Microsoft.Maui.Controls;
 using MobApp.Models;
@@ -141,7 +139,7 @@ namespace MobApp.Views
             var branchesOutcome = await EnsureBranchesCachedAsync();
             if (branchesOutcome != ApiCallOutcome.Success)
             {
-                await TopSnackbar.Show(ApiErrorMessages.FromOutcomeForDisplay(branchesOutcome), duration: 2500, LayoutOptions.Center);
+                await TopSnackbar.Show(ApiErrorMessages.FromOutcomeForDisplay(branchesOutcome), ShowTime: 2500, LayoutOptions.Center);
                 return;
             }
 
@@ -262,7 +260,7 @@ namespace MobApp.Views
             // state untouched.
             if (IsOfflineForProfileMutation())
             {
-                await TopSnackbar.Show("اتصال اینترنت برقرار نیست.\nپس از اتصال دوباره تلاش کنید.", duration: 2500, LayoutOptions.Center);
+                await TopSnackbar.Show("اتصال اینترنت برقرار نیست.\nپس از اتصال دوباره تلاش کنید.", ShowTime: 2500, LayoutOptions.Center);
                 return;
             }
 
@@ -280,7 +278,7 @@ namespace MobApp.Views
             // runs while the current code already matches.
             if (finalCode == _viewModel2.UserMemberCode)
             {
-                await TopSnackbar.Show("کد لژیون تغییری نکرده است", duration: 2500, LayoutOptions.Center);
+                await TopSnackbar.Show("کد لژیون تغییری نکرده است", ShowTime: 2500, LayoutOptions.Center);
                 return;
             }
 
@@ -303,7 +301,7 @@ namespace MobApp.Views
             {
                 BtnSaveLegionCode.IsEnabled = true;
                 // A null message from the view model falls back to a generic failure text.
-                await TopSnackbar.Show(message ?? "ذخیره کد لژیون ناموفق بود. لطفاً دوباره تلاش کنید.", duration: 2500, LayoutOptions.Center);
+                await TopSnackbar.Show(message ?? "ذخیره کد لژیون ناموفق بود. لطفاً دوباره تلاش کنید.", ShowTime: 2500, LayoutOptions.Center);
             }
         }
 

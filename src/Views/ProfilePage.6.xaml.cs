@@ -9,7 +9,6 @@ using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Extensions;
-using MobApp.Config;
 using MobApp.Models;
 
 namespace MobApp.Views

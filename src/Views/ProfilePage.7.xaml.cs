@@ -1,5 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
-using CommunityToolkit.Maui.Storage;
 using MobApp.ViewModels;
 
 namespace MobApp.Views
@@ -15,7 +13,7 @@ namespace MobApp.Views
         /// fills, the other dims to 0.3 and shrinks to Start. BrdSaman and BrdMellat stay disabled
         /// until the final scale finishes so a second tap cannot start an overlapping animation.
         /// </summary>
-        private async Task OnGenderSelected(Border selected, Border unselected)
+        private async Task AnimateGatewaySelectionAsync(Border selected, Border unselected)
         {
             this.BrdSaman.IsEnabled = false;
             this.BrdMellat.IsEnabled = false;

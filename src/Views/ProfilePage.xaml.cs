@@ -2,7 +2,6 @@ using CommunityToolkit.Maui.Views;
 using MobApp.ViewModels;
 using Shared;
 using Shared.Branches;
-using Shared.Selling;
 using MobApp.Utilities;
 using Microsoft.Maui.Controls;
 using SkiaSharp.Extended.UI.Controls;
@@ -124,9 +123,9 @@ public partial class ProfilePage : BannerContentPage
         var popup = new MobApp.Views.Popups.CustomAlertPopup(
             "خروج از حساب",
             "آیا مطمئن هستید که می‌خواهید از حساب کاربری خود خارج شوید؟",
-            isConfirmationPopup: true,
-                cancelButtonText: "خیر",
-                acceptButtonText: "بله",
+            showNo: true,
+                noText: "خیر",
+                yesText: "بله",
             titleColor: Color.FromArgb("#FFC62828"));
         await this.ShowPopupAsync(popup, new CommunityToolkit.Maui.PopupOptions { PageOverlayColor = Colors.Black.WithAlpha(0.7f) });
         // Nothing is cleared unless the user accepted the confirmation popup.

@@ -287,7 +287,7 @@ public partial class RegisterPage : ContentPage
 
             // A failure or an empty body is treated like cancellation. The snackbar is shown only
             // for a real failed outcome, not for a missing body.
-            if (apiRes.Outcome != ApiOperationOutcome.Success || apiRes.Data is null)
+            if (apiRes.Outcome != ApiCallOutcome.Success || apiRes.Data is null)
             {
                 _phoneState = PhoneState.Unknown;
                 PhoneRetryCheck.IsVisible = true;
@@ -296,8 +296,8 @@ public partial class RegisterPage : ContentPage
                 RecalculateNextState();
                 LoadingPhoneCheck.Opacity = 0;
 
-                if (apiRes.Outcome != ApiOperationOutcome.Success)
-                    await TopSnackbar.Show(ApiErrorMessages.FromOutcome(apiRes.Outcome), 2500);
+                if (apiRes.Outcome != ApiCallOutcome.Success)
+                    await TopSnackbar.Show(ApiErrorMessages.FromOutcome(apiRes.Outcome), 2500, LayoutOptions.Center);
 
                 return;
             }
@@ -309,7 +309,7 @@ public partial class RegisterPage : ContentPage
             if (apiRes.Data.existsUserName)
             {
                 _phoneState = PhoneState.Duplicate;
-                await TopSnackbar.Show("شماره وارد شده موجود است.", 2000);
+                await TopSnackbar.Show("شماره وارد شده موجود است.", 2000, LayoutOptions.Center);
                 InvalidPhoneNumber();
                 EnsurePhoneFocus();
             }
@@ -404,7 +404,7 @@ public partial class RegisterPage : ContentPage
             PasswordEntry.CursorPosition = PasswordEntry.Text.Length;
             _isInternalPassChange = false;
 
-            await TopSnackbar.Show("فقط عدد و حروف انگلیسی مجاز است.", 2000);
+            await TopSnackbar.Show("فقط عدد و حروف انگلیسی مجاز است.", 2000, LayoutOptions.Center);
             return;
         }
 
@@ -539,7 +539,7 @@ public partial class RegisterPage : ContentPage
             ApiService.ApiAuthMode.Anonymous,
             attachDeviceHeader: false);
 
-        if (otpRes.Outcome != ApiOperationOutcome.Success)
+        if (otpRes.Outcome != ApiCallOutcome.Success)
         {
             await ShowMessageAlert(ApiErrorMessages.FromOutcome(otpRes.Outcome));
             return -1;
@@ -598,32 +598,6 @@ public partial class RegisterPage : ContentPage
         }
     }
     /// <summary>
-    /// Fills the four digit boxes from the received code and submits it. On Android 33 and later,
-    /// the code is used as received. Earlier versions pad it on the left to 4 digits, so "42"
-    /// becomes "0042". Fewer than 4 characters throws on indexing, and that is caught below.
-    /// </summary>
-    private async void AutoFillOtpEntries(string code)
-    {
-        try
-        {
-            char[] digits;
-            if (OperatingSystem.IsAndroidVersionAtLeast(33))
-                digits = code.ToString().ToCharArray();
-            else
-                digits = [.. code.ToString().PadLeft(4, '0')];
-
-            E1.Text = digits[0].ToString();
-            E2.Text = digits[1].ToString();
-            E3.Text = digits[2].ToString();
-            E4.Text = digits[3].ToString();
-            await SendSmsCodeVerify();
-        }
-        catch (Exception ex)
-        {
-            await HandleOtpUnexpectedErrorAsync(ex, nameof(AutoFillOtpEntries));
-        }
-    }
-    /// <summary>
     /// Acts only once 4 characters are present. The value sent is parsed from HiddenOtpEntry.
     /// Non-numeric text just hides the loading view.
     /// </summary>
@@ -657,7 +631,7 @@ public partial class RegisterPage : ContentPage
                     ApiService.ApiAuthMode.Anonymous,
                     attachDeviceHeader: false);
 
-                if (verificationCodeResult.Outcome != ApiOperationOutcome.Success)
+                if (verificationCodeResult.Outcome != ApiCallOutcome.Success)
                 {
                     await HideLoading();
                     await ShowMessageAlert(ApiErrorMessages.FromOutcome(verificationCodeResult.Outcome));
@@ -740,7 +714,7 @@ public partial class RegisterPage : ContentPage
             ApiService.ApiAuthMode.Anonymous,
             attachDeviceHeader: false);
 
-        if (response.Outcome != ApiOperationOutcome.Success || response.Data is null)
+        if (response.Outcome != ApiCallOutcome.Success || response.Data is null)
         {
             await ShowMessageAlert(ApiErrorMessages.FromOutcome(response.Outcome));
             return false;
@@ -789,7 +763,7 @@ public partial class RegisterPage : ContentPage
             ApiService.ApiAuthMode.Anonymous,
             attachDeviceHeader: false);
 
-        if (otpRes.Outcome != ApiOperationOutcome.Success)
+        if (otpRes.Outcome != ApiCallOutcome.Success)
         {
             await ShowMessageAlert(ApiErrorMessages.FromOutcome(otpRes.Outcome));
             return false;

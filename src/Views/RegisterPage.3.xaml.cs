@@ -2,7 +2,6 @@ using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Dispatching;
-using MobApp.Helpers.PhoneNumberFormatter;
 using MobApp.Services;
 using MobApp.Views.Popups;
 using Shared;
@@ -245,6 +244,7 @@ namespace MobApp.Views
         {
             MainActivity.StopOtpListener();
             MessagingCenter.Unsubscribe<object, string>(this, "OtpReceived");
+            _isOtpSubscribed = false;
 
         }
         private async Task HandleOtpUnexpectedErrorAsync(Exception ex, string context)
@@ -294,8 +294,8 @@ namespace MobApp.Views
                     var popup = new CustomAlertPopup(
                                                     title: "بررسی نهایی",
                                                     message: "اطلاعات وارد شده آماده ثبت هستن.\nتأیید می‌کنید؟",
-                                                    showIcon: true,
-                                                    showCancel: true,
+                                                    showYes: true,
+                                                    showNo: true,
                                                     yesText: "بله",
                                                     noText: "خیر"
                                                     );
@@ -446,15 +446,14 @@ namespace MobApp.Views
             var popup = new CustomAlertPopup(
             title: "خطا",
             message: msg,
-            showIcon: true,
-            showCancel: false,
+            showYes: true,
+            showNo: false,
             yesText: "باشه",
             noText: "خیر",
-            colorMessage: Colors.DarkRed,
-            colorNoBtnBg: null,
-            colorNoBtnText: Color.FromArgb("#FFC62828"),
-            colorYesBtnBg: null,
-            colorYesBtnText: null);
+            messageColor: Colors.DarkRed,
+            noColor: null,
+            titleColor: Color.FromArgb("#FFC62828"),
+            yesColor: null);
 
             // The overlay is darker in light theme than in dark theme, so the popup stands out in
             // both.

@@ -12,6 +12,21 @@ namespace MobApp.Views
 
     public partial class RegisterPage : ContentPage
     {
+        private ContentPage thisPage;
+        private ProgressBar ProgressBar;
+        private TopSnackbar TopSnackbar;
+        private VerticalStackLayout Step1, Step2, Step3, Step4;
+        private StackLayout Step4Content, SuccessAlert;
+        private Entry NameEntry, PhoneNumberEntry, PasswordEntry, HiddenOtpEntry;
+        private Button BtnFirstStep, btnWithCongress, btnWithoutCongress, btnWomen, btnMen, btnCompanion, btnTraveler,
+            btnSelectBranch, btnSelectLegion, btnSecondBack, btnSecondNext, btnBack, btnSignup, btnLastBack;
+        private Border WithCongressFrame, PhoneBorder, PhoneRetryCheck, PasswordBorder, E1Border, E2Border, E3Border, E4Border;
+        private Label PhoneIcon, LoadingPhoneCheck, PasswordIcon, ShowPassworIcon, D1, D2, D3, D4, TimerLabel;
+        private HorizontalStackLayout OtpEntries;
+        private SKLottieView SuccessLottie, GaldavexLoading;
+        private ProgressBar LoginProgress;
+        private Grid LoadingOverlay;
+
         /// <summary>
         /// Builds the whole four-step page in code. Every field listed in MemberNotNull must be
         /// assigned here, or the compiler's null analysis of the other handlers breaks. Steps 2 to

@@ -1,4 +1,6 @@
+using CommunityToolkit.Maui.Extensions;
 using MobApp.Services;
+using MobApp.Views.Popups;
 using Shared.Users;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -76,7 +78,7 @@ public partial class RegisterPage : ContentPage
 
             var result = await _apiService.TryPostAsync<UserOtpRequests, bool>("api/Users/userOtpRequest", model);
 
-            if (result.Outcome != ApiOutcome.Success)
+            if (result.Outcome != ApiCallOutcome.Success)
             {
                 await HideLoading();
                 await ShowMessageAlert(ApiErrorMessages.FromOutcome(result.Outcome));
@@ -128,9 +130,93 @@ public partial class RegisterPage : ContentPage
     }
     #endregion
 
+    #region OnRegister
+    /// <summary>
+    /// Runs after an SMS code was typed in: its fourth digit has already started CheckVerifyCode,
+    /// which checks the code and signs the user up, so only the keyboard is left to close.
+    /// </summary>
+    private async Task OnRegister()
+    {
+        HiddenOtpEntry.Unfocus();
+        await CloseKeyboardAsync();
+    }
+    #endregion
+    #region ShowHiddenOTPCode
+    /// <summary>
+    /// Asks the server to send the registration code (userOtpRequest) and puts the focus on the
+    /// hidden entry behind the four digit boxes, so the code can be typed at once.
+    /// </summary>
+    private async Task ShowHiddenOTPCode()
+    {
+        await ShowLoading();
+        await UpdateOtpCode();
+        await HideLoading();
+        HiddenOtpEntry.Focus();
+    }
+    #endregion
+    #region ShowVpnWarningDialog
+    private async Task ShowVpnWarningDialog()
+    {
+        var popup = new CustomAlertPopup(
+            title: "",
+            message: "برای ادامه، لطفاً VPN را خاموش کنید.",
+            showYes: true,
+            showNo: false,
+            yesText: "باشه",
+            noText: "خیر",
+            titleColor: Color.FromArgb("#FF555555"),
+            yesColor: Colors.DarkRed,
+            lottieSource: "warning.json");
+
+        await this.ShowPopupAsync(popup, new CommunityToolkit.Maui.PopupOptions
+        {
+            PageOverlayColor = Colors.Black.WithAlpha(0.7f)
+        });
+    }
+    #endregion
+    #region PhoneNumberFormat
+    /// <summary>
+    /// Turns Persian digits into English ones and drops anything else, then tells whether the
+    /// number is complete: 11 digits starting with 09. An unfinished number clears the field's
+    /// marks; a finished one that does not start with 09 is marked invalid. Either way the earlier
+    /// availability answer no longer holds.
+    /// </summary>
+    private bool PhoneNumberFormat()
+    {
+        var text = PhoneNumberEntry.Text ?? string.Empty;
+        var digits = new string(MobApp.Utilities.InputHelper.ConvertToEnglishNumbers(text).Where(char.IsAsciiDigit).ToArray());
+        if (digits != text)
+        {
+            // Setting the text raises TextChanged again, which checks the cleaned number.
+            PhoneNumberEntry.Text = digits;
+            return false;
+        }
+
+        if (digits.Length == 11 && digits.StartsWith("09"))
+            return true;
+
+        CancelPhoneCheck();
+        PhoneRetryCheck.IsVisible = false;
+        PhoneRetryCheck.Opacity = 0;
+        if (digits.Length == 11)
+        {
+            _phoneState = PhoneState.Invalid;
+            InvalidPhoneNumber();
+        }
+        else
+        {
+            _phoneState = PhoneState.Idle;
+            ClearPhoneNumberStyle();
+        }
+        RecalculateNextState();
+        return false;
+    }
+    #endregion
+
     #region PhoneState
     private enum PhoneState
     {
+        Idle,
         Unknown,
         Checking,
         Available,

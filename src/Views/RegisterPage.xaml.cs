@@ -48,13 +48,6 @@ public partial class RegisterPage : ContentPage
     private string _lastCheckedPhone = null;
     private bool _isUserTyping = false;
     private PhoneState _phoneState = PhoneState.Idle;
-    private enum PhoneState
-    {
-        Idle,
-        Checking,
-        Exists,
-        Available
-    }
 
     bool _activeSignupEffect = false;
     private readonly ApiService _apiService;
@@ -278,18 +271,18 @@ public partial class RegisterPage : ContentPage
             await ShowLoading();
 
             var branchesResult = await _apiService
-                .TryGetAsync<List<Shared.Branches.BranchList>>("api/Branches", requiresAuth: false);
+                .TryGetAsync<List<Shared.Branches.BranchList>>("api/Branches", authMode: ApiService.ApiAuthMode.Anonymous);
 
             // Hidden before the result is checked so every early return leaves no loading overlay
             // behind.
             await HideLoading();
 
             // فقط وقتی موفق و حاوی کد شعبه بود، کش را به‌روز کن
-            if (branchesResult.Outcome != ApiOutcome.Success || branchesResult.Data == null || !BranchesLocalCache.HasBranchCodes(branchesResult.Data))
+            if (branchesResult.Outcome != ApiCallOutcome.Success || branchesResult.Data == null || !BranchesLocalCache.HasBranchCodes(branchesResult.Data))
             {
                 // A successful call with unusable data gets its own message; any other outcome is
                 // mapped to the shared API error text.
-                await ShowMessageAlert(branchesResult.Outcome == ApiOutcome.Success
+                await ShowMessageAlert(branchesResult.Outcome == ApiCallOutcome.Success
                     ? "لیست نمایندگی\u200cها در دسترس نیست. لطفاً دوباره تلاش کنید."
                     : ApiErrorMessages.FromOutcomeForDisplay(branchesResult.Outcome));
                 return;

@@ -33,6 +33,7 @@ public class AndroidMediaNotificationService : IMediaNotificationService
     /// </summary>
     public void Show(string title, string artist, bool isPlaying, string? coverImageUrl = null)
     {
+        RequestPostNotificationsPermission();
         _pendingTitle = title;
         _pendingArtist = artist;
         _pendingIsPlaying = isPlaying;

@@ -39,7 +39,7 @@ namespace MobApp.Platforms.Android
             // Guards against a second registration, which would deliver every broadcast twice.
             if (_isRegistered) return;
             
-            var context = Application.Context;
+            var context = global::Android.App.Application.Context;
             _receiver = new AudioBecomingNoisyReceiver();
             var filter = new IntentFilter("android.media.AUDIO_BECOMING_NOISY");
             // From API 33 an export flag is required for runtime receivers; NotExported keeps
@@ -62,7 +62,7 @@ namespace MobApp.Platforms.Android
             if (!_isRegistered || _receiver == null) return;
             try
             {
-                Application.Context.UnregisterReceiver(_receiver);
+                global::Android.App.Application.Context.UnregisterReceiver(_receiver);
             }
             catch (IllegalArgumentException)
             {

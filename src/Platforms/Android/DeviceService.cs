@@ -13,7 +13,7 @@ namespace MobApp.Platforms.Android
         /// </summary>
         public string GetDeviceId()
         {
-            return Settings.Secure.GetString(Application.Context.ContentResolver, Settings.Secure.AndroidId);
+            return Settings.Secure.GetString(global::Android.App.Application.Context.ContentResolver, Settings.Secure.AndroidId);
         }
     }
 }

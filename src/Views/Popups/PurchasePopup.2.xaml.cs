@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui.Views;
 using MobApp.Models;
 using MobApp.ViewModels;
-using MobApp.Services.Core;
 using Shared.Products;
 using System.Threading.Tasks;
 
@@ -74,7 +73,7 @@ namespace MobApp.Views.Popups
             _isProcessingPayment = true;
             var flowToken = StartPaymentFlowToken();
 
-            var result = await _viewModel.ProcessPaymentAndPurchaseAsync(flowToken);
+            var result = await _viewModel.ProcessPaymentAndPurchaseAsync(_enteredAmount, flowToken);
 
             if (result.Outcome == PurchasePaymentOutcome.OperationCanceled)
             {
@@ -208,6 +207,7 @@ namespace MobApp.Views.Popups
                     break;
                 case PurchasePaymentOutcome.PurchaseFailed:
                 case PurchasePaymentOutcome.PaymentFailed:
+                case PurchasePaymentOutcome.FlowError:
                     // Both failure kinds share one message path. A null message gets the default
                     // text.
                     await ShowFailureFeedbackAsync(result.Message ?? "خرید ناموفق بود.", FeedbackAfterAction.ClosePopup);

@@ -1,7 +1,7 @@
 using CommunityToolkit.Maui.Views;
 using MobApp.Models;
 using MobApp.Services;
-using MobApp.Tools;
+using MobApp.Utilities;
 using MobApp.ViewModels;
 using Microsoft.Maui.Graphics;
 using Shared.Products;
@@ -9,7 +9,6 @@ using Shared.Products;
 
 namespace MobApp.Views.Popups;
 
-[XamlFilePath("Views\\Popups\\PurchasePopup.xaml")]
 public partial class PurchasePopup : Popup
 {
     private async Task WaitForImageLoadingCompletedAsync()
@@ -64,6 +63,30 @@ public partial class PurchasePopup : Popup
         {
             await _viewModel.NotifyPurchaseCompletedAsync(pendingResult);
         }
+    }
+
+    private long _enteredAmount;
+
+    private void OnPriceEntryTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        var digits = new string(InputHelper.ConvertToEnglishNumbers(e.NewTextValue ?? "").Where(char.IsAsciiDigit).ToArray());
+        if (!long.TryParse(digits, out _enteredAmount))
+            _enteredAmount = 0;
+
+        UpdateBalanceGateways();
+    }
+
+    /// <summary>
+    /// The balance gateways can be chosen only for a top-up amount within the credit limits and
+    /// while no payment is running.
+    /// </summary>
+    private void UpdateBalanceGateways()
+    {
+        var enabled = CreditAmountLimits.IsValid(_enteredAmount) && !_isProcessingPayment;
+        BrdSamanBalance.IsEnabled = enabled;
+        BrdMellatBalance.IsEnabled = enabled;
+        BrdSamanBalance.Opacity = enabled ? 1 : 0.3;
+        BrdMellatBalance.Opacity = enabled ? 1 : 0.3;
     }
 
     private enum FeedbackAfterAction

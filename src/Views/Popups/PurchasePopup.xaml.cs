@@ -1,13 +1,9 @@
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Graphics;
-using MobApp.Helpers;
-using MobApp.Services.Auth;
-using MobApp.Services.Nav;
 using MobApp.ViewModels;
 using System.ComponentModel;
 using MobApp.Models;
 using Microsoft.Maui.Devices;
-using MobApp.Data;
 using Shared.Products;
 using SkiaSharp.Extended.UI.Controls;
 
@@ -104,22 +100,7 @@ public partial class PurchasePopup : Popup
         // این تابع زمانی اجرا می‌شود که پاپ‌آپ به طور کامل بسته شده باشد.
         
         // بازگرداندن دکمه فیزیکی بازگشت (Back) در اندروید
-#if ANDROID
-        try
-        {
-            if (Microsoft.Maui.Controls.Application.Current?.Handler?.PlatformView is
-                Microsoft.Maui.Platform.MauiAppCompatActivity activity)
-            {
-                activity.OnBackPressedDispatcher.AddCallback(activity, new DefaultOnBackPressedCallback(activity));
-            }
-        }
-        catch { }
-#endif
-
-        // بستن ویدیوی اکرام دادن در بازی ها
-        MobApp.Services.Ad.ExitRewardedSession service = MobApp.Services.ServiceLocator.Get<MobApp.Services.Ad.ExitRewardedSession>();
-		await service.FinishAndShowWatchIfReadyAsync();
-
+        HandlePopupClosing();
 
         if (_isClosing)
         {
