@@ -186,7 +186,7 @@ public static class Phone
 
     static Page? Shown(Page? page) => page switch
     {
-        Shell shell => Shown(shell.CurrentPage),
+        Shell shell => Shown(shell.CurrentPage ?? (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent()),
         NavigationPage nav => Shown(nav.CurrentPage),
         TabbedPage tabs => Shown(tabs.CurrentPage),
         FlyoutPage flyout => Shown(flyout.IsPresented ? flyout.Flyout : flyout.Detail),
