@@ -70,6 +70,10 @@ public sealed class AppSession : IAsyncDisposable
         Assert.True(Server.MarkOrderPaid(response!.SaleOrderId!));
     }
 
+    /// <summary>The account as the server's login answers it.</summary>
+    public Task<Models.LoginResponse> LoginAsync(string phone, string password) =>
+        PostAsync<Models.LoginResponse>("api/auth/login", new LoginRequest { UserName = phone, Password = password });
+
     /// <summary>Signs in from the login page with phone and password.</summary>
     public static void SignIn(string phone, string password)
     {

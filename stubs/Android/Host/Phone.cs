@@ -147,6 +147,9 @@ public static class Phone
         finally
         {
             looper.Stop();
+            // The app's process is gone, and its dialogs with it.
+            if (PopupStackType()?.GetField("_shown", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) is System.Collections.IList shown)
+                lock (shown) shown.Clear();
             _looper = null;
             HostPlatform.Current = null;
             DeviceState.MainDispatcher = null;
@@ -193,12 +196,14 @@ public static class Phone
         _ => page,
     };
 
+    static Type? PopupStackType() => AppDomain.CurrentDomain.GetAssemblies()
+        .Select(a => a.GetType("CommunityToolkit.Maui.Views.PopupStack"))
+        .FirstOrDefault(t => t is not null);
+
     /// <summary>The topmost shown popup (CommunityToolkit's popup stack), else the current page.</summary>
     internal static Element? ScreenRoot()
     {
-        var stack = AppDomain.CurrentDomain.GetAssemblies()
-            .Select(a => a.GetType("CommunityToolkit.Maui.Views.PopupStack"))
-            .FirstOrDefault(t => t is not null);
+        var stack = PopupStackType();
         if (stack?.GetProperty("Shown")?.GetValue(null) is System.Collections.IEnumerable shown
             && shown.Cast<Element>().LastOrDefault() is { } popup)
             return popup;
@@ -232,8 +237,22 @@ public static class Phone
             if (arg is FocusRequest request) request.TrySetResult(true);
         });
         ViewHandler.ViewCommandMapper.AppendToMapping(nameof(IView.Unfocus), (handler, view, arg) => view.IsFocused = false);
+        DependencyService.Register<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, NamedFontSizes>();
     }
 }
+
+/// <summary>Named font sizes ("Small", "Large"…) in Android's values, as the platform registers them.</summary>
+#pragma warning disable CS0618
+sealed class NamedFontSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+{
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Micro => 10, NamedSize.Small => 14, NamedSize.Medium => 17, NamedSize.Large => 22,
+        NamedSize.Body => 16, NamedSize.Caption => 12, NamedSize.Header => 96, NamedSize.Title => 24, NamedSize.Subtitle => 16,
+        _ => 14,
+    };
+}
+#pragma warning restore CS0618
 
 static class Taps
 {
