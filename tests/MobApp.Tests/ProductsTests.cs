@@ -1,0 +1,190 @@
+using System.Net.Http.Json;
+using Phone = DeviceHost.Phone;
+
+namespace MobApp.Tests;
+
+public class ProductsTests
+{
+    private const string Pass = "pass1234";
+
+    [Fact]
+    public async Task HomeFeedShowsLatestRecentAndNewsAndLeadsToCatalogue()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignedInAsync(app, "09121230001");
+        var home = AppSession.Expect("جدیدترین عنوان");
+        Assert.Contains("Label \"نور امید\"", home);
+        foreach (var recent in new[] { "بازگشت به خود", "همسفر", "صدای سکوت" })
+            Assert.Contains(recent, home);
+        Assert.DoesNotContain("راه رهایی", home);
+        Assert.Contains("افتتاح شعبه مشهد", home);
+
+        Phone.Tap("NewsItem#2");
+        Assert.Contains(Phone.Opened, u => u.EndsWith("/news/2"));
+
+        Phone.Tap("MoreButton");
+        AppSession.Expect("سفر به درون");
+
+        // From the purchased tab, an unbought product on the home page brings back the newest tab.
+        Phone.Tap("SortPurchasedTab");
+        Until(s => !s.Contains("سفر به درون"));
+        Phone.Tap("خانه");
+        Phone.Tap("LatestProductView");
+        AppSession.Expect("سفر به درون");
+    }
+
+    [Fact]
+    public async Task CatalogueTabsSearchViewModeAndOffline()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignedInAsync(app, "09121230005", 200_000, 5);
+        OpenCatalogue();
+
+        Phone.Type("SearchEntry", "سکوت");
+        Until(s => !s.Contains("نور امید") && s.Contains("صدای سکوت"));
+        Phone.Tap("ClearIcon");
+        AppSession.Expect("نور امید");
+
+        Phone.Tap("SortPurchasedTab");
+        var purchased = Until(s => !s.Contains("نور امید") && s.Contains("صدای سکوت"));
+        Assert.Contains("#PurchasedBadge \"خریداری شده\"", purchased);
+        Assert.Single(purchased.Split('\n'), l => l.Contains("#ProductName"));
+        Phone.Tap("SortDownloadedTab");
+        Assert.DoesNotContain("#ProductName", Until(s => !s.Contains("#ProductName")));
+
+        Phone.Tap("SortNewestTab");
+        AppSession.Expect("#NewestListScrollEndSpacer");
+        Phone.Tap("ViewModeToggle");
+        AppSession.Expect("#NewestGridScrollEndSpacer");
+
+        Phone.SetOnline(false);
+        AppSession.Expect("Popup WifiCheck");
+        Phone.Tap("تلاش مجدد");
+        var offline = AppSession.Expect("حالت آفلاین");
+        Assert.Contains("نور امید", offline);
+        Assert.Contains("#PurchasedBadge", offline);
+    }
+
+    [Fact]
+    public async Task WalletBuysWhenCreditSufficesAndServerRefusesWithItsBalance()
+    {
+        await using var app = await AppSession.StartAsync();
+        var token = await SignedInAsync(app, "09121230002", 300_000);
+        OpenCatalogue();
+
+        OpenProduct("صدای سکوت");
+        AppSession.Expect("موجودی اعتبار شما: 300,000 ریال");
+        await TapAndSeeAsync("BtnWalletAction", "خرید با موفقیت انجام شد");
+        AppSession.Expect("#PurchasedBadge");
+        Phone.Tap("SortPurchasedTab");
+        AppSession.Expect("#PurchasedBadge");
+        Assert.DoesNotContain("نور امید", Phone.Screen());
+        Phone.Tap("SortNewestTab");
+        AppSession.Expect("نور امید");
+
+        // Credit spent elsewhere: the app still counts 180,000; the server refuses with 30,000.
+        await BuyOnServerAsync(app, token, 1);
+        OpenProduct("گام‌های نخست");
+        AppSession.Expect("موجودی اعتبار شما: 180,000 ریال");
+        await TapAndSeeAsync("BtnWalletAction", "اعتبار کیف پول کافی نیست");
+        AppSession.Expect("Page ProductsPage");
+        Assert.Contains("180,000 ریال", Phone.Screen());
+    }
+
+    [Fact]
+    public async Task GatewayUnpaidShowsFailureAndPaidOrderIsPurchased()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignedInAsync(app, "09121230003");
+        OpenCatalogue();
+
+        OpenProduct("صدای سکوت");
+        Phone.Tap("BtnDirectPay");
+        await TapAndSeeAsync("BrdMellat", "خرید ناموفق بود");
+        AppSession.Expect("Page ProductsPage");
+        Assert.Contains(Android.App.DeviceState.StartedIntents, i => i.Data?.ToString()?.Contains("/gateway/mellat/pay/") == true);
+        Assert.DoesNotContain("PurchasedBadge", Phone.Screen());
+
+        app.Server.OrderInitiated += id => app.Server.MarkOrderPaid(id);
+        OpenProduct("صدای سکوت");
+        Phone.Tap("BtnDirectPay");
+        await TapAndSeeAsync("BrdSaman", "خرید با موفقیت انجام شد");
+        AppSession.Expect("#PurchasedBadge");
+    }
+
+    [Fact]
+    public async Task LateBankConfirmationIsRecoveredFromTheReturnLink()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignedInAsync(app, "09121230004");
+        var orders = new List<string>();
+        app.Server.OrderInitiated += orders.Add;
+        OpenCatalogue();
+        foreach (var gateway in new[] { "BrdMellat", "BrdSaman" })
+        {
+            OpenProduct("سفر به درون");
+            Phone.Tap("BtnDirectPay");
+            await TapAndSeeAsync(gateway, "خرید ناموفق بود");
+            AppSession.Expect("Page ProductsPage");
+        }
+
+        // The bank settles the first order later and its return link comes back then.
+        Assert.True(app.Server.MarkOrderPaid(orders[0]));
+        await SeeAsync(() => Phone.OpenLink($"fenrovia://paymentresult?status=success&saleOrderId={orders[0]}&type=purchase"), "خرید با موفقیت انجام شد");
+        AppSession.Expect("Page ProductsPage");
+        Phone.Tap("SortPurchasedTab");
+        Assert.Contains("سفر به درون", AppSession.Expect("#PurchasedBadge"));
+    }
+
+    /// <summary>Taps and watches the screen meanwhile: a tap returns only once the app is idle, after short-lived feedback.</summary>
+    private static Task<string> TapAndSeeAsync(string name, string text) => SeeAsync(() => Phone.Tap(name), text);
+
+    private static async Task<string> SeeAsync(Func<string> act, string text)
+    {
+        var seen = Task.Run(() => Phone.WaitFor(text, 15000) ? Phone.Screen() : null);
+        var after = act();
+        Assert.True(await seen is not null, $"'{text}' never shown; now:\n{after}");
+        return (await seen)!;
+    }
+
+    private static string Until(Func<string, bool> condition)
+    {
+        string screen = "";
+        Assert.True(SpinWait.SpinUntil(() => condition(screen = Phone.Screen()), 10000), screen);
+        return screen;
+    }
+
+    private static void OpenCatalogue()
+    {
+        Phone.Tap("محصولات");
+        AppSession.Expect("#SortNewestTab");
+        AppSession.Expect("سفر به درون");
+    }
+
+    private static void OpenProduct(string name)
+    {
+        Phone.Tap(name);
+        AppSession.Expect("Popup PurchasePopup");
+    }
+
+    private static async Task BuyOnServerAsync(AppSession app, string token, int productId)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var response = await http.PostAsJsonAsync(app.Server.BaseUrl + "/api/Products/PurchaseWithWallet", new Shared.Products.PurchaseProductRequest { ProductId = productId });
+        Assert.True((await response.Content.ReadFromJsonAsync<Shared.Products.PurchaseProductResponse>())!.Success);
+    }
+
+    private static async Task<string> SignedInAsync(AppSession app, string phone, long credit = 0, params int[] owned)
+    {
+        var auth = await app.RegisterAsync(phone, Pass);
+        if (credit > 0)
+            await app.TopUpAsync(auth.Token!, credit);
+        foreach (var id in owned)
+            await BuyOnServerAsync(app, auth.Token!, id);
+        app.Boot();
+        AppSession.SignIn(phone, Pass);
+        AppSession.Expect("HomePage");
+        return auth.Token!;
+    }
+}
