@@ -474,7 +474,6 @@ public class StorageManagementViewModel : BindableObject
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            _playbackState.RefreshFromLiveState();
             foreach (var item in Items)
                 item.IsCurrentlyPlaying = _playbackState.IsPlaying(item.ProductId);
         });

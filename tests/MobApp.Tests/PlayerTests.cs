@@ -1,0 +1,291 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Android.App;
+using Android.Content;
+using Android.Media;
+using Microsoft.Maui.Controls;
+using MobApp.Platforms.Android.Services;
+using MobApp.Services;
+using Shared.Products;
+using Phone = DeviceHost.Phone;
+
+namespace MobApp.Tests;
+
+public class PlayerTests
+{
+    private const string Saving = "در حال ذخیره روی حافظه";
+    private const string Saved = "فایل با موفقیت ذخیره شده";
+    private const string PlayIcon = "\uE037", PauseIcon = "\uE034";
+
+    [Fact]
+    public async Task PurchasedProductStreamsWhileSavingThenIsStoredEncrypted()
+    {
+        await using var app = await AppSession.StartAsync();
+        var token = await SignInWithPurchasesAsync(app, "09123330001", 8);
+
+        Phone.Tap("LatestProductView");
+        var screens = Watch(s => s.Contains(Saved));
+        var percents = screens.Select(s => Regex.Match(s, Saving + @" (\d+)٪")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).ToList();
+        Assert.NotEmpty(percents);
+        Assert.Equal(percents.Order(), percents);
+        Watch(s => Time(s) >= 1);    // and it plays
+
+        var served = await StreamBytesAsync(app, token, 8);
+        var stored = Path.Combine(app.DeviceDir, "files", "product_8.enc");
+        Assert.NotEqual(served, (await File.ReadAllBytesAsync(stored))[..served.Length]);
+        Assert.Equal(served, await new AesEncryptionService().LoadAndDecryptFileAsync("product_8"));
+    }
+
+    [Fact]
+    public async Task SavedProductReopensOfflineFromStorageAtSavedPosition()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignInWithPurchasesAsync(app, "09123330002", 8);
+        OpenAndSave("LatestProductView");
+        var paused = PauseWhenAt(3);
+        Phone.Back();
+        AppSession.Expect("HomePage");
+
+        GoOffline();
+        Phone.Tap("LatestProductView");
+        var screens = Watch(s => Time(s) > paused + 1);
+        var first = screens.Select(Time).First(t => t > 0);
+        Assert.InRange(first, paused, paused + 1);
+        Assert.DoesNotContain(screens, s => s.Contains("MediaErrorBadge"));
+    }
+
+    [Fact]
+    public async Task PlayPauseSeeksSliderAndSpeedChipsDrivePlayback()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignInWithPurchasesAsync(app, "09123330003", 8);
+        OpenAndSave("LatestProductView");
+        PauseWhenAt(1);
+
+        DragSlider(50);
+        Assert.Equal(6, Time(Phone.Screen()));
+        Assert.Equal(11, Time(Phone.Tap("BtnSeekPlus5")));
+        Assert.Equal(1, Time(Phone.Tap("BtnSeekMinus10")));
+        Assert.Equal(11, Time(Phone.Tap("BtnSeekPlus10")));
+        Assert.Equal(6, Time(Phone.Tap("BtnSeekMinus5")));
+        Assert.Equal(0, Time(Phone.Tap("BtnSeekMinus10")));
+
+        Phone.Tap("2x");
+        var sw = Stopwatch.StartNew();
+        long reached = 0;
+        TapAndWatch("BtnPlayPause", s => (reached = sw.ElapsedMilliseconds) > 0 && Time(s) >= 8);
+        Assert.InRange(reached, 2500, 5500);   // 8 s of audio at 2x
+    }
+
+    [Fact]
+    public async Task NotificationAudioFocusAndNoisyBroadcastReachThePlayer()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignInWithPurchasesAsync(app, "09123330004", 8);
+        OpenAndSave("LatestProductView");
+        Watch(s => Time(s) >= 1);
+
+        var notification = DeviceState.Notifications.Values.Single(n => n.ContentTitle == "نور امید");
+        OnMain(() => notification.Actions[0].ActionIntent!.Send());
+        WatchIcon(PlayIcon);
+        var session = DeviceState.MediaSessions.Single();
+        OnMain(() => session.SessionCallback!.OnPlay());
+        WatchIcon(PauseIcon);
+        OnMain(() => session.SessionCallback!.OnSeekTo(9000));
+        Watch(s => Time(s) >= 9);
+        OnMain(() => session.SessionCallback!.OnSeekTo(1000));
+        Watch(s => Time(s) is >= 0 and <= 2);
+
+        OnMain(() => DeviceState.RaiseAudioFocusChange(AudioFocus.LossTransient));
+        WatchIcon(PlayIcon);
+        OnMain(() => DeviceState.RaiseAudioFocusChange(AudioFocus.Gain));
+        WatchIcon(PauseIcon);
+        OnMain(() => DeviceState.RaiseAudioFocusChange(AudioFocus.Loss));
+        WatchIcon(PlayIcon);
+        OnMain(() => DeviceState.RaiseAudioFocusChange(AudioFocus.Gain));
+        Thread.Sleep(300);
+        Assert.Contains(PlayIcon, Phone.Screen());
+
+        OnMain(() => session.SessionCallback!.OnPlay());
+        WatchIcon(PauseIcon);
+        OnMain(() => Android.App.Application.Context.SendBroadcast(new Intent("android.media.AUDIO_BECOMING_NOISY")));
+        WatchIcon(PlayIcon);
+    }
+
+    [Fact]
+    public async Task StorageManagementListsSelectsAndDeletesDownloadsButNotThePlayingOne()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignInWithPurchasesAsync(app, "09123330005", 8, 7);
+        OpenAndSave("LatestProductView");
+        PauseWhenAt(1);
+        Phone.Back();
+        OpenAndSave("بازگشت به خود");
+        PauseWhenAt(1);
+        OnMain(() => _ = Shell.Current.GoToAsync("StorageManagementPage"));
+
+        var screen = AppSession.Expect("در حال پخش");
+        Assert.Matches("\"390.7 KB\"[^#]*\"نور امید\"\\s*Label \"203.2 KB\"", screen);
+        Assert.Matches("\\[disabled\\][^#]*\"بازگشت به خود\"\\s*Label \"187.5 KB\"\\s*Label \"در حال پخش\"", screen);
+
+        Assert.Contains("CheckBox [checked]", Phone.Tap("نور امید"));
+        Assert.DoesNotContain("CheckBox [checked]", Phone.Tap("انتخاب همه"));   // all selectable were selected: clears
+        screen = Phone.Tap("انتخاب همه");
+        Assert.Single(Regex.Matches(screen, @"CheckBox \[checked\]"));       // the playing one stays out
+        Assert.Contains("\"آزادسازی 1 مورد (203.2 KB)\"", screen);
+        Phone.Tap("BtnDeleteSelected");
+        AppSession.Expect("حذف فایل");
+        Phone.Tap("خیر");
+        Assert.Contains("نور امید", Phone.Screen());
+        Phone.Tap("BtnDeleteSelected");
+        Phone.Tap("بله");
+        screen = AppSession.Expect("\"187.5 KB\"\n    Button");
+        Assert.DoesNotContain("نور امید", screen);
+        Assert.False(File.Exists(Path.Combine(app.DeviceDir, "files", "product_8.enc")));
+        Assert.True(File.Exists(Path.Combine(app.DeviceDir, "files", "product_7.enc")));
+    }
+
+    [Fact]
+    public async Task FailedStreamShowsMediaErrorBadgeAndRetryStreamsAgain()
+    {
+        await using var app = await AppSession.StartAsync();
+        await SignInWithPurchasesAsync(app, "09123330006", 8);
+        Phone.Tap("LatestProductView");
+        Phone.SetOnline(false);   // the network drops as the player starts streaming
+        AppSession.Expect("پخش فایل ممکن نشد");
+
+        Phone.SetOnline(true);
+        var screens = TapAndWatch("MediaErrorRetryButton", s => s.Contains(Saved));
+        Assert.Contains(Saved, screens[^1]);
+        Assert.DoesNotContain("پخش فایل ممکن نشد", screens[^1]);
+    }
+
+    [Fact]
+    public async Task LocalProxyServesRangesWhileItEncryptsTheWholeFile()
+    {
+        await using var app = await AppSession.StartAsync();
+        var token = await SignInWithPurchasesAsync(app, "09123330007", 3);
+        var served = await StreamBytesAsync(app, token, 3);
+        var url = $"{app.Server.BaseUrl}/api/products/stream/product_3.wav?token={await StreamTokenAsync(app, token, 3)}";
+
+        var done = new TaskCompletionSource();
+        using var proxy = new LocalMediaProxyServer(new AesEncryptionService(), "proxy_3") { OnFullyEncrypted = () => done.TrySetResult() };
+        await proxy.StartAsync(url, served.Length);
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, proxy.LocalMediaUrl);
+        request.Headers.Range = new RangeHeaderValue(50_000, 50_999);
+        using var response = await http.SendAsync(request);
+        Assert.Equal(System.Net.HttpStatusCode.PartialContent, response.StatusCode);
+        Assert.Equal(served[50_000..51_000], await response.Content.ReadAsByteArrayAsync());
+
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(served, await new AesEncryptionService().LoadAndDecryptFileAsync("proxy_3"));
+    }
+
+    // ---- helpers ----
+
+    private static async Task<string> SignInWithPurchasesAsync(AppSession app, string phone, params int[] productIds)
+    {
+        var auth = await app.RegisterAsync(phone, "pass1234");
+        await app.TopUpAsync(auth.Token, 5_000_000);
+        using var http = Client(app, auth.Token);
+        foreach (var id in productIds)
+        {
+            var bought = await (await http.PostAsJsonAsync("api/Products/PurchaseWithWallet", new PurchaseProductRequest { ProductId = id }))
+                .Content.ReadFromJsonAsync<PurchaseProductResponse>();
+            Assert.True(bought!.Success);
+        }
+        app.Boot();
+        AppSession.SignIn(phone, "pass1234");
+        AppSession.Expect("HomePage");
+        return auth.Token;
+    }
+
+    private static HttpClient Client(AppSession app, string token)
+    {
+        var http = new HttpClient { BaseAddress = new Uri(app.Server.BaseUrl + "/") };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return http;
+    }
+
+    private static async Task<string> StreamTokenAsync(AppSession app, string token, int productId)
+    {
+        using var http = Client(app, token);
+        return (await http.GetFromJsonAsync<StreamTokenResponse>($"api/Products/{productId}/stream-token"))!.Token!;
+    }
+
+    private static async Task<byte[]> StreamBytesAsync(AppSession app, string token, int productId)
+    {
+        using var http = new HttpClient();
+        return await http.GetByteArrayAsync($"{app.Server.BaseUrl}/api/products/stream/product_{productId}.wav?token={await StreamTokenAsync(app, token, productId)}");
+    }
+
+    /// <summary>Reads the screen without waiting for the app to settle (it never does while playing) until done or timeout.</summary>
+    private static List<string> Watch(Func<string, bool> done, int timeoutMs = 12000)
+    {
+        var screens = new List<string>();
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < timeoutMs)
+        {
+            screens.Add(Phone.Screen());
+            if (done(screens[^1]))
+                return screens;
+            Thread.Sleep(20);
+        }
+        Assert.Fail("Not reached within timeout:\n" + screens[^1]);
+        return screens;
+    }
+
+    /// <summary>Taps without waiting for the app to settle, then watches the screen.</summary>
+    private static List<string> TapAndWatch(string name, Func<string, bool> done)
+    {
+        var tap = Task.Run(() => Phone.Tap(name));
+        var screens = Watch(done);
+        tap.Wait();
+        return screens;
+    }
+
+    private static void WatchIcon(string icon) => Watch(s => s.Contains($"#BtnPlayPause \"{icon}\""), 5000);
+
+    /// <summary>The network drops; the user closes the no-internet popup and stays on the offline home.</summary>
+    private static void GoOffline()
+    {
+        Phone.SetOnline(false);
+        AppSession.Expect("اینترنت در دسترس نیست");
+        Phone.Tap("تلاش مجدد");
+        AppSession.Expect("حالت آفلاین");
+    }
+
+    private static void OpenAndSave(string name)
+    {
+        Phone.Tap(name);
+        Watch(s => s.Contains(Saved));
+    }
+
+    /// <summary>Pauses once playback reaches the given second; returns the paused position.</summary>
+    private static int PauseWhenAt(int seconds)
+    {
+        Watch(s => Time(s) >= seconds);
+        var screen = Phone.Tap("BtnPlayPause");
+        Assert.Contains(PlayIcon, screen);
+        return Time(screen);
+    }
+
+    private static int Time(string screen)
+    {
+        var m = Regex.Match(screen, "#LblCurrentTime \"(\\d\\d):(\\d\\d)\"");
+        return m.Success ? int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value) : -1;
+    }
+
+    private static void DragSlider(double value) => OnMain(() =>
+    {
+        var slider = ((ContentPage)Shell.Current.CurrentPage).FindByName<Slider>("PositionSlider");
+        ((Microsoft.Maui.ISlider)slider).DragStarted();
+        slider.Value = value;
+        ((Microsoft.Maui.ISlider)slider).DragCompleted();
+    });
+
+    private static void OnMain(Action action) => DeviceHost.MainLooper.Current!.Run(action);
+}
