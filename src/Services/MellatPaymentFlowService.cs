@@ -36,7 +36,7 @@ public class MellatPaymentFlowService
         IReadOnlyList<int>? productIds = null,
         CancellationToken cancellationToken = default)
     {
-        var initiateResult = await _paymentApiService.InitiateMellatPaymentAsync(
+        var initiateResult = await InitiateAsync(
             amount,
             paymentType,
             productIds?.ToList(),
@@ -195,7 +195,7 @@ public class MellatPaymentFlowService
             PaymentStatusResponse? status;
             try
             {
-                var statusResult = await _paymentApiService.GetPaymentStatusAsync(saleOrderId, cancellationToken);
+                var statusResult = await GetStatusAsync(saleOrderId, cancellationToken);
                 if (statusResult.Outcome != ApiCallOutcome.Success)
                     continue;
 
@@ -225,6 +225,15 @@ public class MellatPaymentFlowService
 
         return null;
     }
+
+    /// <summary>The gateway's initiate call; the Saman flow overrides it.</summary>
+    protected virtual Task<ApiGetResult<MellatInitiateResponse>> InitiateAsync(
+        long amount, string paymentType, List<int>? productIds, CancellationToken cancellationToken) =>
+        _paymentApiService.InitiateMellatPaymentAsync(amount, paymentType, productIds, cancellationToken);
+
+    /// <summary>The gateway's status call; the Saman flow overrides it.</summary>
+    protected virtual Task<ApiGetResult<PaymentStatusResponse>> GetStatusAsync(string saleOrderId, CancellationToken cancellationToken) =>
+        _paymentApiService.GetPaymentStatusAsync(saleOrderId, cancellationToken);
 
     private static Task OpenPaymentUrlAsync(string paymentUrl)
     {

@@ -1,231 +1,32 @@
-using Android.App;
-using Android.Content;
-using Microsoft.Maui.ApplicationModel;
 using MobApp.Models;
 using Shared.Payments;
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace MobApp.Services;
 
 /// <summary>
-/// Saman counterpart of <see cref="MellatPaymentFlowService"/>: starts the payment, opens the
-/// browser, then races the redirect wait against status polling; at most 180 s overall, polling
-/// stops after 120 s.
+/// Saman counterpart of <see cref="MellatPaymentFlowService"/>: the same flow through the Saman
+/// initiate and status routes.
 /// </summary>
-public class SamanPaymentFlowService
+public class SamanPaymentFlowService : MellatPaymentFlowService
 {
     private readonly PaymentApiService _paymentApiService;
 
-    private const int PollIntervalMs = 3000;
-    private const int PollTimeoutMs = 120000;
-    private const int FlowTimeoutMs = 180000;
-    private const string PaymentWaitTimeoutMessage =
-        "نتیجه پرداخت دریافت نشد؛ لطفاً وضعیت را در تاریخچه خرید یا اعتبار بررسی کنید";
-
     public SamanPaymentFlowService(PaymentApiService paymentApiService)
+        : base(paymentApiService)
     {
         _paymentApiService = paymentApiService;
     }
 
-    public async Task<MellatPaymentFlowResult> PayAsync(
-        long amount,
-        string paymentType,
-        IReadOnlyList<int>? productIds = null,
-        CancellationToken cancellationToken = default)
+    protected override async Task<ApiGetResult<MellatInitiateResponse>> InitiateAsync(
+        long amount, string paymentType, List<int>? productIds, CancellationToken cancellationToken)
     {
-        var initiateResult = await _paymentApiService.InitiateSamanPaymentAsync(
-            amount,
-            paymentType,
-            productIds?.ToList(),
-            cancellationToken);
-
-        if (initiateResult.Outcome != ApiCallOutcome.Success || initiateResult.Data is null)
-        {
-            return new MellatPaymentFlowResult
-            {
-                ErrorMessage = ApiErrorMessages.FromOutcome(initiateResult.Outcome)
-            };
-        }
-
-        var initiateResponse = initiateResult.Data;
-
-        if (!initiateResponse.IsSuccess)
-        {
-            var error = string.IsNullOrWhiteSpace(initiateResponse.ErrorMessage)
-                ? "خطا در آغاز پرداخت از درگاه بانک."
-                : initiateResponse.ErrorMessage;
-
-            return new MellatPaymentFlowResult { ErrorMessage = error };
-        }
-
-        if (string.IsNullOrWhiteSpace(initiateResponse.PaymentUrl))
-        {
-            return new MellatPaymentFlowResult
-            {
-                ErrorMessage = "آدرس درگاه پرداخت از سرور دریافت نشد."
-            };
-        }
-
-        var saleOrderId = initiateResponse.SaleOrderId!;
-
-        // Saved before the browser opens so that recovery on resume can settle the order if the
-        // app is killed or the redirect comes late.
-        PendingPaymentStore.Save(new PendingPaymentSession
-        {
-            SaleOrderId = saleOrderId,
-            PaymentType = paymentType,
-            Amount = amount,
-            ProductIdsCsv = productIds is not null ? string.Join(",", productIds) : string.Empty,
-            StartedUtc = DateTime.UtcNow
-        });
-
-        using var timeoutCts = new CancellationTokenSource(FlowTimeoutMs);
-        using var flowCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
-        var flowToken = flowCts.Token;
-
-        var waitTask = App.WaitForPaymentDeepLinkAsync(saleOrderId, flowToken);
-        var pollTask = PollStatusAsync(saleOrderId, paymentType, flowToken);
-
-        var flowCompleted = false;
-        AppStartupState.SetPaymentInProgress(true);
-        try
-        {
-            await OpenPaymentUrlAsync(initiateResponse.PaymentUrl);
-        }
-        catch (Exception ex)
-        {
-            AppStartupState.SetPaymentInProgress(false);
-            PendingPaymentStore.Clear();
-            return new MellatPaymentFlowResult
-            {
-                ErrorMessage = "امکان باز کردن مرورگر برای پرداخت وجود ندارد: " + ex.Message
-            };
-        }
-
-        try
-        {
-            var completed = await Task.WhenAny(waitTask, pollTask);
-
-            PaymentDeepLinkResult? deepLink;
-            try
-            {
-                deepLink = await completed;
-            }
-            catch (OperationCanceledException)
-            {
-                flowCts.Cancel();
-                return new MellatPaymentFlowResult
-                {
-                    ErrorMessage = PaymentWaitTimeoutMessage
-                };
-            }
-
-            if (deepLink is not null)
-            {
-                flowCts.Cancel();
-                flowCompleted = true;
-                return new MellatPaymentFlowResult { Payment = deepLink };
-            }
-
-            flowCts.Cancel();
-            return new MellatPaymentFlowResult
-            {
-                ErrorMessage = PaymentWaitTimeoutMessage
-            };
-        }
-        catch (OperationCanceledException)
-        {
-            return new MellatPaymentFlowResult
-            {
-                ErrorMessage = PaymentWaitTimeoutMessage
-            };
-        }
-        finally
-        {
-            AppStartupState.SetPaymentInProgress(false);
-            // The pending session is kept on timeout so that recovery on resume can still settle
-            // the order.
-            if (flowCompleted)
-            {
-                PendingPaymentStore.Clear();
-            }
-        }
+        var result = await _paymentApiService.InitiateSamanPaymentAsync(amount, paymentType, productIds, cancellationToken);
+        return new ApiGetResult<MellatInitiateResponse> { Outcome = result.Outcome, Data = result.Data, StatusCode = result.StatusCode };
     }
 
-    /// <summary>
-    /// Returns a result only for the final statuses "success" or "failed"; anything else keeps
-    /// polling until the 120 s deadline or cancellation, which return null.
-    /// </summary>
-    private async Task<PaymentDeepLinkResult?> PollStatusAsync(
-        string saleOrderId,
-        string paymentType,
-        CancellationToken cancellationToken)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(PollTimeoutMs);
-
-        while (DateTime.UtcNow < deadline && !cancellationToken.IsCancellationRequested)
-        {
-            try
-            {
-                await Task.Delay(PollIntervalMs, cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-                return null;
-            }
-
-            PaymentStatusResponse? status;
-            try
-            {
-                var statusResult = await _paymentApiService.GetSamanPaymentStatusAsync(saleOrderId, cancellationToken);
-                if (statusResult.Outcome != ApiCallOutcome.Success)
-                    continue;
-
-                status = statusResult.Data;
-            }
-            catch (OperationCanceledException)
-            {
-                return null;
-            }
-            catch (Exception)
-            {
-                continue;
-            }
-
-            if (status?.Status is "success" or "failed")
-            {
-                return new PaymentDeepLinkResult
-                {
-                    Status = status.Status,
-                    SaleOrderId = saleOrderId,
-                    Amount = status.Amount,
-                    Code = status.ResultCode ?? 0,
-                    PaymentType = paymentType
-                };
-            }
-        }
-
-        return null;
-    }
-
-    private static Task OpenPaymentUrlAsync(string paymentUrl)
-    {
-        var uri = Android.Net.Uri.Parse(paymentUrl);
-        var intent = new Intent(Intent.ActionView, uri);
-
-        var activity = Platform.CurrentActivity;
-        if (activity is not null)
-        {
-            activity.StartActivity(intent);
-            return Task.CompletedTask;
-        }
-
-        intent.AddFlags(ActivityFlags.NewTask);
-        Android.App.Application.Context.StartActivity(intent);
-        return Task.CompletedTask;
-    }
+    protected override Task<ApiGetResult<PaymentStatusResponse>> GetStatusAsync(string saleOrderId, CancellationToken cancellationToken) =>
+        _paymentApiService.GetSamanPaymentStatusAsync(saleOrderId, cancellationToken);
 }
