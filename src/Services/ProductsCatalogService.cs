@@ -113,7 +113,7 @@ public sealed class ProductsCatalogService : IProductsCatalogService
     {
         // Fresh instances every call, because callers change the flags on what they get.
         var cache = TryGetCached();
-        var items = cache?.Items?.Select(Clone).ToList() ?? new List<ProductsDto>();
+        var items = cache?.Items?.Select(ViewModels.ProductsViewModel.CloneProduct).ToList() ?? new List<ProductsDto>();
         return Task.FromResult(items);
     }
 
@@ -149,7 +149,7 @@ public sealed class ProductsCatalogService : IProductsCatalogService
     {
         // Client-side state never goes into the shared catalogue.
         var rows = items
-            .Select(Clone)
+            .Select(ViewModels.ProductsViewModel.CloneProduct)
             .OrderByDescending(p => p.ProductRegisterDateTime)
             .ThenByDescending(p => p.ProductId)
             .ToList();
@@ -173,18 +173,4 @@ public sealed class ProductsCatalogService : IProductsCatalogService
         lock (_lock)
             _cache = cache;
     }
-
-    private static ProductsDto Clone(ProductsDto source) => new()
-    {
-        ProductId = source.ProductId,
-        ProductName = source.ProductName,
-        ProductImageString = source.ProductImageString,
-        HasCustomImage = source.HasCustomImage,
-        ProductRegisterDateTime = source.ProductRegisterDateTime,
-        LatestPrice = source.LatestPrice,
-        IsPurchased = source.IsPurchased,
-        IsDownloadedLocally = source.IsDownloadedLocally,
-        DominantColor = source.DominantColor,
-        ProductImageLocalPath = source.ProductImageLocalPath
-    };
 }

@@ -41,7 +41,7 @@ public sealed class PurchasedProductsCacheService : IPurchasedProductsCacheServi
             var cache = await LoadForUserAsync(userId, cancellationToken).ConfigureAwait(false);
             foreach (var product in products)
             {
-                var row = Clone(product);
+                var row = ViewModels.ProductsViewModel.CloneProduct(product);
                 row.IsPurchased = true;
                 cache.Products.RemoveAll(p => p.ProductId == row.ProductId);
                 cache.Products.Add(row);
@@ -80,7 +80,7 @@ public sealed class PurchasedProductsCacheService : IPurchasedProductsCacheServi
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var rows = result.Data.Select(Clone).ToList();
+            var rows = result.Data.Select(ViewModels.ProductsViewModel.CloneProduct).ToList();
             foreach (var p in rows)
                 p.IsPurchased = true;
 
@@ -135,18 +135,4 @@ public sealed class PurchasedProductsCacheService : IPurchasedProductsCacheServi
         cache.Products ??= new List<ProductsDto>();
         return cache;
     }
-
-    private static ProductsDto Clone(ProductsDto source) => new()
-    {
-        ProductId = source.ProductId,
-        ProductName = source.ProductName,
-        ProductImageString = source.ProductImageString,
-        HasCustomImage = source.HasCustomImage,
-        ProductRegisterDateTime = source.ProductRegisterDateTime,
-        LatestPrice = source.LatestPrice,
-        IsPurchased = source.IsPurchased,
-        IsDownloadedLocally = source.IsDownloadedLocally,
-        DominantColor = source.DominantColor,
-        ProductImageLocalPath = source.ProductImageLocalPath
-    };
 }

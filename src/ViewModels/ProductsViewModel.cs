@@ -1973,7 +1973,7 @@ namespace MobApp.ViewModels
         /// A field-by-field copy, so snapshots and pools never share instances with the bound
         /// lists.
         /// </summary>
-        private static Shared.Products.ProductsDto CloneProduct(Shared.Products.ProductsDto source) => new Shared.Products.ProductsDto
+        internal static Shared.Products.ProductsDto CloneProduct(Shared.Products.ProductsDto source) => new Shared.Products.ProductsDto
         {
             ProductId = source.ProductId,
             ProductName = source.ProductName,
