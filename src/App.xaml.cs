@@ -153,25 +153,31 @@ public partial class App : Application
         {
             if (VpnService.IsVpnActive())
             {
-                var popup = new Views.Popups.CustomAlertPopup(
-                    title: "",
-                    message: "برای ادامه، لطفاً VPN را خاموش کنید.",
-                    showYes: true,
-                    showNo: false,
-                    yesText: "باشه",
-                    noText: "خیر",
-                    yesColor: Colors.DarkRed,
-                    noColor: null,
-                    titleColor: Color.FromArgb("#FF555555"),
-                    messageColor: null,
-                    lottieSource: "warning.json");
-                await Application.Current!.MainPage!.ShowPopupAsync(popup,
-                    new CommunityToolkit.Maui.PopupOptions
-                    {
-                        PageOverlayColor = Colors.Black.WithAlpha(0.7f)
-                    });
+                await ShowVpnWarningAsync(Application.Current!.MainPage!);
             }
         });
+    }
+
+    // هشدار VPN روی صفحه‌ی داده‌شده
+    internal static async Task ShowVpnWarningAsync(Page host)
+    {
+        var popup = new Views.Popups.CustomAlertPopup(
+            title: "",
+            message: "برای ادامه، لطفاً VPN را خاموش کنید.",
+            showYes: true,
+            showNo: false,
+            yesText: "باشه",
+            noText: "خیر",
+            yesColor: Colors.DarkRed,
+            noColor: null,
+            titleColor: Color.FromArgb("#FF555555"),
+            messageColor: null,
+            lottieSource: "warning.json");
+        await host.ShowPopupAsync(popup,
+            new CommunityToolkit.Maui.PopupOptions
+            {
+                PageOverlayColor = Colors.Black.WithAlpha(0.7f)
+            });
     }
 
     // وقتی اپ در پس‌زمینه می‌رود، پیشرفت پخش روی دیسک هم می‌نشیند —

@@ -157,21 +157,7 @@ public partial class RegisterPage : ContentPage
     #region ShowVpnWarningDialog
     private async Task ShowVpnWarningDialog()
     {
-        var popup = new CustomAlertPopup(
-            title: "",
-            message: "برای ادامه، لطفاً VPN را خاموش کنید.",
-            showYes: true,
-            showNo: false,
-            yesText: "باشه",
-            noText: "خیر",
-            titleColor: Color.FromArgb("#FF555555"),
-            yesColor: Colors.DarkRed,
-            lottieSource: "warning.json");
-
-        await this.ShowPopupAsync(popup, new CommunityToolkit.Maui.PopupOptions
-        {
-            PageOverlayColor = Colors.Black.WithAlpha(0.7f)
-        });
+        await App.ShowVpnWarningAsync(this);
     }
     #endregion
     #region PhoneNumberFormat
