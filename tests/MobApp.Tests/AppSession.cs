@@ -70,6 +70,32 @@ public sealed class AppSession : IAsyncDisposable
         Assert.True(Server.MarkOrderPaid(response!.SaleOrderId!));
     }
 
+    /// <summary>A product bought with wallet credit through the server, as a test sets it.</summary>
+    public async Task BuyAsync(string token, int productId)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "api/Products/PurchaseWithWallet")
+        {
+            Content = JsonContent.Create(new Shared.Products.PurchaseProductRequest { ProductId = productId }),
+        };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var response = await _http.SendAsync(request);
+        Assert.True((await response.Content.ReadFromJsonAsync<Shared.Products.PurchaseProductResponse>())!.Success);
+    }
+
+    /// <summary>An account with wallet credit and products, signed in on the device; returns its token.</summary>
+    public async Task<string> SignedInAsync(string phone, long credit = 0, params int[] owned)
+    {
+        var auth = await RegisterAsync(phone, "pass1234");
+        if (credit > 0)
+            await TopUpAsync(auth.Token, credit);
+        foreach (var id in owned)
+            await BuyAsync(auth.Token, id);
+        Boot();
+        SignIn(phone, "pass1234");
+        Expect("HomePage");
+        return auth.Token;
+    }
+
     /// <summary>The account as the server's login answers it.</summary>
     public Task<Models.LoginResponse> LoginAsync(string phone, string password) =>
         PostAsync<Models.LoginResponse>("api/auth/login", new LoginRequest { UserName = phone, Password = password });

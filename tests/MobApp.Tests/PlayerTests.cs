@@ -23,7 +23,7 @@ public class PlayerTests
     public async Task PurchasedProductStreamsWhileSavingThenIsStoredEncrypted()
     {
         await using var app = await AppSession.StartAsync();
-        var token = await SignInWithPurchasesAsync(app, "09123330001", 8);
+        var token = await app.SignedInAsync("09123330001", 5_000_000, 8);
 
         Phone.Tap("LatestProductView");
         var screens = Watch(s => s.Contains(Saved));
@@ -42,7 +42,7 @@ public class PlayerTests
     public async Task SavedProductReopensOfflineFromStorageAtSavedPosition()
     {
         await using var app = await AppSession.StartAsync();
-        await SignInWithPurchasesAsync(app, "09123330002", 8);
+        await app.SignedInAsync("09123330002", 5_000_000, 8);
         OpenAndSave("LatestProductView");
         var paused = PauseWhenAt(3);
         Phone.Back();
@@ -60,7 +60,7 @@ public class PlayerTests
     public async Task PlayPauseSeeksSliderAndSpeedChipsDrivePlayback()
     {
         await using var app = await AppSession.StartAsync();
-        await SignInWithPurchasesAsync(app, "09123330003", 8);
+        await app.SignedInAsync("09123330003", 5_000_000, 8);
         OpenAndSave("LatestProductView");
         PauseWhenAt(1);
 
@@ -83,7 +83,7 @@ public class PlayerTests
     public async Task NotificationAudioFocusAndNoisyBroadcastReachThePlayer()
     {
         await using var app = await AppSession.StartAsync();
-        await SignInWithPurchasesAsync(app, "09123330004", 8);
+        await app.SignedInAsync("09123330004", 5_000_000, 8);
         OpenAndSave("LatestProductView");
         Watch(s => Time(s) >= 1);
 
@@ -118,7 +118,7 @@ public class PlayerTests
     public async Task StorageManagementListsSelectsAndDeletesDownloadsButNotThePlayingOne()
     {
         await using var app = await AppSession.StartAsync();
-        await SignInWithPurchasesAsync(app, "09123330005", 8, 7);
+        await app.SignedInAsync("09123330005", 5_000_000, 8, 7);
         OpenAndSave("LatestProductView");
         PauseWhenAt(1);
         Phone.Back();
@@ -151,7 +151,7 @@ public class PlayerTests
     public async Task FailedStreamShowsMediaErrorBadgeAndRetryStreamsAgain()
     {
         await using var app = await AppSession.StartAsync();
-        await SignInWithPurchasesAsync(app, "09123330006", 8);
+        await app.SignedInAsync("09123330006", 5_000_000, 8);
         Phone.Tap("LatestProductView");
         Phone.SetOnline(false);   // the network drops as the player starts streaming
         AppSession.Expect("پخش فایل ممکن نشد");
@@ -166,7 +166,7 @@ public class PlayerTests
     public async Task LocalProxyServesRangesWhileItEncryptsTheWholeFile()
     {
         await using var app = await AppSession.StartAsync();
-        var token = await SignInWithPurchasesAsync(app, "09123330007", 3);
+        var token = await app.SignedInAsync("09123330007", 5_000_000, 3);
         var served = await StreamBytesAsync(app, token, 3);
         var url = $"{app.Server.BaseUrl}/api/products/stream/product_3.wav?token={await StreamTokenAsync(app, token, 3)}";
 
@@ -186,22 +186,6 @@ public class PlayerTests
 
     // ---- helpers ----
 
-    private static async Task<string> SignInWithPurchasesAsync(AppSession app, string phone, params int[] productIds)
-    {
-        var auth = await app.RegisterAsync(phone, "pass1234");
-        await app.TopUpAsync(auth.Token, 5_000_000);
-        using var http = Client(app, auth.Token);
-        foreach (var id in productIds)
-        {
-            var bought = await (await http.PostAsJsonAsync("api/Products/PurchaseWithWallet", new PurchaseProductRequest { ProductId = id }))
-                .Content.ReadFromJsonAsync<PurchaseProductResponse>();
-            Assert.True(bought!.Success);
-        }
-        app.Boot();
-        AppSession.SignIn(phone, "pass1234");
-        AppSession.Expect("HomePage");
-        return auth.Token;
-    }
 
     private static HttpClient Client(AppSession app, string token)
     {

@@ -5,13 +5,12 @@ namespace MobApp.Tests;
 
 public class ProductsTests
 {
-    private const string Pass = "pass1234";
 
     [Fact]
     public async Task HomeFeedShowsLatestRecentAndNewsAndLeadsToCatalogue()
     {
         await using var app = await AppSession.StartAsync();
-        await SignedInAsync(app, "09121230001");
+        await app.SignedInAsync("09121230001");
         var home = AppSession.Expect("جدیدترین عنوان");
         Assert.Contains("Label \"نور امید\"", home);
         foreach (var recent in new[] { "بازگشت به خود", "همسفر", "صدای سکوت" })
@@ -37,7 +36,7 @@ public class ProductsTests
     public async Task CatalogueTabsSearchViewModeAndOffline()
     {
         await using var app = await AppSession.StartAsync();
-        await SignedInAsync(app, "09121230005", 200_000, 5);
+        await app.SignedInAsync("09121230005", 200_000, 5);
         OpenCatalogue();
 
         Phone.Type("SearchEntry", "سکوت");
@@ -69,7 +68,7 @@ public class ProductsTests
     public async Task WalletBuysWhenCreditSufficesAndServerRefusesWithItsBalance()
     {
         await using var app = await AppSession.StartAsync();
-        var token = await SignedInAsync(app, "09121230002", 300_000);
+        var token = await app.SignedInAsync("09121230002", 300_000);
         OpenCatalogue();
 
         OpenProduct("صدای سکوت");
@@ -83,7 +82,7 @@ public class ProductsTests
         AppSession.Expect("نور امید");
 
         // Credit spent elsewhere: the app still counts 180,000; the server refuses with 30,000.
-        await BuyOnServerAsync(app, token, 1);
+        await app.BuyAsync(token, 1);
         OpenProduct("گام‌های نخست");
         AppSession.Expect("موجودی اعتبار شما: 180,000 ریال");
         await TapAndSeeAsync("BtnWalletAction", "اعتبار کیف پول کافی نیست");
@@ -95,7 +94,7 @@ public class ProductsTests
     public async Task GatewayUnpaidShowsFailureAndPaidOrderIsPurchased()
     {
         await using var app = await AppSession.StartAsync();
-        await SignedInAsync(app, "09121230003");
+        await app.SignedInAsync("09121230003");
         OpenCatalogue();
 
         OpenProduct("صدای سکوت");
@@ -116,7 +115,7 @@ public class ProductsTests
     public async Task LateBankConfirmationIsRecoveredFromTheReturnLink()
     {
         await using var app = await AppSession.StartAsync();
-        await SignedInAsync(app, "09121230004");
+        await app.SignedInAsync("09121230004");
         var orders = new List<string>();
         app.Server.OrderInitiated += orders.Add;
         OpenCatalogue();
@@ -167,24 +166,5 @@ public class ProductsTests
         AppSession.Expect("Popup PurchasePopup");
     }
 
-    private static async Task BuyOnServerAsync(AppSession app, string token, int productId)
-    {
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        var response = await http.PostAsJsonAsync(app.Server.BaseUrl + "/api/Products/PurchaseWithWallet", new Shared.Products.PurchaseProductRequest { ProductId = productId });
-        Assert.True((await response.Content.ReadFromJsonAsync<Shared.Products.PurchaseProductResponse>())!.Success);
-    }
 
-    private static async Task<string> SignedInAsync(AppSession app, string phone, long credit = 0, params int[] owned)
-    {
-        var auth = await app.RegisterAsync(phone, Pass);
-        if (credit > 0)
-            await app.TopUpAsync(auth.Token!, credit);
-        foreach (var id in owned)
-            await BuyOnServerAsync(app, auth.Token!, id);
-        app.Boot();
-        AppSession.SignIn(phone, Pass);
-        AppSession.Expect("HomePage");
-        return auth.Token!;
-    }
 }
