@@ -5,7 +5,6 @@ namespace MobApp.Tests;
 
 public class ProductsTests
 {
-
     [Fact]
     public async Task HomeFeedShowsLatestRecentAndNewsAndLeadsToCatalogue()
     {
