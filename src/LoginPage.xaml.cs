@@ -116,7 +116,7 @@ public partial class LoginPage : ContentPage
         var loginResult = await _apiService.TryPostAsync<
             Shared.Auth.LoginRequest,
             MobApp.Models.LoginResponse>(
-            "api/auth/login", loginRequest, false, default,
+            "api/auth/login", loginRequest, true, default,
             ApiService.ApiAuthMode.Anonymous, false);
         // The overlay is hidden before any popup opens, so the popup is not shown behind it.
         await HideLoading();

@@ -115,4 +115,20 @@ public class StartTests
         AppSession.Expect("#LaterButton");
         Phone.Tap("LaterButton");
     }
+
+    [Fact]
+    public async Task ApiErrorShowsItsAlert()
+    {
+        await using var app = await AppSession.StartAsync();
+        Environment.SetEnvironmentVariable("MOBAPP_API_BASE_URL", app.Server.BaseUrl + "/missing/");
+        Phone.Boot(app.DeviceDir, typeof(MainApplication).Assembly);
+        AppSession.Expect("Page LoginPage");
+        Phone.Wait(3000);
+        AppSession.SignIn("09121111111", "pass1234");
+        AppSession.Expect("Popup CustomAlertPopup");
+        Phone.Tap("باشه");
+        AppSession.Expect("سرویس مورد نظر پیدا نشد.");
+        Phone.Tap("باشه");
+        AppSession.Expect("Page LoginPage");
+    }
 }
