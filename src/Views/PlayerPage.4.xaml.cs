@@ -5,7 +5,6 @@ using System.Net;
 using Microsoft.Maui.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
-using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
 using System.Net.Http;
 namespace MobApp.Views
