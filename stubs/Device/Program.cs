@@ -20,12 +20,14 @@ while (Console.ReadLine() is { } line)
                 Console.WriteLine(Phone.Type(field[0], field.Length > 1 ? field[1] : ""));
                 break;
             case "tap": Console.WriteLine(Phone.Tap(rest)); break;
+            case "scroll": Console.WriteLine(Phone.Scroll(rest)); break;
+            case "pull": Console.WriteLine(Phone.Pull(rest)); break;
             case "back": Console.WriteLine(Phone.Back()); break;
             case "open": Console.WriteLine(Phone.OpenLink(rest)); break;
             case "sms": Console.WriteLine(Phone.DeliverSms(rest)); break;
             case "wait": Console.WriteLine(Phone.Wait(int.Parse(rest))); break;
             case "quit": Phone.Quit(); return;
-            default: Console.WriteLine("commands: screen, type <name> <text>, tap <name>, back, open <url>, sms <text>, wait <ms>, quit"); break;
+            default: Console.WriteLine("commands: screen, type <name> <text>, tap <name>, scroll <name>, pull <name>, back, open <url>, sms <text>, wait <ms>, quit"); break;
         }
     }
     catch (Exception e) when (e is InvalidOperationException or FormatException)

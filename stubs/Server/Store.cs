@@ -179,19 +179,20 @@ internal sealed class Store
         long[] prices = [150_000, 220_000, 180_000, 350_000, 120_000, 480_000, 260_000, 900_000];
         string[] colors = ["#3A6EA5", "#8E44AD", "#16A085", "#C0392B", "#D35400", "#2C3E50", "#27AE60", "#B7950B"];
         var firstDate = new DateTime(2025, 3, 1, 9, 0, 0, DateTimeKind.Utc);
-        for (int i = 0; i < names.Length; i++)
+        // Products 9 to 34 are older sessions added later, so the catalogue has more than its first page (30).
+        for (int id = 1; id <= 34; id++)
         {
-            int id = i + 1;
+            int i = (id - 1) % names.Length;
             s.Products.Add(new ProductRec
             {
                 Id = id,
-                Name = names[i],
+                Name = id <= names.Length ? names[i] : $"جلسه {id - names.Length}",
                 Price = prices[i],
-                RegisterDate = firstDate.AddDays(17 * i),
+                RegisterDate = id <= names.Length ? firstDate.AddDays(17 * i) : firstDate.AddDays(-7 * (id - names.Length)),
                 Color = colors[i],
-                HasCustomImage = id % 4 != 0,            // products 4 and 8 use the default cover
+                HasCustomImage = id % 4 != 0,            // every fourth product uses the default cover
                 AudioFile = $"product_{id}.wav",
-                AudioSeconds = 5 + id,
+                AudioSeconds = 6 + i,
                 ToneHz = 220 + 55 * i,
             });
         }

@@ -134,6 +134,25 @@ public class ProductsTests
         Assert.Contains("سفر به درون", AppSession.Expect("#PurchasedBadge"));
     }
 
+    [Fact]
+    public async Task CatalogueScrollsToItsSecondPageAndAPullRefreshesPurchases()
+    {
+        await using var app = await AppSession.StartAsync();
+        var token = await app.SignedInAsync("09121230006", 500_000, 5);
+        OpenCatalogue();
+        static int Cards(string screen) => screen.Split('\n').Count(l => l.Contains("#ProductName"));
+        Assert.Equal(30, Cards(Phone.Screen()));    // the first page of the newest tab binds 30
+        Phone.Scroll("سفر به درون");       // a swipe on a card scrolls its list
+        Assert.Equal(34, Cards(Until(s => s.Contains("\"جلسه 26\""))));
+
+        // Bought on the server after the purchased list loaded: a pull brings it in.
+        Phone.Tap("SortPurchasedTab");
+        Until(s => Cards(s) == 1 && s.Contains("صدای سکوت"));
+        await app.BuyAsync(token, 3);
+        Phone.Pull("MainRefreshView");
+        Assert.Contains("گام‌های نخست", Until(s => Cards(s) == 2));
+    }
+
     /// <summary>Taps and watches the screen meanwhile: a tap returns only once the app is idle, after short-lived feedback.</summary>
     private static Task<string> TapAndSeeAsync(string name, string text) => SeeAsync(() => Phone.Tap(name), text);
 

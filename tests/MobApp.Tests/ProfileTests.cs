@@ -221,6 +221,9 @@ public class ProfileTests
         AppSession.Expect("نتیجه\u200Cای برای این فیلتر یافت نشد");
         Phone.Tap("همه");
         Assert.DoesNotContain("\"100,000 ریال\"", AppSession.Expect("1,100,000 ریال")); // a new filter starts from one page
+        await app.TopUpAsync(auth.Token!, 1_234_000);   // made on the server while the page is open: a pull brings it
+        Phone.Pull("1,100,000 ریال");
+        Assert.Contains("7,834,000 ریال", AppSession.Expect("1,234,000 ریال"));
 
         Phone.Tap("بازگشت");
         AppSession.Expect("#ProfileMenu");

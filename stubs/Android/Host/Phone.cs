@@ -89,6 +89,31 @@ public static class Phone
     /// <summary>Taps the named element (a button's click, a tap gesture, a list item's selection).</summary>
     public static string Tap(string name) => Act(() => Taps.Tap(Find(name), name));
 
+    /// <summary>Swipes the named list or scroll view (or the one around the named element) to its end, raising what its renderer raises.</summary>
+    public static string Scroll(string name) => Act(() =>
+    {
+        for (Element? e = Find(name); e is not null; e = e.Parent)
+        {
+            if (e is ItemsView items)
+            {
+                var last = (items.ItemsSource?.Cast<object?>().Count() ?? 0) - 1;
+                items.SendScrolled(new ItemsViewScrolledEventArgs { VerticalDelta = 1, FirstVisibleItemIndex = Math.Max(last, 0), CenterItemIndex = Math.Max(last, 0), LastVisibleItemIndex = last });
+                if (items.RemainingItemsThreshold >= 0 && last >= 0) items.SendRemainingItemsThresholdReached();
+                return;
+            }
+            if (e is ScrollView scroll) { scroll.SetScrolledPosition(scroll.ScrollX, Math.Max(0, scroll.ContentSize.Height - scroll.Height)); return; }
+        }
+        throw new InvalidOperationException($"{name} is not in a list or scroll view.");
+    });
+
+    /// <summary>Pulls down the named RefreshView (or the one around the named element); it starts refreshing, which runs its command.</summary>
+    public static string Pull(string name) => Act(() =>
+    {
+        for (Element? e = Find(name); e is not null; e = e.Parent)
+            if (e is RefreshView refresh) { refresh.IsRefreshing = true; return; }
+        throw new InvalidOperationException($"{name} is not in a pull-to-refresh view.");
+    });
+
     /// <summary>Presses the hardware back button.</summary>
     public static string Back() => Act(DeviceState.PressBack);
 
