@@ -98,6 +98,9 @@ public partial class App : Application
                     Utilities.JwtAccess.Invalidate();
                     MobApp.Services.LastKnownProfileStore.Clear();
                     await UserSessionCleanup.ClearPurchasedProductsCacheAsync();
+                    var mainTabs = Services.GetService<ViewModels.MainTabsViewModel>();
+                    if (mainTabs != null)
+                        mainTabs.CurrentTab = "homepage";
                     await SwitchMainPageWithFadeAsync(new NavigationPage(Services.GetRequiredService<LoginPage>()), 300);
                     return;
                 }

@@ -327,6 +327,7 @@ public partial class PurchasePopupViewModel : ObservableObject
                 // The server's credit is applied on a refused purchase, so the button and messages
                 // can switch to top-up.
                 WalletBalance = result.Data.UserCredit;
+                _userService.UpdateCredit(result.Data.UserCredit);
                 // This raises the dependent notifications even when the balance value did not
                 // change. The generated change hook fires only on a real change.
                 NotifyBalanceChanged();

@@ -9,7 +9,6 @@ using Microsoft.Maui.Controls;
 
 namespace MobApp.Views;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class PurchaseHistoryPage : BannerContentPage
 {
     private const uint EntranceAnimationMs = 400;

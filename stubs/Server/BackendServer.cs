@@ -311,6 +311,7 @@ public sealed class BackendServer : IAsyncDisposable
                     branchName = b.Name,
                     branchCode = b.Code,
                     branchPhoneNumber = b.Phone,
+                    cityName = b.City,
                     latitude = b.Latitude,
                     longitude = b.Longitude,
                 }).ToList());

@@ -21,6 +21,7 @@ internal sealed class BranchRec
     public string Name { get; set; } = "";
     public string Code { get; set; } = "";
     public string Phone { get; set; } = "";
+    public string City { get; set; } = "";
     public double Latitude { get; set; }
     public double Longitude { get; set; }
 }
@@ -165,10 +166,10 @@ internal sealed class Store
 
         s.Branches.AddRange(
         [
-            new BranchRec { Id = 1, Name = "شعبه تهران مرکزی", Code = "101", Phone = "02166123456", Latitude = 35.6892, Longitude = 51.3890 },
-            new BranchRec { Id = 2, Name = "شعبه اصفهان", Code = "102", Phone = "03132234567", Latitude = 32.6546, Longitude = 51.6680 },
-            new BranchRec { Id = 3, Name = "شعبه شیراز", Code = "103", Phone = "07136345678", Latitude = 29.5918, Longitude = 52.5837 },
-            new BranchRec { Id = 4, Name = "شعبه مشهد", Code = "104", Phone = "05138456789", Latitude = 36.2605, Longitude = 59.6168 },
+            new BranchRec { Id = 1, Name = "شعبه تهران مرکزی", Code = "101", City = "تهران", Phone = "02166123456", Latitude = 35.6892, Longitude = 51.3890 },
+            new BranchRec { Id = 2, Name = "شعبه اصفهان", Code = "102", City = "اصفهان", Phone = "03132234567", Latitude = 32.6546, Longitude = 51.6680 },
+            new BranchRec { Id = 3, Name = "شعبه شیراز", Code = "103", City = "شیراز", Phone = "07136345678", Latitude = 29.5918, Longitude = 52.5837 },
+            new BranchRec { Id = 4, Name = "شعبه مشهد", Code = "104", City = "مشهد", Phone = "05138456789", Latitude = 36.2605, Longitude = 59.6168 },
         ]);
 
         string[] names =

@@ -47,6 +47,10 @@ public class PlayerTests
         var paused = PauseWhenAt(3);
         Phone.Back();
         AppSession.Expect("HomePage");
+        Phone.Tap("محصولات");
+        Phone.Tap("SortDownloadedTab");
+        Assert.Contains("نور امید", AppSession.Expect("#DownloadedListScrollEndSpacer"));
+        Phone.Tap("خانه");
 
         GoOffline();
         Phone.Tap("LatestProductView");

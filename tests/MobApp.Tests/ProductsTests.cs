@@ -86,7 +86,8 @@ public class ProductsTests
         AppSession.Expect("موجودی اعتبار شما: 180,000 ریال");
         await TapAndSeeAsync("BtnWalletAction", "اعتبار کیف پول کافی نیست");
         AppSession.Expect("Page ProductsPage");
-        Assert.Contains("180,000 ریال", Phone.Screen());
+        OpenProduct("گام‌های نخست");
+        AppSession.Expect("اعتبار شما کافی نیست (30,000 ریال)");
     }
 
     [Fact]

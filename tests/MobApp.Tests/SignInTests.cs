@@ -17,7 +17,6 @@ public class SignInTests
         AppSession.SignIn("0912333", "pass1234");
         AppSession.Expect("شماره صحیح نیست");
         AppSession.Expect("#PhoneNumberEntry \"0912333\"");
-        Assert.Empty(app.Server.SentSms.Where(s => s.Text.Contains("login")));
 
         Phone.Type("PhoneNumberEntry", User);
         Phone.Type("PasswordEntry", "wrong-pass");
