@@ -1,7 +1,10 @@
 // The phone: boots the app with a data folder and takes commands on standard input, as a device bridge would.
+using Android.App;
+using Android.Media;
 using DeviceHost;
 
 var dataDir = args.Length > 0 ? args[0] : "./device-data";
+
 Phone.Boot(dataDir, typeof(MobApp.MainApplication).Assembly);
 Console.WriteLine(Phone.Screen());
 
@@ -10,25 +13,47 @@ while (Console.ReadLine() is { } line)
     var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
     if (parts.Length == 0) continue;
     var rest = parts.Length > 1 ? parts[1] : "";
+    var handedOn = Phone.IsBooted ? Phone.Opened.Count : 0;
+    var installed = DeviceState.InstalledPackagePath;
     try
     {
-        switch (parts[0])
+        // What the app shows and takes away within a command, and what it hands to other apps, are printed with it.
+        string? screen = null;
+        List<string> shown = [];
+        if (parts[0] == "quit") break;
+        if (parts[0] == "restart") screen = Restart();
+        else shown = Phone.Watch(() => screen = parts[0] switch
         {
-            case "screen": Console.WriteLine(Phone.Screen()); break;
-            case "type":
-                var field = rest.Split(' ', 2);
-                Console.WriteLine(Phone.Type(field[0], field.Length > 1 ? field[1] : ""));
-                break;
-            case "tap": Console.WriteLine(Phone.Tap(rest)); break;
-            case "scroll": Console.WriteLine(Phone.Scroll(rest)); break;
-            case "pull": Console.WriteLine(Phone.Pull(rest)); break;
-            case "back": Console.WriteLine(Phone.Back()); break;
-            case "open": Console.WriteLine(Phone.OpenLink(rest)); break;
-            case "sms": Console.WriteLine(Phone.DeliverSms(rest)); break;
-            case "wait": Console.WriteLine(Phone.Wait(int.Parse(rest))); break;
-            case "quit": Phone.Quit(); return;
-            default: Console.WriteLine("commands: screen, type <name> <text>, tap <name>, scroll <name>, pull <name>, back, open <url>, sms <text>, wait <ms>, quit"); break;
-        }
+            "screen" => Phone.Screen() + Phone.Shade(),
+            "type" => Phone.Type(rest.Split(' ', 2)[0], rest.Split(' ', 2).ElementAtOrDefault(1) ?? ""),
+            "tap" => Phone.Tap(rest),
+            "scroll" => Phone.Scroll(rest),
+            "pull" => Phone.Pull(rest),
+            "back" => Phone.Back(),
+            "open" => Phone.OpenLink(rest),
+            "sms" => Phone.DeliverSms(rest),
+            "wait" => Phone.Wait(int.Parse(rest)),
+            "network" => Phone.SetOnline(rest == "on"),
+            "vpn" => Phone.Do(() => DeviceState.VpnActive = rest == "on"),
+            "unknown-sources" => Phone.Do(() => DeviceState.UnknownSourcesAllowed = rest == "on"),
+            "unplug" => Phone.Do(() => Android.App.Application.Context.SendBroadcast(new Android.Content.Intent("android.media.AUDIO_BECOMING_NOISY"))),
+            "focus" => Phone.Do(() => DeviceState.RaiseAudioFocusChange(rest switch
+            {
+                "loss" => AudioFocus.Loss,
+                "transient" => AudioFocus.LossTransient,
+                "gain" => AudioFocus.Gain,
+                _ => throw new FormatException("focus loss|transient|gain"),
+            })),
+            "press" => Phone.Press(rest),
+            _ => "commands: screen, type <name> <text>, tap <name>, scroll <name>, pull <name>, back, open <url>, sms <text>, wait <ms>, "
+                + "network on|off, vpn on|off, unknown-sources on|off, unplug, focus loss|transient|gain, press <action>, restart, quit\n",
+        });
+        shown.ForEach(Console.WriteLine);
+        foreach (var uri in Phone.Opened.Skip(handedOn))
+            Console.WriteLine("Other app: " + uri);
+        if (DeviceState.InstalledPackagePath != installed)
+            Console.WriteLine("Package installed: " + DeviceState.InstalledPackagePath);
+        Console.WriteLine(screen);
     }
     catch (Exception e) when (e is InvalidOperationException or FormatException)
     {
@@ -36,3 +61,11 @@ while (Console.ReadLine() is { } line)
     }
 }
 Phone.Quit();
+
+// Closes the app as the system would and starts it again, with the phone's switches as they are.
+string Restart()
+{
+    Phone.Quit();
+    Phone.Boot(dataDir, typeof(MobApp.MainApplication).Assembly);
+    return Phone.Screen();
+}

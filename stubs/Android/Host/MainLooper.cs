@@ -4,15 +4,29 @@ using Microsoft.Maui.Dispatching;
 
 namespace DeviceHost;
 
+/// <summary>What a queued item is, for knowing when a command's own work is done.</summary>
+public enum Work
+{
+    /// <summary>The app's work, waited for.</summary>
+    App,
+    /// <summary>An animation frame: while audio plays (a player's endless animations), waited for only shortly after the app's work.</summary>
+    Frame,
+    /// <summary>A repeating timer's tick (a player's clock) or a read of the screen: not waited for.</summary>
+    Background,
+}
+
 /// <summary>The device's one main thread: a queue of work run in order, also the thread's SynchronizationContext.</summary>
 public sealed class MainLooper : SynchronizationContext
 {
-    readonly Queue<Action> _queue = new();
+    const int FramesWaitedMs = 1000;
+
+    readonly Queue<(Action Action, Work Kind)> _queue = new();
     readonly object _lock = new();
     readonly Thread _thread;
     bool _stopped;
-    int _running;
-    long _lastActiveTicks = Environment.TickCount64;
+    Work _current;
+    int _running, _queuedWork;
+    long _lastActiveTicks = Environment.TickCount64, _lastAppTicks = Environment.TickCount64;
 
     public static MainLooper? Current { get; private set; }
 
@@ -28,12 +42,16 @@ public sealed class MainLooper : SynchronizationContext
 
     public bool IsMainThread => Thread.CurrentThread == _thread;
 
-    public void Post(Action action)
+    // What background work posts (the player's clock updating its notification) is background work too.
+    public void Post(Action action) => Post(action, IsMainThread && _current == Work.Background ? Work.Background : Work.App);
+
+    public void Post(Action action, Work kind)
     {
         lock (_lock)
         {
             if (_stopped) return;
-            _queue.Enqueue(action);
+            _queue.Enqueue((action, kind));
+            if (kind == Work.App) _queuedWork++;
             Monitor.Pulse(_lock);
         }
     }
@@ -45,7 +63,7 @@ public sealed class MainLooper : SynchronizationContext
     public override SynchronizationContext CreateCopy() => this;
 
     /// <summary>Runs the action on the main thread and waits for it.</summary>
-    public void Run(Action action)
+    public void Run(Action action, Work kind = Work.App)
     {
         if (IsMainThread) { action(); return; }
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -53,18 +71,18 @@ public sealed class MainLooper : SynchronizationContext
         {
             try { action(); done.SetResult(); }
             catch (Exception e) { done.SetException(e); }
-        });
+        }, kind);
         done.Task.GetAwaiter().GetResult();
     }
 
-    public T Run<T>(Func<T> func)
+    public T Run<T>(Func<T> func, Work kind = Work.App)
     {
         T result = default!;
-        Run(() => { result = func(); });
+        Run(() => { result = func(); }, kind);
         return result;
     }
 
-    /// <summary>Waits until the queue has been empty and nothing ran for idleMs (at most maxMs).</summary>
+    /// <summary>Waits until no app work is queued and none ran for idleMs (at most maxMs).</summary>
     public void Settle(int idleMs = 100, int maxMs = 10000)
     {
         var end = Environment.TickCount64 + maxMs;
@@ -72,10 +90,16 @@ public sealed class MainLooper : SynchronizationContext
         {
             bool idle;
             lock (_lock)
-                idle = _queue.Count == 0 && _running == 0 && Environment.TickCount64 - _lastActiveTicks >= idleMs;
+                idle = _queuedWork == 0 && _running == 0 && Environment.TickCount64 - _lastActiveTicks >= idleMs;
             if (idle) return;
             Thread.Sleep(10);
         }
+    }
+
+    static bool AudioPlays()
+    {
+        lock (Android.App.DeviceState.MediaSessions)
+            return Android.App.DeviceState.MediaSessions.Any(s => s.PlaybackState?.State == Android.Media.Session.PlaybackStateCode.Playing);
     }
 
     public void Stop()
@@ -88,15 +112,20 @@ public sealed class MainLooper : SynchronizationContext
         SetSynchronizationContext(this);
         while (true)
         {
-            Action next;
+            (Action Action, Work Kind) next;
+            bool counted;
             lock (_lock)
             {
                 while (_queue.Count == 0 && !_stopped) Monitor.Wait(_lock);
                 if (_stopped) return;
                 next = _queue.Dequeue();
-                _running = 1;
+                if (next.Kind == Work.App) _queuedWork--;
+                counted = next.Kind == Work.App
+                    || (next.Kind == Work.Frame && (Environment.TickCount64 - _lastAppTicks < FramesWaitedMs || !AudioPlays()));
+                if (counted) _running = 1;
+                _current = next.Kind;
             }
-            try { next(); }
+            try { next.Action(); }
             catch (Exception e)
             {
                 Crashes.Add(e);
@@ -104,7 +133,13 @@ public sealed class MainLooper : SynchronizationContext
             }
             finally
             {
-                lock (_lock) { _running = 0; _lastActiveTicks = Environment.TickCount64; }
+                if (counted)
+                    lock (_lock)
+                    {
+                        _running = 0;
+                        _lastActiveTicks = Environment.TickCount64;
+                        if (next.Kind == Work.App) _lastAppTicks = _lastActiveTicks;
+                    }
             }
         }
     }
@@ -131,7 +166,7 @@ sealed class LooperDispatcherProvider(LooperDispatcher dispatcher) : IDispatcher
     public IDispatcher? GetForCurrentThread() => dispatcher;
 }
 
-sealed class LooperTimer(MainLooper looper) : IDispatcherTimer
+sealed class LooperTimer(MainLooper looper, Work repeating = Work.Background) : IDispatcherTimer
 {
     Timer? _timer;
     int _generation;
@@ -147,12 +182,13 @@ sealed class LooperTimer(MainLooper looper) : IDispatcherTimer
         IsRunning = true;
         var gen = ++_generation;
         var interval = Interval <= TimeSpan.Zero ? TimeSpan.FromMilliseconds(1) : Interval;
+        var kind = IsRepeating ? repeating : Work.App;
         _timer = new Timer(_ => looper.Post(() =>
         {
             if (gen != _generation || !IsRunning) return;
             if (!IsRepeating) Stop();
             Tick?.Invoke(this, EventArgs.Empty);
-        }), null, interval, IsRepeating ? interval : Timeout.InfiniteTimeSpan);
+        }, kind), null, interval, IsRepeating ? interval : Timeout.InfiniteTimeSpan);
     }
 
     public void Stop()
@@ -167,7 +203,7 @@ sealed class LooperTimer(MainLooper looper) : IDispatcherTimer
 /// <summary>Animation ticker firing on the main thread, as Android's Choreographer does.</summary>
 sealed class LooperTicker(MainLooper looper) : ITicker
 {
-    readonly LooperTimer _timer = new(looper) { Interval = TimeSpan.FromMilliseconds(16) };
+    readonly LooperTimer _timer = new(looper, Work.Frame) { Interval = TimeSpan.FromMilliseconds(16) };
     bool _hooked;
 
     public bool IsRunning => _timer.IsRunning;

@@ -55,6 +55,7 @@ public class MauiAppCompatActivity : AndroidX.AppCompat.App.AppCompatActivity
         foreach (var del in events?.GetEventDelegates<AndroidLifecycle.OnBackPressed>(nameof(AndroidLifecycle.OnBackPressed)) ?? [])
             handled = del(this) || handled;
         if (handled) return;
+        if (Phone.PopupBackPressed()) return;
         if (MauiWindow?.BackButtonClicked() == true) return;
         base.OnBackPressed();
     }

@@ -76,7 +76,7 @@ public static class Phone
     });
 
     /// <summary>Types text into the named Entry/Editor (replacing its text), as the keyboard would.</summary>
-    public static string Type(string name, string text) => Act(() =>
+    public static string Type(string name, string text) => ActOnApp(() =>
     {
         var element = Find(name);
         if (element is not InputView input) throw new InvalidOperationException($"{name} is a {element.GetType().Name}, not a text field.");
@@ -87,10 +87,10 @@ public static class Phone
     });
 
     /// <summary>Taps the named element (a button's click, a tap gesture, a list item's selection).</summary>
-    public static string Tap(string name) => Act(() => Taps.Tap(Find(name), name));
+    public static string Tap(string name) => ActOnApp(() => Taps.Tap(Find(name), name));
 
     /// <summary>Swipes the named list or scroll view (or the one around the named element) to its end, raising what its renderer raises.</summary>
-    public static string Scroll(string name) => Act(() =>
+    public static string Scroll(string name) => ActOnApp(() =>
     {
         for (Element? e = Find(name); e is not null; e = e.Parent)
         {
@@ -107,7 +107,7 @@ public static class Phone
     });
 
     /// <summary>Pulls down the named RefreshView (or the one around the named element); it starts refreshing, which runs its command.</summary>
-    public static string Pull(string name) => Act(() =>
+    public static string Pull(string name) => ActOnApp(() =>
     {
         for (Element? e = Find(name); e is not null; e = e.Parent)
             if (e is RefreshView refresh) { refresh.IsRefreshing = true; return; }
@@ -138,6 +138,70 @@ public static class Phone
     {
         DeviceState.NetworkConnected = online;
         DeviceConnectivity.Instance.SetOnline(online);
+    });
+
+    /// <summary>The phone itself acts (a switch, a broadcast, the system's audio focus) on its main thread.</summary>
+    public static string Do(Action change) => Act(change);
+
+    /// <summary>Presses a posted notification's action by its title, as the shade does (its PendingIntent);
+    /// play and pause with no such action reach the media session's callback, as the system's media controls do.</summary>
+    public static string Press(string action) => Act(() =>
+    {
+        if (DeviceState.Notifications.Values.SelectMany(n => n.Actions).FirstOrDefault(a => string.Equals(a.Title, action, StringComparison.OrdinalIgnoreCase))?.ActionIntent is { } intent)
+            intent.Send();
+        else if (DeviceState.MediaSessions.LastOrDefault()?.SessionCallback is { } session && action.ToLowerInvariant() is "play" or "pause")
+        {
+            if (action.Equals("play", StringComparison.OrdinalIgnoreCase)) session.OnPlay();
+            else session.OnPause();
+        }
+        else throw new InvalidOperationException($"No notification action '{action}'.");
+    });
+
+    /// <summary>The posted notifications (title, text, actions), as the notification shade lists them.</summary>
+    public static string Shade() => string.Concat(DeviceState.Notifications.Values.Select(n =>
+        $"Notification {ScreenWriter.Quote(n.ContentTitle ?? "")} {ScreenWriter.Quote(n.ContentText ?? "")}{string.Concat(n.Actions.Select(a => $" [{a.Title}]"))}\n"));
+
+    /// <summary>Runs a command while watching the screen. Returns the texts shown during it and gone before and after it
+    /// (a popup that opened and closed, a snackbar), a line for each popup or page they stood on, in order.</summary>
+    public static List<string> Watch(Action command)
+    {
+        var before = ShownTexts().Select(t => t.Element).ToHashSet();
+        var seen = new Dictionary<Element, (int Order, string Root, string Text)>();
+        var done = false;
+        var watcher = new Thread(() =>
+        {
+            while (!Volatile.Read(ref done) && IsBooted)
+            {
+                foreach (var (element, root, text) in ShownTexts())
+                    seen[element] = (seen.TryGetValue(element, out var s) ? s.Order : seen.Count, root, text);
+                Thread.Sleep(25);
+            }
+        }) { IsBackground = true };
+        watcher.Start();
+        try { command(); }
+        finally
+        {
+            Volatile.Write(ref done, true);
+            watcher.Join();
+        }
+        var after = ShownTexts().Select(t => t.Element).ToHashSet();
+        var lines = new List<string>();
+        string? lastRoot = null;
+        foreach (var (element, (_, root, text)) in seen.Where(s => !before.Contains(s.Key) && !after.Contains(s.Key)).OrderBy(s => s.Value.Order))
+        {
+            if (root != lastRoot) lines.Add("shown: " + root);
+            lines[^1] += " " + ScreenWriter.Quote(text);
+            lastRoot = root;
+        }
+        return lines;
+    }
+
+    /// <summary>The elements with text on the screen now, with the popup or page they stand on.</summary>
+    static List<(Element Element, string Root, string Text)> ShownTexts() => !IsBooted ? [] : OnMain(() =>
+    {
+        if (ScreenRoot() is not { } root) return [];
+        var name = (root is Page ? "Page " : "Popup ") + root.GetType().Name;
+        return ScreenWriter.Visible(root).Select(e => (e, name, ScreenWriter.TextOf(e) ?? "")).Where(t => t.Item3.Length > 0).ToList();
     });
 
     /// <summary>Lets the app run for ms milliseconds.</summary>
@@ -172,9 +236,10 @@ public static class Phone
         finally
         {
             looper.Stop();
-            // The app's process is gone, and its dialogs with it.
+            // The app's process is gone, and its dialogs and media sessions with it.
             if (PopupStackType()?.GetField("_shown", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) is System.Collections.IList shown)
                 lock (shown) shown.Clear();
+            lock (DeviceState.MediaSessions) DeviceState.MediaSessions.Clear();
             _looper = null;
             HostPlatform.Current = null;
             DeviceState.MainDispatcher = null;
@@ -190,7 +255,14 @@ public static class Phone
         return Screen();
     }
 
-    internal static T OnMain<T>(Func<T> func) => Looper().Run(func);
+    // Reading the screen is not the app's work, so a command's settling does not wait for it.
+    internal static T OnMain<T>(Func<T> func) => Looper().Run(func, Work.Background);
+
+    /// <summary>What the user does on the app's screen; while the app is not running there is nothing to act on.</summary>
+    static string ActOnApp(Action action) => OnMain(() => DeviceState.TopActivity is null) ? Screen() : Act(action);
+
+    /// <summary>The device's back key after the activity's handlers: a shown toolkit popup takes it.</summary>
+    internal static bool PopupBackPressed() => PopupStackType()?.GetMethod("BackPressed")?.Invoke(null, null) is true;
 
     static MainLooper Looper() => _looper ?? throw new InvalidOperationException("The device is not booted.");
 
@@ -433,5 +505,5 @@ static class ScreenWriter
 
     static bool IsTappable(Element e) => e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
-    static string Quote(string s) => "\"" + s.Replace("\n", "\\n") + "\"";
+    internal static string Quote(string s) => "\"" + s.Replace("\n", "\\n") + "\"";
 }

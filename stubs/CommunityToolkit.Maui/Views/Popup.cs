@@ -80,4 +80,15 @@ public static class PopupStack
     {
         lock (_shown) _shown.Remove(popup);
     }
+
+    /// <summary>The device's back key, once the activity's handlers let it pass: the topmost popup closes if it can be
+    /// dismissed, as its popup page does on a phone; true when a popup was shown, so the press goes no further.</summary>
+    public static bool BackPressed()
+    {
+        if (Shown.LastOrDefault() is not { } top)
+            return false;
+        if (top.CanBeDismissedByTappingOutsideOfPopup)
+            _ = top.CloseAsync();
+        return true;
+    }
 }
