@@ -88,6 +88,8 @@ public class ProductsTests
         AppSession.Expect("Page ProductsPage");
         OpenProduct("گام‌های نخست");
         AppSession.Expect("اعتبار شما کافی نیست (30,000 ریال)");
+        Phone.Tap("lblClose");
+        AppSession.Expect("Page ProductsPage");
     }
 
     [Fact]

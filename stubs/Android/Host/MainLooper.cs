@@ -11,7 +11,9 @@ public enum Work
     App,
     /// <summary>An animation frame: while audio plays (a player's endless animations), waited for only shortly after the app's work.</summary>
     Frame,
-    /// <summary>A repeating timer's tick (a player's clock) or a read of the screen: not waited for.</summary>
+    /// <summary>A repeating timer's tick: while audio plays (the player's clock), not waited for.</summary>
+    Tick,
+    /// <summary>A read of the screen: not waited for.</summary>
     Background,
 }
 
@@ -24,7 +26,7 @@ public sealed class MainLooper : SynchronizationContext
     readonly object _lock = new();
     readonly Thread _thread;
     bool _stopped;
-    Work _current;
+    bool _postsWaited = true;
     int _running, _queuedWork;
     long _lastActiveTicks = Environment.TickCount64, _lastAppTicks = Environment.TickCount64;
 
@@ -42,8 +44,9 @@ public sealed class MainLooper : SynchronizationContext
 
     public bool IsMainThread => Thread.CurrentThread == _thread;
 
-    // What background work posts (the player's clock updating its notification) is background work too.
-    public void Post(Action action) => Post(action, IsMainThread && _current == Work.Background ? Work.Background : Work.App);
+    // What a tick or frame that is not waited for posts (the player's clock updating its notification) is not waited for
+    // either; what a read of the screen starts (a page it creates) is the app's work.
+    public void Post(Action action) => Post(action, IsMainThread && !_postsWaited ? Work.Background : Work.App);
 
     public void Post(Action action, Work kind)
     {
@@ -120,10 +123,15 @@ public sealed class MainLooper : SynchronizationContext
                 if (_stopped) return;
                 next = _queue.Dequeue();
                 if (next.Kind == Work.App) _queuedWork--;
-                counted = next.Kind == Work.App
-                    || (next.Kind == Work.Frame && (Environment.TickCount64 - _lastAppTicks < FramesWaitedMs || !AudioPlays()));
+                counted = next.Kind switch
+                {
+                    Work.App => true,
+                    Work.Frame => Environment.TickCount64 - _lastAppTicks < FramesWaitedMs || !AudioPlays(),
+                    Work.Tick => !AudioPlays(),
+                    _ => false,
+                };
                 if (counted) _running = 1;
-                _current = next.Kind;
+                _postsWaited = counted || next.Kind == Work.Background;
             }
             try { next.Action(); }
             catch (Exception e)
@@ -166,7 +174,7 @@ sealed class LooperDispatcherProvider(LooperDispatcher dispatcher) : IDispatcher
     public IDispatcher? GetForCurrentThread() => dispatcher;
 }
 
-sealed class LooperTimer(MainLooper looper, Work repeating = Work.Background) : IDispatcherTimer
+sealed class LooperTimer(MainLooper looper, Work repeating = Work.Tick) : IDispatcherTimer
 {
     Timer? _timer;
     int _generation;
