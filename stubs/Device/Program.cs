@@ -5,14 +5,14 @@ using DeviceHost;
 
 var dataDir = args.Length > 0 ? args[0] : "./device-data";
 
-Phone.Boot(dataDir, typeof(MobApp.MainApplication).Assembly);
-Console.WriteLine(Phone.Screen());
+Console.WriteLine(Start());
 
 while (Console.ReadLine() is { } line)
 {
     var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
     if (parts.Length == 0) continue;
     var rest = parts.Length > 1 ? parts[1] : "";
+    var field = rest.Split(' ', 2);
     var handedOn = Phone.IsBooted ? Phone.Opened.Count : 0;
     var installed = DeviceState.InstalledPackagePath;
     try
@@ -21,11 +21,16 @@ while (Console.ReadLine() is { } line)
         string? screen = null;
         List<string> shown = [];
         if (parts[0] == "quit") break;
-        if (parts[0] == "restart") screen = Restart();
+        if (parts[0] == "restart")
+        {
+            // Closes the app as the system would and starts it again, with the phone's switches as they are.
+            Phone.Quit();
+            screen = Start();
+        }
         else shown = Phone.Watch(() => screen = parts[0] switch
         {
             "screen" => Phone.Screen() + Phone.Shade(),
-            "type" => Phone.Type(rest.Split(' ', 2)[0], rest.Split(' ', 2).ElementAtOrDefault(1) ?? ""),
+            "type" => Phone.Type(field[0], field.Length > 1 ? field[1] : ""),
             "tap" => Phone.Tap(rest),
             "scroll" => Phone.Scroll(rest),
             "pull" => Phone.Pull(rest),
@@ -62,10 +67,8 @@ while (Console.ReadLine() is { } line)
 }
 Phone.Quit();
 
-// Closes the app as the system would and starts it again, with the phone's switches as they are.
-string Restart()
+string Start()
 {
-    Phone.Quit();
     Phone.Boot(dataDir, typeof(MobApp.MainApplication).Assembly);
     return Phone.Screen();
 }

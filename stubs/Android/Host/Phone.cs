@@ -147,13 +147,13 @@ public static class Phone
     /// play and pause with no such action reach the media session's callback, as the system's media controls do.</summary>
     public static string Press(string action) => Act(() =>
     {
+        var session = DeviceState.MediaSessions.LastOrDefault()?.SessionCallback;
         if (DeviceState.Notifications.Values.SelectMany(n => n.Actions).FirstOrDefault(a => string.Equals(a.Title, action, StringComparison.OrdinalIgnoreCase))?.ActionIntent is { } intent)
             intent.Send();
-        else if (DeviceState.MediaSessions.LastOrDefault()?.SessionCallback is { } session && action.ToLowerInvariant() is "play" or "pause")
-        {
-            if (action.Equals("play", StringComparison.OrdinalIgnoreCase)) session.OnPlay();
-            else session.OnPause();
-        }
+        else if (session is not null && action.Equals("play", StringComparison.OrdinalIgnoreCase))
+            session.OnPlay();
+        else if (session is not null && action.Equals("pause", StringComparison.OrdinalIgnoreCase))
+            session.OnPause();
         else throw new InvalidOperationException($"No notification action '{action}'.");
     });
 
