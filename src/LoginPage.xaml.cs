@@ -61,6 +61,9 @@ public partial class LoginPage : ContentPage
             await PhoneNumberEntry.FadeTo(0, 175);
             PhoneNumberEntry.Opacity = 0;
 
+            // An earlier tap may be showing its error text in the disabled entry; it restores the
+            // number itself.
+            if (!PhoneNumberEntry.IsEnabled) return;
             // The typed number is kept so it can be restored after the error text has taken over
             // the entry.
             string phoneNumber = PhoneNumberEntry.Text;

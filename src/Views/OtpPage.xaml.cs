@@ -391,7 +391,7 @@ public partial class OtpPage : ContentPage
                 {
                     VerificationCodeCheckAndUpdate vC = new VerificationCodeCheckAndUpdate();
                     vC.PhoneNumber = PhoneNumberEntry.Text;
-                    vC.Code = code.ToString();
+                    vC.Code = code.ToString("D4");
                     vC.Time = DateTime.MaxValue;
 
                     var verificationCodeResult = await _apiService.TryPostAsync<VerificationCodeCheckAndUpdate, bool>(
@@ -448,6 +448,9 @@ public partial class OtpPage : ContentPage
                                 await App.SwitchMainPageWithFadeAsync(App.Services.GetRequiredService<AppShell>(), 300);
                                 return; // SUCCESS
                             }
+                            await ShowMessageAlert(string.IsNullOrWhiteSpace(authResult.Message)
+                                ? "سرور پاسخ نداد.\nلطفاً دوباره تلاش کنید."
+                                : authResult.Message);
                         }
                     }
                     else

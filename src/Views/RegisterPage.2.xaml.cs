@@ -171,6 +171,7 @@ public partial class RegisterPage : ContentPage
         if (LoadingPhoneCheck.AnimationIsRunning("rotate"))
             return;
 
+        _loadingRotate = true;
         new Animation(v => LoadingPhoneCheck.Rotation = v, 0, 360)
             .Commit(
                 LoadingPhoneCheck,
@@ -619,7 +620,7 @@ public partial class RegisterPage : ContentPage
                 var userOtpRequests = new UserOtpRequests
                 {
                     Phone = PhoneNumberEntry.Text,
-                    OtpCode = verificationCode.ToString(),
+                    OtpCode = verificationCode.ToString("D4"),
                     CreatedAt = DateTime.MaxValue
                 };
 

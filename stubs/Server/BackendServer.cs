@@ -729,7 +729,7 @@ public sealed class BackendServer : IAsyncDisposable
         if (CountOtpEvents("send:" + phone) >= OtpLimitPerHour)
             return false;
         var s = _store.State;
-        string code = RandomNumberGenerator.GetInt32(1000, 10000).ToString();
+        string code = RandomNumberGenerator.GetInt32(0, 10000).ToString("D4");
         s.Codes.RemoveAll(c => c.Phone == phone && c.Purpose == purpose);
         s.Codes.Add(new OtpCodeRec { Phone = phone, Purpose = purpose, Code = code, ExpiresUtc = DateTime.UtcNow + CodeLifetime });
         s.OtpEvents.Add(new OtpEventRec { Key = "send:" + phone, Utc = DateTime.UtcNow });

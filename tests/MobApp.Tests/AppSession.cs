@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Server;
 using Shared.Auth;
@@ -94,6 +95,18 @@ public sealed class AppSession : IAsyncDisposable
         SignIn(phone, "pass1234");
         Expect("HomePage");
         return auth.Token;
+    }
+
+    /// <summary>The server stopped, its data file edited as an operator would, and started again on its port.</summary>
+    public async Task EditServerDataAsync(Action<JsonNode> edit)
+    {
+        int port = new Uri(Server.BaseUrl).Port;
+        string file = Path.Combine(_root, "server.json");
+        await Server.DisposeAsync();
+        var data = JsonNode.Parse(File.ReadAllText(file))!;
+        edit(data);
+        File.WriteAllText(file, data.ToJsonString());
+        Server = await BackendServer.StartAsync(port, file);
     }
 
     /// <summary>The account as the server's login answers it.</summary>

@@ -53,6 +53,24 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task OneTimeCodeStartingWithZeroSignsIn()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.RegisterAsync(User, "pass1234");
+        app.Boot();
+        Phone.Tap("lblOtp");
+        AppSession.Expect("Page OtpPage");
+        Phone.Type("PhoneNumberEntry", User);
+        Phone.Tap("btnFirstStep");
+        Phone.Tap("btnConfirm");
+        AppSession.Expect("#HiddenOtpEntry");
+
+        await app.EditServerDataAsync(data => data["Codes"]![0]!["Code"] = "0123");
+        Phone.Type("HiddenOtpEntry", "0123");
+        AppSession.Expect("Page HomePage");
+    }
+
+    [Fact]
     public async Task RegisterWithLegionMembershipFlagsTakenPhoneAndSignsUpWithTheBuiltMemberCode()
     {
         await using var app = await AppSession.StartAsync();
