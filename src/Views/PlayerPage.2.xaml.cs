@@ -606,6 +606,9 @@ public partial class PlayerPage : BannerContentPage
         // once recovery has started.
         if (_isDisappearing || _badgeState != PlayerStatusBadgeState.MediaError)
             return;
+        // Recovery starts here: a second tap during the animations below no longer finds the
+        // media error state.
+        _badgeState = PlayerStatusBadgeState.None;
 
         NoteUserInteraction();
 

@@ -66,6 +66,7 @@ public partial class PlayerPage : BannerContentPage
                     if (_file == null)
                     {
                         await MainThread.InvokeOnMainThreadAsync(HideInitialLoadingImmediate);
+                        await HandleMediaFailureAsync();
                         return;
                     }
 
@@ -93,6 +94,7 @@ public partial class PlayerPage : BannerContentPage
                         // required and 120 MB free shows the alert and returns.
                         if (_availableSpace > 0 && _availableSpace < _totalFileSize)
                         {
+                            await MainThread.InvokeOnMainThreadAsync(HideInitialLoadingImmediate);
                             await MainThread.InvokeOnMainThreadAsync(async () =>
                                 await DisplayAlertAsync("Error",
                                     $"Insufficient storage. Required: {_totalFileSize / (1024 * 1024)} MB, Available: {_availableSpace / (1024 * 1024)} MB",

@@ -276,4 +276,37 @@ public class PlayerTests
     });
 
     private static void OnMain(Action action) => DeviceHost.MainLooper.Current!.Run(action);
+
+    [Fact]
+    public async Task ClosingWhilePlayingReopensAtTheClosedPosition()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.SignedInAsync("09123330008", 5_000_000, 8);
+        OpenAndSave("LatestProductView");
+        Watch(s => Time(s) >= 3);
+        Phone.Back();
+        AppSession.Expect("HomePage");
+        var first = Time(TapAndWatch("LatestProductView", s => Time(s) > 0)[^1]);
+        Assert.InRange(first, 3, 5);
+    }
+
+    [Fact]
+    public async Task TooLittleFreeStorageLeavesNoLoadingWaveOverThePlayer()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.SignedInAsync("09123330009", 5_000_000, 8);
+        try
+        {
+            DeviceState.StorageFreeBytes = 100_000;   // the product's file is about 200 KB
+            TapAndWatch("LatestProductView", s => s.Contains("Page PlayerPage"));
+            Thread.Sleep(1500);
+            var screen = Phone.Screen();
+            Assert.Contains("#PositionSlider", screen);
+            Assert.DoesNotContain("#InitialLoadingWave", screen);
+        }
+        finally
+        {
+            DeviceState.StorageFreeBytes = null;
+        }
+    }
 }

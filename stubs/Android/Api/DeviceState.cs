@@ -33,6 +33,8 @@ namespace Android.App
         public static bool NetworkConnected { get; set; } = true;
         public static bool VpnActive { get; set; }
         public static bool UnknownSourcesAllowed { get; set; }
+        // Free bytes of the data partition; null reads the free space of the host's disk.
+        public static long? StorageFreeBytes { get; set; }
         public static Mode AudioMode { get; set; } = Mode.Normal;
 
         // The main thread's dispatcher; Looper.MainLooper, Handler and View.Post run through it.

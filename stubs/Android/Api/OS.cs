@@ -99,6 +99,8 @@ namespace Android.OS
         {
             get
             {
+                if (DeviceState.StorageFreeBytes is { } free)
+                    return free / BlockSize;
                 var full = Path.GetFullPath(_path);
                 var drive = DriveInfo.GetDrives()
                     .Where(d => d.IsReady && full.StartsWith(d.RootDirectory.FullName, StringComparison.Ordinal))
