@@ -468,8 +468,11 @@ namespace MobApp.Views
 						sampleSize *= 2;
 				}
 
-				var width = Math.Max(1, info.Width / sampleSize);
-				var height = Math.Max(1, info.Height / sampleSize);
+				// The codec decodes only to the sizes it supports for a scale (JPEG in eighths,
+				// PNG at full size), so the size is asked of it.
+				var scaledSize = codec.GetScaledDimensions(1f / sampleSize);
+				var width = Math.Max(1, scaledSize.Width);
+				var height = Math.Max(1, scaledSize.Height);
 				var scaledInfo = new SKImageInfo(width, height, info.ColorType, info.AlphaType);
 				var bitmap = new SKBitmap(scaledInfo);
 				var result = codec.GetPixels(scaledInfo, bitmap.GetPixels());

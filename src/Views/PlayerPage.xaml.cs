@@ -68,6 +68,9 @@ public partial class PlayerPage : BannerContentPage
 
         if (isNone)
         {
+            // A fade-out still running would hide the date again once it finishes.
+            LblProductDate.CancelAnimations();
+            Interlocked.Increment(ref _productDateFadeGen);
             LblProductDate.IsVisible = true;
             LblProductDate.Opacity = 1;
         }

@@ -29,7 +29,7 @@ public partial class ProductsPage : BannerContentPage
         bool isPrimary = preVm != null && mode == preVm.CurrentSort;
 
         // Marks the bind for the current sort as running, so OnAppearing skips its own bind and
-        // image scheduling until this one finishes; the finally block always clears it.
+        // image scheduling until this one finishes; the finally block of the newest bind clears it.
         if (isPrimary)
             _primaryBindInFlight = true;
 
@@ -216,7 +216,7 @@ public partial class ProductsPage : BannerContentPage
         }
         finally
         {
-            if (isPrimary)
+            if (isPrimary && gen == _bindGeneration)
                 _primaryBindInFlight = false;
 
             // Pojistka: pokud je aktuální sort navázaný, znovu naplánovat jeho obrázky.

@@ -128,12 +128,14 @@ public partial class ProfilePage : BannerContentPage
             BrdSaman.IsEnabled = false;
             BrdMellat.IsEnabled = false;
 
-            // A selected gateway is dropped when the amount becomes invalid. ResetGateways then
-            // sets IsEnabled back to true on both borders, after they were disabled just above.
+            // A selected gateway is dropped when the amount becomes invalid. ResetGateways sets
+            // IsEnabled back to true on both borders, so they are disabled again after it.
             if (!string.IsNullOrEmpty(_selectedGateway2))
             {
                 _selectedGateway2 = "";
                 ResetGateways();
+                BrdSaman.IsEnabled = false;
+                BrdMellat.IsEnabled = false;
             }
         }
         else if(_runedAnimation)
@@ -213,8 +215,10 @@ public partial class ProfilePage : BannerContentPage
             PayActivityIndicator.IsRunning = false;
             BtnPay.Text = "پرداخت";
             // This re-enables the button unconditionally; the UpdatePayButtonState call that
-            // follows in OnPayClicked sets the real state.
+            // follows in OnPayClicked sets the real state. The full opacity matches the enabled
+            // look, as that call animates only when the state changes.
             BtnPay.IsEnabled = true;
+            BtnPay.Opacity = 1;
             BtnPay.BackgroundColor = Color.FromArgb("#5D189F");
         }
     }

@@ -388,6 +388,7 @@ namespace MobApp.Views.Popups
             BrdSaman.Scale = 1; BrdMellat.Scale = 1;
             BrdSaman.Opacity = 1; BrdMellat.Opacity = 1;
             imgSamanLogo.IsVisible = true; imgMellatLogo.IsVisible = true;
+            imgSamanLogo.Opacity = 1; imgMellatLogo.Opacity = 1;
             lblSamanTransfer.IsVisible = false; lblMellatTransfer.IsVisible = false;
         }
 
@@ -399,6 +400,7 @@ namespace MobApp.Views.Popups
             BrdMellatBalance.BackgroundColor = Colors.Transparent;
             BrdSamanBalance.IsEnabled = BrdMellatBalance.IsEnabled = true;
             imgSamanLogoBalance.IsVisible = true; imgMellatLogoBalance.IsVisible = true;
+            imgSamanLogoBalance.Opacity = 1; imgMellatLogoBalance.Opacity = 1;
             lblSamanTransferBalance.IsVisible = false; lblMellatTransferBalance.IsVisible = false;
             BrdSamanBalance.Scale = 1; BrdMellatBalance.Scale = 1;
             BrdSamanBalance.Opacity = 1; BrdMellatBalance.Opacity = 1;

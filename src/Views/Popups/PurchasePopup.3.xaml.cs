@@ -29,6 +29,9 @@ public partial class PurchasePopup : Popup
         }
 
         ProductImage.PropertyChanged += Handler;
+        // An image that has already finished loading raises no further change.
+        if (!ProductImage.IsLoading)
+            tcs.TrySetResult();
         try
         {
             await tcs.Task;
