@@ -298,9 +298,8 @@ public class PlayerTests
         try
         {
             DeviceState.StorageFreeBytes = 100_000;   // the product's file is about 200 KB
-            TapAndWatch("LatestProductView", s => s.Contains("Page PlayerPage"));
-            Thread.Sleep(1500);
-            var screen = Phone.Screen();
+            TapAndWatch("LatestProductView", s => s.Contains("Insufficient storage"));
+            var screen = Phone.Tap("OK");
             Assert.Contains("#PositionSlider", screen);
             Assert.DoesNotContain("#InitialLoadingWave", screen);
         }

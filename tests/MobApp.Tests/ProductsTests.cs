@@ -156,6 +156,33 @@ public class ProductsTests
         Assert.Contains("گام‌های نخست", Until(s => Cards(s) == 2));
     }
 
+    [Fact]
+    public async Task LeavingTheBankWaitBringsTheGatewayLogoBack()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.SignedInAsync("09121230007");
+        using var bank = new ManualResetEventSlim();
+        app.Server.OrderInitiated += _ => bank.Wait(10000);   // the bank is slow to answer
+        OpenCatalogue();
+        OpenProduct("صدای سکوت");
+        Phone.Tap("BtnWalletAction");
+        Phone.Type("PriceEntry", "150000");
+        var tap = Task.Run(() => Phone.Tap("BrdSamanBalance"));
+        Until(s => s.Contains("در حال انتقال به درگاه سامان"));
+        Thread.Sleep(300);   // the gateway's selection animation ends and the payment starts
+        Phone.Back();
+        AppSession.Expect("خروج از انتظار پرداخت");
+        Phone.Tap("خروج");
+        bank.Set();
+        await tap;
+        AppSession.Expect("#BtnWalletAction");
+
+        Phone.Tap("BtnWalletAction");
+        Assert.Contains("Image #imgSamanLogoBalance", AppSession.Expect("#BrdSamanBalance"));
+        Phone.Tap("lblClose");
+        AppSession.Expect("Page ProductsPage");
+    }
+
     /// <summary>Taps and watches the screen meanwhile: a tap returns only once the app is idle, after short-lived feedback.</summary>
     private static Task<string> TapAndSeeAsync(string name, string text) => SeeAsync(() => Phone.Tap(name), text);
 

@@ -10,9 +10,12 @@ using Microsoft.Maui.Platform;
 
 namespace DeviceHost;
 
-/// <summary>The services a handler's MauiContext sees: the app's, with the device's dispatcher, animations and handlers.</summary>
-sealed class HostServices(IServiceProvider inner, HostPlatform platform) : IServiceProvider
+/// <summary>The services a handler's MauiContext sees: the app's, with the device's dispatcher, animations, handlers and alert dialog.</summary>
+sealed class HostServices(IServiceProvider inner, HostPlatform platform) : Microsoft.Extensions.DependencyInjection.IKeyedServiceProvider
 {
+    // The key MAUI asks a page's alert of before its own platform alerts.
+    const string DisplayAlertKey = "Microsoft.Maui.Controls.DisplayAlert";
+
     public object? GetService(Type serviceType)
     {
         if (serviceType == typeof(IMauiHandlersFactory)) return platform.Handlers;
@@ -20,6 +23,61 @@ sealed class HostServices(IServiceProvider inner, HostPlatform platform) : IServ
         if (serviceType == typeof(IAnimationManager)) return platform.Animations;
         if (serviceType == typeof(ITicker)) return platform.Animations.Ticker;
         return inner.GetService(serviceType);
+    }
+
+    public object? GetKeyedService(Type serviceType, object? serviceKey)
+    {
+        if (DisplayAlertKey.Equals(serviceKey) && serviceType == typeof(Func<Page, Microsoft.Maui.Controls.Internals.AlertArguments, Task<bool>>))
+            return new Func<Page, Microsoft.Maui.Controls.Internals.AlertArguments, Task<bool>>(AlertDialog.Show);
+        return (inner as Microsoft.Extensions.DependencyInjection.IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey);
+    }
+
+    public object GetRequiredKeyedService(Type serviceType, object? serviceKey)
+        => GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No {serviceType} for key {serviceKey}.");
+}
+
+/// <summary>The system's alert dialog a page's DisplayAlert opens: in front of the app until one of its buttons or back closes it.</summary>
+static class AlertDialog
+{
+    static (Microsoft.Maui.Controls.Internals.AlertArguments Args, TaskCompletionSource<bool> Result)? _shown;
+
+    public static bool IsShown => _shown is not null;
+
+    public static Task<bool> Show(Page page, Microsoft.Maui.Controls.Internals.AlertArguments args)
+    {
+        var result = new TaskCompletionSource<bool>();
+        _shown = (args, result);
+        return result.Task;
+    }
+
+    public static string Write()
+    {
+        var args = _shown!.Value.Args;
+        var sb = new System.Text.StringBuilder("Alert ").Append(ScreenWriter.Quote(args.Title ?? "")).Append('\n');
+        if (!string.IsNullOrEmpty(args.Message)) sb.Append("  Label ").Append(ScreenWriter.Quote(args.Message)).Append('\n');
+        if (!string.IsNullOrEmpty(args.Accept)) sb.Append("  Button ").Append(ScreenWriter.Quote(args.Accept)).Append('\n');
+        if (!string.IsNullOrEmpty(args.Cancel)) sb.Append("  Button ").Append(ScreenWriter.Quote(args.Cancel)).Append('\n');
+        return sb.ToString();
+    }
+
+    /// <summary>Taps the dialog's button of that text: accept answers true, cancel false.</summary>
+    public static void Tap(string text)
+    {
+        var args = _shown!.Value.Args;
+        if (text == args.Accept) Close(true);
+        else if (text == args.Cancel) Close(false);
+        else throw new InvalidOperationException($"The alert has no button '{text}'.");
+    }
+
+    /// <summary>The app's process is gone, and its dialog with it.</summary>
+    public static void Clear() => _shown = null;
+
+    /// <summary>Back closes the dialog as its cancel button does.</summary>
+    public static void Close(bool accepted)
+    {
+        var result = _shown?.Result;
+        _shown = null;
+        result?.TrySetResult(accepted);
     }
 }
 

@@ -72,6 +72,7 @@ public static class Phone
         if (DeviceState.ExternalScreen is { } other)
             return $"Other app: {other.Action} {other.Data}" + (DeviceState.Browser.CurrentUrl is { } url && other.Data?.ToString() is { } d && d.StartsWith("http") ? $"\n  Browser {url} ({DeviceState.Browser.StatusCode})" : "") + "\n";
         if (DeviceState.TopActivity is null) return "(the app is not running)\n";
+        if (AlertDialog.IsShown) return AlertDialog.Write();
         return ScreenWriter.Write(ScreenRoot());
     });
 
@@ -87,7 +88,11 @@ public static class Phone
     });
 
     /// <summary>Taps the named element (a button's click, a tap gesture, a list item's selection).</summary>
-    public static string Tap(string name) => ActOnApp(() => Taps.Tap(Find(name), name));
+    public static string Tap(string name) => ActOnApp(() =>
+    {
+        if (AlertDialog.IsShown) AlertDialog.Tap(name);
+        else Taps.Tap(Find(name), name);
+    });
 
     /// <summary>Swipes the named list or scroll view (or the one around the named element) to its end, raising what its renderer raises.</summary>
     public static string Scroll(string name) => ActOnApp(() =>
@@ -114,8 +119,12 @@ public static class Phone
         throw new InvalidOperationException($"{name} is not in a pull-to-refresh view.");
     });
 
-    /// <summary>Presses the hardware back button.</summary>
-    public static string Back() => Act(DeviceState.PressBack);
+    /// <summary>Presses the hardware back button (a shown alert dialog takes it first).</summary>
+    public static string Back() => Act(() =>
+    {
+        if (AlertDialog.IsShown) AlertDialog.Close(false);
+        else DeviceState.PressBack();
+    });
 
     /// <summary>Opens a link as an ACTION_VIEW intent (an app link comes back to the app, a web link goes to the browser).</summary>
     public static string OpenLink(string url) => Act(() =>
@@ -240,6 +249,7 @@ public static class Phone
             if (PopupStackType()?.GetField("_shown", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) is System.Collections.IList shown)
                 lock (shown) shown.Clear();
             lock (DeviceState.MediaSessions) DeviceState.MediaSessions.Clear();
+            AlertDialog.Clear();
             _looper = null;
             HostPlatform.Current = null;
             DeviceState.MainDispatcher = null;
