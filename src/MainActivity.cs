@@ -232,13 +232,14 @@ public class MainActivity : MauiAppCompatActivity
         var filter = new IntentFilter(SmsRetriever.SmsRetrievedAction);
 
         // در اندروید 14 برای جلوگیری از خطای کرش باید فلگ وصل شدن برنامه به این اینتنت خصوصی مشخص شود
+        // Exported so Play Services can reach it; its send permission keeps every other sender out.
         if ((int)Android.OS.Build.VERSION.SdkInt >= 33)
         {
-            context!.RegisterReceiver(_smsReceiver, filter, ReceiverFlags.Exported);
+            context!.RegisterReceiver(_smsReceiver, filter, SmsRetriever.SendPermission, null, ReceiverFlags.Exported);
         }
         else
         {
-            context!.RegisterReceiver(_smsReceiver, filter);
+            context!.RegisterReceiver(_smsReceiver, filter, SmsRetriever.SendPermission, null);
         }
     }
 

@@ -31,9 +31,16 @@ namespace Android.Content
             => RegisterReceiver(receiver, filter, ReceiverFlags.Exported);
 
         public virtual Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, ReceiverFlags flags)
+            => RegisterReceiver(receiver, filter, null, null, flags);
+
+        public virtual Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, string? broadcastPermission, Android.OS.Handler? scheduler)
+            => RegisterReceiver(receiver, filter, broadcastPermission, scheduler, ReceiverFlags.Exported);
+
+        // With a permission, only a sender holding it (here the system, such as Play Services) reaches the receiver.
+        public virtual Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, string? broadcastPermission, Android.OS.Handler? scheduler, ReceiverFlags flags)
         {
             if (receiver is not null && filter is not null)
-                DeviceState.Register(receiver, filter, flags);
+                DeviceState.Register(receiver, filter, flags, broadcastPermission);
             return null;
         }
 

@@ -9,7 +9,7 @@ using Microsoft.Maui.Dispatching;
 
 namespace Android.App
 {
-    public sealed record RegisteredReceiver(BroadcastReceiver Receiver, IntentFilter Filter, ReceiverFlags Flags);
+    public sealed record RegisteredReceiver(BroadcastReceiver Receiver, IntentFilter Filter, ReceiverFlags Flags, string? Permission = null);
 
     public sealed record ActivityResultRequest(Activity Caller, Intent Intent, int RequestCode);
 
@@ -347,10 +347,10 @@ namespace Android.App
             }
         }
 
-        internal static void Register(BroadcastReceiver receiver, IntentFilter filter, ReceiverFlags flags)
+        internal static void Register(BroadcastReceiver receiver, IntentFilter filter, ReceiverFlags flags, string? permission = null)
         {
             lock (Gate)
-                ReceiverList.Add(new RegisteredReceiver(receiver, filter, flags));
+                ReceiverList.Add(new RegisteredReceiver(receiver, filter, flags, permission));
         }
 
         internal static bool Unregister(BroadcastReceiver receiver)
@@ -359,7 +359,8 @@ namespace Android.App
                 return ReceiverList.RemoveAll(r => ReferenceEquals(r.Receiver, receiver)) > 0;
         }
 
-        // Explicit broadcasts reach the named (manifest) receiver class; implicit ones reach registered receivers by action.
+        // Explicit broadcasts reach the named (manifest) receiver class; implicit ones reach registered receivers by action
+        // (a receiver registered with a permission only from the system, which holds them all).
         internal static void SendBroadcast(Context from, Intent intent)
         {
             var context = Android.App.Application.Context;
@@ -368,7 +369,7 @@ namespace Android.App
                 Post(() => ((BroadcastReceiver)Activator.CreateInstance(type)!).OnReceive(context, intent));
                 return;
             }
-            foreach (var r in Receivers.Where(r => r.Filter.HasAction(intent.Action)))
+            foreach (var r in Receivers.Where(r => r.Filter.HasAction(intent.Action) && (r.Permission is null || from == SystemContext)))
                 Post(() =>
                 {
                     if (Receivers.Contains(r))
