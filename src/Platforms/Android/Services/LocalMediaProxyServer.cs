@@ -21,6 +21,10 @@ public sealed class LocalMediaProxyServer : IDisposable
     /// <summary>Размер большого упреждающего fetch фоновой цепочки (8 MiB).</summary>
     private const int PumpLargeFetchSize = 8 * 1024 * 1024;
     private const int StallMilliseconds = 700;
+    /// <summary>
+    /// How long an upstream request may take to send its headers while it holds the start lock.
+    /// </summary>
+    private const int UpstreamHeadersTimeoutMs = 8000;
 
     private readonly IEncryptionService _encryptionService;
     private readonly string _fileId;
@@ -111,7 +115,7 @@ public sealed class LocalMediaProxyServer : IDisposable
             FileOptions.Asynchronous);
 
         _listener = new HttpListener();
-        Port = BindFreePort(_listener);
+        Port = BindFreePort(ref _listener);
 
         await ResolveContentLengthAsync(knownContentLength, cancellationToken).ConfigureAwait(false);
         if (_contentLength > 0)
@@ -480,10 +484,10 @@ public sealed class LocalMediaProxyServer : IDisposable
         }
     }
 
-    private static int BindFreePort(HttpListener listener)
+    private static int BindFreePort(ref HttpListener listener)
     {
-        // Ports are tried in order 49200..49300 inclusive; a failed Start clears prefixes so the
-        // next attempt registers only one address.
+        // Ports are tried in order 49200..49300 inclusive; a listener whose Start failed is closed
+        // for good, so the next attempt takes a new one with only its own address.
         for (var port = PortStart; port <= PortEnd; port++)
         {
             listener.Prefixes.Clear();
@@ -506,7 +510,7 @@ public sealed class LocalMediaProxyServer : IDisposable
                 {
                 }
 
-                listener.Prefixes.Clear();
+                listener = new HttpListener();
             }
         }
 
@@ -635,6 +639,12 @@ public sealed class LocalMediaProxyServer : IDisposable
                     if (match.Groups[2].Length > 0)
                     {
                         requestedEndInclusive = long.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+                        // "bytes=-500" asks for the file's last 500 bytes.
+                        if (match.Groups[1].Length == 0)
+                        {
+                            start = _contentLength - requestedEndInclusive;
+                            requestedEndInclusive = _contentLength - 1;
+                        }
                     }
                     else
                     {
@@ -756,9 +766,13 @@ public sealed class LocalMediaProxyServer : IDisposable
             await _upstreamStartLock.WaitAsync(ct).ConfigureAwait(false);
             try
             {
+                // The lock is held until headers arrive, so a silent upstream is given up on after
+                // a while rather than blocking every later fetch.
+                using var headersTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                headersTimeout.CancelAfter(UpstreamHeadersTimeoutMs);
                 using var head = new HttpRequestMessage(HttpMethod.Head, _remoteUrl);
                 using var headResponse =
-                    await _httpClient.SendAsync(head, HttpCompletionOption.ResponseHeadersRead, ct)
+                    await _httpClient.SendAsync(head, HttpCompletionOption.ResponseHeadersRead, headersTimeout.Token)
                         .ConfigureAwait(false);
                 if (headResponse.IsSuccessStatusCode &&
                     headResponse.Content.Headers.ContentLength is > 0)
@@ -773,7 +787,7 @@ public sealed class LocalMediaProxyServer : IDisposable
                     probe.Headers.Range = new RangeHeaderValue(0, 0);
 
                     using var probeResponse =
-                        await _httpClient.SendAsync(probe, HttpCompletionOption.ResponseHeadersRead, ct)
+                        await _httpClient.SendAsync(probe, HttpCompletionOption.ResponseHeadersRead, headersTimeout.Token)
                             .ConfigureAwait(false);
 
                     if (probeResponse.Content.Headers.ContentRange?.Length is > 0)
@@ -812,6 +826,7 @@ public sealed class LocalMediaProxyServer : IDisposable
         bool forceOwnFetch = false)
     {
         bool waitForInFlight;
+        var registered = false;
         lock (_cacheLock)
         {
             if (IsFullyCachedNoLock(start, endExclusive))
@@ -828,6 +843,7 @@ public sealed class LocalMediaProxyServer : IDisposable
                 // fetch, so the background chain can re-download a span a stalled request is
                 // holding.
                 _inFlightFetches.Add((start, endExclusive));
+                registered = true;
                 waitForInFlight = false;
             }
         }
@@ -836,6 +852,12 @@ public sealed class LocalMediaProxyServer : IDisposable
         // between the lock and this point.
         if (waitForInFlight || IsFullyCached(start, endExclusive))
         {
+            // An entry registered above goes too, as the finally below removes it for a real fetch.
+            if (registered)
+            {
+                UnregisterInFlight(start, endExclusive);
+            }
+
             if (!IsFullyCached(start, endExclusive))
             {
                 await ServeFromGrowingCacheAsync(output, start, endExclusive, ct).ConfigureAwait(false);
@@ -869,9 +891,13 @@ public sealed class LocalMediaProxyServer : IDisposable
                 {
                     using var request = new HttpRequestMessage(HttpMethod.Get, _remoteUrl);
                     request.Headers.Range = new RangeHeaderValue(start, endExclusive - 1);
+                    // A stalled upstream times out here (a TaskCanceledException that the retries
+                    // count) instead of holding the start lock for good.
+                    using var headersTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    headersTimeout.CancelAfter(UpstreamHeadersTimeoutMs);
 
                     responseMessage = await _httpClient
-                        .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
+                        .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headersTimeout.Token)
                         .ConfigureAwait(false);
 
                     responseMessage.EnsureSuccessStatusCode();
@@ -897,6 +923,20 @@ public sealed class LocalMediaProxyServer : IDisposable
             long totalRead = 0;
             var fetchLength = endExclusive - start;
             var writePosition = start;
+
+            // A server that ignores Range answers 200 with the whole file from byte zero: the
+            // bytes before start are read past, so none lands at the wrong offset.
+            if (responseMessage!.StatusCode != HttpStatusCode.PartialContent && start > 0)
+            {
+                for (long skipped = 0, read; skipped < start; skipped += read)
+                {
+                    read = await source.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, start - skipped)), ct).ConfigureAwait(false);
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+                }
+            }
 
             while (totalRead < fetchLength)
             {
