@@ -34,6 +34,12 @@ public class AndroidMediaNotificationService : IMediaNotificationService
     public void Show(string title, string artist, bool isPlaying, string? coverImageUrl = null)
     {
         RequestPostNotificationsPermission();
+        // Another track's position and duration are not this one's, so its SHOW waits for its own.
+        if (title != _pendingTitle || coverImageUrl != _pendingCoverImageUrl)
+        {
+            _lastPositionMs = 0;
+            _lastDurationMs = 0;
+        }
         _pendingTitle = title;
         _pendingArtist = artist;
         _pendingIsPlaying = isPlaying;
@@ -135,8 +141,8 @@ public class AndroidMediaNotificationService : IMediaNotificationService
             intent.PutExtra("extra_is_playing", _pendingIsPlaying);
             intent.PutExtra("extra_position_ms", _lastPositionMs);
             intent.PutExtra("extra_duration_ms", _lastDurationMs);
-            if (!string.IsNullOrEmpty(_pendingCoverImageUrl))
-                intent.PutExtra("extra_cover_image_url", _pendingCoverImageUrl);
+            // Sent even when empty, so a track without a cover does not keep the previous one's.
+            intent.PutExtra("extra_cover_image_url", _pendingCoverImageUrl ?? string.Empty);
         });
     }
 

@@ -55,6 +55,8 @@ namespace MobApp.Platforms.Android
         /// </summary>
         private Bitmap _cachedAlbumArt;
         private string _cachedAlbumArtUrl;
+        // Counts art loads, so a load that a newer cover overtook can tell it is stale.
+        private int _albumArtLoads;
 
         public override IBinder OnBind(Intent intent)
         {
@@ -208,13 +210,13 @@ namespace MobApp.Platforms.Android
 
             _mediaSession.SetMetadata(metadataBuilder.Build());
 
+            // Only what MediaSessionCallback handles: the player holds one product, so there is no
+            // next or previous track to skip to.
             const long playbackActions = PlaybackState.ActionPlayPause
                                          | PlaybackState.ActionPlay
                                          | PlaybackState.ActionPause
                                          | PlaybackState.ActionStop
-                                         | PlaybackState.ActionSeekTo
-                                         | PlaybackState.ActionSkipToNext
-                                         | PlaybackState.ActionSkipToPrevious;
+                                         | PlaybackState.ActionSeekTo;
 
             var state = new PlaybackState.Builder()
                 .SetActions(playbackActions)
@@ -235,25 +237,37 @@ namespace MobApp.Platforms.Android
             // slow art load.
             StartForegroundNow(initialNotification);
 
-            if (_coverImageUrl != _cachedAlbumArtUrl)
+            var artChanged = _coverImageUrl != _cachedAlbumArtUrl;
+            if (artChanged)
             {
                 // The URL is recorded before loading, so a failed load is not retried for the same
                 // URL.
                 _cachedAlbumArtUrl = _coverImageUrl;
                 _cachedAlbumArt?.Recycle();
                 _cachedAlbumArt = null;
+                var load = ++_albumArtLoads;
+                Bitmap art = null;
                 try
                 {
-                    _cachedAlbumArt = await LoadBitmapAsync(_coverImageUrl);
+                    art = await LoadBitmapAsync(_coverImageUrl);
                 }
                 catch
                 {
                 }
+
+                // A newer cover was asked for while this one loaded: its own load posts the art.
+                if (load != _albumArtLoads)
+                {
+                    art?.Recycle();
+                    return;
+                }
+
+                _cachedAlbumArt = art;
             }
 
-            // A second notification is posted only when art exists; without art the first one
-            // stays.
-            if (_cachedAlbumArt is not null)
+            // A second notification is posted when art exists, or when the previous art was
+            // dropped, so neither the session nor the notification keeps an earlier track's cover.
+            if (_cachedAlbumArt is not null || artChanged)
             {
                 RefreshSession();
                 var notificationWithArt = BuildNotification();
@@ -459,6 +473,12 @@ namespace MobApp.Platforms.Android
             public override void OnSeekTo(long posMs)
             {
                 PlaybackBroadcastReceiver.RaiseSeek(posMs);
+            }
+
+            // The player has no stop of its own short of closing: a stop pauses it.
+            public override void OnStop()
+            {
+                PlaybackBroadcastReceiver.RaisePause();
             }
         }
     }

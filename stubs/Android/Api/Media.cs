@@ -486,6 +486,7 @@ namespace Android.Media.Session
             public virtual void OnPlay() { }
             public virtual void OnPause() { }
             public virtual void OnSeekTo(long pos) { }
+            public virtual void OnStop() { }
         }
     }
 }
