@@ -12,6 +12,8 @@ public sealed class AndroidAudioFocusService : Java.Lang.Object, MobApp.Services
     private readonly AudioManager _audioManager;
     private AudioFocusRequestClass? _focusRequest;
     private bool _hasFocus;
+    // A delayed request the system has not granted yet; abandoning must withdraw it too.
+    private bool _focusPending;
 
     public static event Action? FocusLost;
     public static event Action? FocusLostTransient;
@@ -52,12 +54,13 @@ public sealed class AndroidAudioFocusService : Java.Lang.Object, MobApp.Services
         }
 
         _hasFocus = result == AudioFocusRequest.Granted;
+        _focusPending = result == AudioFocusRequest.Delayed;
         return _hasFocus;
     }
 
     public void AbandonFocus()
     {
-        if (!_hasFocus)
+        if (!_hasFocus && !_focusPending)
             return;
 
         if (OperatingSystem.IsAndroidVersionAtLeast(26) && _focusRequest is not null)
@@ -66,6 +69,7 @@ public sealed class AndroidAudioFocusService : Java.Lang.Object, MobApp.Services
             _audioManager.AbandonAudioFocus(this);
 
         _hasFocus = false;
+        _focusPending = false;
     }
 
     /// <summary>
@@ -96,6 +100,7 @@ public sealed class AndroidAudioFocusService : Java.Lang.Object, MobApp.Services
 
             case AudioFocus.Gain:
                 _hasFocus = true;
+                _focusPending = false;
                 FocusGained?.Invoke();
                 break;
         }

@@ -358,8 +358,10 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
                 }
             }
 
+            // A superseded decode leaves the coverage of the preparation that replaced it alone.
             lock (_gate)
-                _coverageStartMs = sampleTimeBase;
+                if (version == _prepareVersion)
+                    _coverageStartMs = sampleTimeBase;
 
             // Covers at least 1.6 s past the start, which matches the 80 hops of the first
             // publish.
@@ -455,6 +457,7 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
                                 outBuf.Order(littleEndian);
                             outBuf.Position(bufferInfo.Offset);
                             outBuf.Limit(bufferInfo.Offset + bufferInfo.Size);
+                            var hopsBefore = pendingHops;
                             if (floatPcmOutput)
                                 DrainFloat(outBuf, channels, hopMono, ref hopFill, hopFrames, pendingRms, ref pendingHops);
                             else
@@ -475,7 +478,8 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
                             var enoughCover = coveredEndMs >= coverUntilMs + 200d;
                             // The first publish happens once 1.6 s is decoded, calibrating the
                             // noise floor from fewer hops if needed. Later publishes copy the
-                            // whole prefix only on 50-hop multiples, which bounds the copy cost.
+                            // whole prefix only when the count passes a 50-hop multiple (a buffer
+                            // can add several hops), which bounds the copy cost.
                             if (!published && enoughFirst)
                             {
                                 if (!noiseCalibrated)
@@ -484,17 +488,17 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
                                     noiseCalibrated = true;
                                 }
 
-                                PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor);
+                                PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor, version);
                                 published = true;
                                 firstReady.TrySetResult(true);
                             }
-                            else if (published && pendingHops % RepublishEveryHops == 0)
+                            else if (published && pendingHops / RepublishEveryHops > hopsBefore / RepublishEveryHops)
                             {
-                                PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor);
+                                PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor, version);
                             }
-                            else if (published && enoughCover && pendingHops % RepublishEveryHops == 0)
+                            else if (published && enoughCover && pendingHops / RepublishEveryHops > hopsBefore / RepublishEveryHops)
                             {
-                                PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor);
+                                PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor, version);
                             }
 
                             if (pendingHops >= MaxHops)
@@ -526,7 +530,7 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
 
             if (!noiseCalibrated)
                 noiseFloor = CalibrateNoiseFloor(pendingRms, Math.Min(CalibrationHops, pendingHops));
-            PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor);
+            PublishEnvelope(pendingRms, pendingHops, sampleTimeBase, noiseFloor, version);
             firstReady.TrySetResult(true);
             return true;
         }
@@ -553,7 +557,7 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
     /// Builds a fresh array each time and swaps it in under the lock, so readers holding the old
     /// array are never modified.
     /// </summary>
-    private void PublishEnvelope(List<float> pendingRms, int hopCount, double coverageStartMs, float noiseFloor)
+    private void PublishEnvelope(List<float> pendingRms, int hopCount, double coverageStartMs, float noiseFloor, int version)
     {
         if (hopCount <= 0 || pendingRms.Count < hopCount)
             return;
@@ -562,6 +566,9 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
             env[i] = RmsToUnit(pendingRms[i], noiseFloor);
         lock (_gate)
         {
+            // A newer preparation or a Stop bumped the version: this decode's envelope is stale.
+            if (version != _prepareVersion)
+                return;
             _envelope = env;
             _hopCount = hopCount;
             _coverageStartMs = coverageStartMs;

@@ -355,8 +355,10 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
                     segmentStartMs = sampleMs;
             }
 
+            // A superseded worker leaves the coverage of the preparation that replaced it alone.
             lock (_gate)
-                _coverageStartMs = segmentStartMs;
+                if (version == _prepareVersion)
+                    _coverageStartMs = segmentStartMs;
 
             // Coverage extends to at least the first publish point, so the first publish never
             // waits on a cover target earlier than that.
@@ -470,6 +472,7 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
                             outputBuffer.Position(bufferInfo.Offset);
                             outputBuffer.Limit(bufferInfo.Offset + bufferInfo.Size);
 
+                            var hopsBefore = pendingHops;
                             if (pcmFloat)
                             {
                                 DrainFloat(
@@ -494,18 +497,20 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
                             if (!firstPublished && hasStats)
                             {
                                 PublishWithStableNorms(
-                                    pending, pendingHops, barCount, segmentStartMs, computeNorms: true);
+                                    pending, pendingHops, barCount, segmentStartMs, version, computeNorms: true);
                                 firstPublished = true;
                                 firstReady.TrySetResult(true);
                             }
-                            else if (firstPublished && pendingHops % RepublishEveryHops == 0)
+                            // One output buffer can add several hops, so a republish is due when the
+                            // count passes a multiple, not only when it lands on one.
+                            else if (firstPublished && pendingHops / RepublishEveryHops > hopsBefore / RepublishEveryHops)
                             {
                                 PublishWithStableNorms(
-                                    pending, pendingHops, barCount, segmentStartMs, computeNorms: false);
+                                    pending, pendingHops, barCount, segmentStartMs, version, computeNorms: false);
                             }
-                            else if (firstPublished && fullyCovered && pendingHops % RepublishEveryHops == 0)
+                            else if (firstPublished && fullyCovered && pendingHops / RepublishEveryHops > hopsBefore / RepublishEveryHops)
                                 PublishWithStableNorms(
-                                    pending, pendingHops, barCount, segmentStartMs, computeNorms: false);
+                                    pending, pendingHops, barCount, segmentStartMs, version, computeNorms: false);
 
                             if (pendingHops >= MaxHops)
                                 done = true;
@@ -537,7 +542,7 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
             // The final publish computes norms only when nothing was published before, so short
             // files still get scaled once.
             PublishWithStableNorms(
-                pending, pendingHops, barCount, segmentStartMs, computeNorms: !firstPublished);
+                pending, pendingHops, barCount, segmentStartMs, version, computeNorms: !firstPublished);
             firstReady.TrySetResult(true);
             return true;
         }
@@ -563,6 +568,7 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
         int hopCount,
         int barCount,
         double coverageStartMs,
+        int version,
         bool computeNorms)
     {
         if (hopCount <= 0 || barCount <= 0)
@@ -576,12 +582,17 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
         pending.CopyTo(0, displayBands, 0, full);
         // Publishes a snapshot copy so readers never see a list the decode thread is still
         // appending to.
-        if (computeNorms || _stableNorm.Length != barCount)
-            _stableNorm = ComputeBandNorms(displayBands, hopCount, barCount);
-        ApplyNorms(displayBands, hopCount, barCount, _stableNorm, SilenceThreshold);
+        var norms = computeNorms || _stableNorm.Length != barCount
+            ? ComputeBandNorms(displayBands, hopCount, barCount)
+            : _stableNorm;
+        ApplyNorms(displayBands, hopCount, barCount, norms, SilenceThreshold);
 
         lock (_gate)
         {
+            // A newer preparation or a Stop bumped the version: this decode's data is stale.
+            if (version != _prepareVersion)
+                return;
+            _stableNorm = norms;
             _bands = displayBands;
             _hopCount = hopCount;
             _coverageStartMs = coverageStartMs;
@@ -771,15 +782,15 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
 
     /// <summary>
     /// Blends in 9% of each neighbour bar to soften jagged spectra; edge bars get only one
-    /// neighbour's share.
+    /// neighbour's share, and the bar keeps the rest, so the weights always add up to one.
     /// </summary>
     private static float SampleBand(float[] bands, int baseIdx, int bar, int count)
     {
         var center = bands[baseIdx + bar];
         if (bar > 0)
-            center = center * 0.82f + bands[baseIdx + bar - 1] * 0.09f;
+            center = center * 0.91f + bands[baseIdx + bar - 1] * 0.09f;
         if (bar + 1 < count)
-            center += bands[baseIdx + bar + 1] * 0.09f;
+            center += (bands[baseIdx + bar + 1] - bands[baseIdx + bar]) * 0.09f;
         return center;
     }
 }

@@ -25,6 +25,8 @@ public sealed class AppUpdateInstaller : IAppUpdateInstaller
 
     private readonly object _gate = new();
     private TaskCompletionSource<AppUpdateInstallOutcome>? _pendingInstall;
+    // The session whose status settles _pendingInstall; 0 until the latest install has created one.
+    private int _pendingSessionId;
 
     public AppUpdateInstaller()
     {
@@ -77,6 +79,7 @@ public sealed class AppUpdateInstaller : IAppUpdateInstaller
             _pendingInstall?.TrySetResult(AppUpdateInstallOutcome.Cancelled);
             tcs = new TaskCompletionSource<AppUpdateInstallOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pendingInstall = tcs;
+            _pendingSessionId = 0;
         }
 
         if (cancellationToken.CanBeCanceled)
@@ -113,6 +116,13 @@ public sealed class AppUpdateInstaller : IAppUpdateInstaller
     /// <summary>Called by <see cref="AppUpdateInstallReceiver"/> from the PackageInstaller status <see cref="Intent"/>.</summary>
     internal void HandleInstallStatusIntent(Intent intent)
     {
+        // An earlier session's status arriving late speaks for that session, not the pending one.
+        lock (_gate)
+        {
+            if (intent.GetIntExtra("android.content.pm.extra.SESSION_ID", -1) != _pendingSessionId)
+                return;
+        }
+
         var status = intent.GetIntExtra("android.content.pm.extra.STATUS", (int)PackageInstallStatus.Failure);
         // Android needs user confirmation first; the final status comes in a later broadcast, so
         // the task stays pending.
@@ -141,6 +151,8 @@ public sealed class AppUpdateInstaller : IAppUpdateInstaller
         sessionParams.SetAppPackageName(context.PackageName!);
 
         var sessionId = installer.CreateSession(sessionParams);
+        lock (_gate)
+            _pendingSessionId = sessionId;
 
         PackageInstaller.Session? session = null;
         try

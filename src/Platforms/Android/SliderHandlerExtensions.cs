@@ -51,6 +51,13 @@ public static class SliderHandlerExtensions
             return;
         }
 
+        // The track is drawn in both track colours; until they are set there is nothing to draw it
+        // with, and setting them maps it again.
+        if (slider.MinimumTrackColor is null || slider.MaximumTrackColor is null)
+        {
+            return;
+        }
+
         ApplyThickTrack(seekBar, slider);
     }
 
