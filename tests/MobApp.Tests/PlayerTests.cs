@@ -6,6 +6,7 @@ using Android.App;
 using Android.Content;
 using Android.Media;
 using Microsoft.Maui.Controls;
+using MobApp.Platforms.Android;
 using MobApp.Platforms.Android.Services;
 using MobApp.Services;
 using Shared.Products;
@@ -276,4 +277,191 @@ public class PlayerTests
     });
 
     private static void OnMain(Action action) => DeviceHost.MainLooper.Current!.Run(action);
+
+    [Fact]
+    public async Task LockScreenStopPausesAndOnlyHandledActionsAreOffered()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.SignedInAsync("09123330008", 5_000_000, 8);
+        OpenAndSave("LatestProductView");
+        Watch(s => Time(s) >= 1);
+
+        var session = DeviceState.MediaSessions.Single();
+        Assert.Equal(0, session.PlaybackState!.Actions & (Android.Media.Session.PlaybackState.ActionSkipToNext | Android.Media.Session.PlaybackState.ActionSkipToPrevious));
+        OnMain(() => session.SessionCallback!.OnStop());
+        WatchIcon(PlayIcon);
+    }
+
+    [Fact]
+    public async Task NotificationArtIsTheCurrentTracksCover()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        using var covers = Serve(async ctx =>
+        {
+            if (ctx.Request.Url!.AbsolutePath == "/slow.png")
+                await Task.Delay(1000);
+            var png = ctx.Request.Url.AbsolutePath switch { "/slow.png" => Png(32), "/fast.png" => Png(64), _ => null };
+            ctx.Response.StatusCode = png is null ? 404 : 200;
+            if (png is not null)
+                await ctx.Response.OutputStream.WriteAsync(png);
+        }, out var url);
+        var notifications = new AndroidMediaNotificationService();
+        void Show(string title, string? cover) => OnMain(() =>
+        {
+            notifications.Show(title, "", true, cover);
+            notifications.UpdatePosition(TimeSpan.Zero, TimeSpan.FromSeconds(10));
+        });
+        int? Art(string title)
+        {
+            Thread.Sleep(1500);
+            var art = DeviceState.MediaSessions.Single().Metadata!.GetBitmap(MediaMetadata.MetadataKeyAlbumArt);
+            Assert.Equal(art?.Width, DeviceState.Notifications.Values.Single(n => n.ContentTitle == title).LargeIcon?.Width);
+            return art?.Width;
+        }
+
+        Show("A", url + "slow.png");
+        Show("B", url + "fast.png");       // asked for while A's cover still loads
+        Assert.Equal(64, Art("B"));
+        Show("C", url + "missing.png");
+        Assert.Null(Art("C"));
+        Show("D", url + "fast.png");
+        Assert.Equal(64, Art("D"));
+        Show("E", null);
+        Assert.Null(Art("E"));
+        OnMain(notifications.Dispose);
+    }
+
+    [Fact]
+    public async Task LocalProxyServesSuffixRangesAndCopesWithAnUpstreamThatIgnoresRanges()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var file = new byte[9 * 1024 * 1024 + 12_345];   // past the proxy's 8 MiB fetches
+        new Random(17).NextBytes(file);
+        using var upstream = Serve(ctx => ServeFile(ctx, file, honourRange: false), out var url);
+
+        var done = new TaskCompletionSource();
+        using var proxy = new LocalMediaProxyServer(new AesEncryptionService(), "proxy_whole") { OnFullyEncrypted = () => done.TrySetResult() };
+        await proxy.StartAsync(url + "media", file.Length);
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, proxy.LocalMediaUrl);
+        request.Headers.Range = new RangeHeaderValue(null, 1000);
+        using var response = await http.SendAsync(request);
+        Assert.Equal($"bytes {file.Length - 1000}-{file.Length - 1}/{file.Length}", response.Content.Headers.ContentRange!.ToString());
+        Assert.Equal(file[^1000..], await response.Content.ReadAsByteArrayAsync());
+
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(file, await new AesEncryptionService().LoadAndDecryptFileAsync("proxy_whole"));
+    }
+
+    [Fact]
+    public async Task LocalProxyGetsPastAnUpstreamThatNeverAnswersItsFirstRequest()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var file = new byte[300_000];
+        new Random(34).NextBytes(file);
+        var gets = 0;
+        using var upstream = Serve(async ctx =>
+        {
+            if (ctx.Request.HttpMethod == "GET" && Interlocked.Increment(ref gets) == 1)
+                await Task.Delay(60_000);   // the connection stays open, silent
+            await ServeFile(ctx, file, honourRange: true);
+        }, out var url);
+
+        var done = new TaskCompletionSource();
+        using var proxy = new LocalMediaProxyServer(new AesEncryptionService(), "proxy_stall") { OnFullyEncrypted = () => done.TrySetResult() };
+        await proxy.StartAsync(url + "media", file.Length);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(file, await new AesEncryptionService().LoadAndDecryptFileAsync("proxy_stall"));
+    }
+
+    [Fact]
+    public async Task LocalProxyStartsWhenAnotherAppHoldsItsFirstPort()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var file = new byte[100_000];
+        new Random(49).NextBytes(file);
+        using var upstream = Serve(ctx => ServeFile(ctx, file, honourRange: true), out var url);
+        var other = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 49200);
+        try { other.Start(); } catch (System.Net.Sockets.SocketException) { }   // or someone else holds it already
+
+        try
+        {
+            using var proxy = new LocalMediaProxyServer(new AesEncryptionService(), "proxy_port");
+            await proxy.StartAsync(url + "media", file.Length);
+            Assert.NotEqual("http://127.0.0.1:49200/media", proxy.LocalMediaUrl);
+            using var http = new HttpClient();
+            Assert.Equal(file, await http.GetByteArrayAsync(proxy.LocalMediaUrl));
+        }
+        finally
+        {
+            other.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task ThickTrackSliderWaitsForItsTrackColors()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        OnMain(() =>
+        {
+            var slider = new Slider { StyleId = SliderHandlerExtensions.ThickTrackStyleId };
+            var seekBar = (Android.Widget.SeekBar)Microsoft.Maui.Platform.ElementExtensions.ToHandler(slider, Microsoft.Maui.Controls.Application.Current!.Handler!.MauiContext!).PlatformView!;
+            Assert.Null(seekBar.ProgressDrawable);
+            slider.MaximumTrackColor = Colors.Gray;
+            slider.MinimumTrackColor = Colors.Teal;
+            Assert.NotNull(seekBar.ProgressDrawable);
+        });
+    }
+
+    /// <summary>A loopback HTTP server for the test's own files; url ends with a slash.</summary>
+    private static IDisposable Serve(Func<System.Net.HttpListenerContext, Task> handle, out string url)
+    {
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        url = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    try { await handle(ctx); ctx.Response.Close(); }
+                    catch { ctx.Response.Abort(); }
+                });
+            }
+        });
+        return listener;
+    }
+
+    /// <summary>Serves the file whole, or the asked range when honourRange.</summary>
+    private static async Task ServeFile(System.Net.HttpListenerContext ctx, byte[] file, bool honourRange)
+    {
+        var (from, to) = (0L, file.Length - 1L);
+        if (honourRange && RangeHeaderValue.TryParse(ctx.Request.Headers["Range"], out var range) && range.Ranges.Single() is { From: { } f } r)
+        {
+            (from, to) = (f, Math.Min(r.To ?? to, to));
+            ctx.Response.StatusCode = 206;
+            ctx.Response.AddHeader("Content-Range", $"bytes {from}-{to}/{file.Length}");
+        }
+        ctx.Response.ContentLength64 = to - from + 1;
+        if (ctx.Request.HttpMethod != "HEAD")
+            await ctx.Response.OutputStream.WriteAsync(file.AsMemory((int)from, (int)(to - from + 1)));
+    }
+
+    private static byte[] Png(int size)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(size, size);
+        bitmap.Erase(SkiaSharp.SKColors.Teal);
+        return bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+    }
 }
