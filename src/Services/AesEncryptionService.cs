@@ -9,7 +9,7 @@ namespace MobApp.Services;
 
 public class AesEncryptionService : IEncryptionService
 {
-    private readonly object _gate = new();
+    private readonly SemaphoreSlim _gate = new(1, 1);
     private byte[]? _key;
     private byte[]? _iv;
     private bool _ready;
@@ -18,6 +18,9 @@ public class AesEncryptionService : IEncryptionService
     private const string SecureIvName = "media_aes_iv_v1";
     private static readonly byte[] LegacyKey = Encoding.UTF8.GetBytes("0123456789ABCDEF0123456789ABCDEF");
     private static readonly byte[] LegacyIv = Encoding.UTF8.GetBytes("ABCDEF0123456789");
+    // Files written since the IV became per file start with this header and their own IV; older
+    // files start with the ciphertext and use the device IV.
+    private static readonly byte[] FileHeader = "MAESIV01"u8.ToArray();
     
     private string GetFilePath(string fileId)
     {
@@ -32,7 +35,7 @@ public class AesEncryptionService : IEncryptionService
         var path = GetFilePath(fileId);
 
         // Streaming encryption avoids allocating one large byte[] before writing to disk.
-        await using var session = new EncryptWriteSession(path, _key!, _iv!);
+        await using var session = new EncryptWriteSession(path, _key!);
         var buffer = new byte[65536];
         int read;
         while ((read = await sourceStream.ReadAsync(buffer.AsMemory(0, buffer.Length)).ConfigureAwait(false)) > 0)
@@ -44,7 +47,7 @@ public class AesEncryptionService : IEncryptionService
     public IEncryptWriteSession CreateEncryptWriteSession(string fileId)
     {
         EnsureDeviceKeys();
-        return new EncryptWriteSession(GetFilePath(fileId), _key!, _iv!);
+        return new EncryptWriteSession(GetFilePath(fileId), _key!);
     }
 
     public async Task<byte[]> LoadAndDecryptFileAsync(string fileId)
@@ -132,35 +135,39 @@ public class AesEncryptionService : IEncryptionService
             return;
         }
 
-        lock (_gate)
+        // One caller at a time, so two first calls cannot each store their own key.
+        await _gate.WaitAsync().ConfigureAwait(false);
+        try
         {
             if (_ready)
                 return;
-        }
 
-        var keyB64 = await SecureStorage.Default.GetAsync(SecureKeyName).ConfigureAwait(true);
-        var ivB64 = await SecureStorage.Default.GetAsync(SecureIvName).ConfigureAwait(true);
+            // Not resumed on the main thread, which EnsureDeviceKeys may be blocking.
+            var keyB64 = await SecureStorage.Default.GetAsync(SecureKeyName).ConfigureAwait(false);
+            var ivB64 = await SecureStorage.Default.GetAsync(SecureIvName).ConfigureAwait(false);
 
-        byte[] key;
-        byte[] iv;
-        if (string.IsNullOrWhiteSpace(keyB64) ||
-            string.IsNullOrWhiteSpace(ivB64) ||
-            !TryDecode(keyB64, 32, out key) ||
-            !TryDecode(ivB64, 16, out iv))
-        {
-            key = new byte[32];
-            iv = new byte[16];
-            RandomNumberGenerator.Fill(key);
-            RandomNumberGenerator.Fill(iv);
-            await SecureStorage.Default.SetAsync(SecureKeyName, Convert.ToBase64String(key)).ConfigureAwait(true);
-            await SecureStorage.Default.SetAsync(SecureIvName, Convert.ToBase64String(iv)).ConfigureAwait(true);
-        }
+            byte[] key;
+            byte[] iv;
+            if (string.IsNullOrWhiteSpace(keyB64) ||
+                string.IsNullOrWhiteSpace(ivB64) ||
+                !TryDecode(keyB64, 32, out key) ||
+                !TryDecode(ivB64, 16, out iv))
+            {
+                key = new byte[32];
+                iv = new byte[16];
+                RandomNumberGenerator.Fill(key);
+                RandomNumberGenerator.Fill(iv);
+                await SecureStorage.Default.SetAsync(SecureKeyName, Convert.ToBase64String(key)).ConfigureAwait(false);
+                await SecureStorage.Default.SetAsync(SecureIvName, Convert.ToBase64String(iv)).ConfigureAwait(false);
+            }
 
-        lock (_gate)
-        {
             _key = key;
             _iv = iv;
             _ready = true;
+        }
+        finally
+        {
+            _gate.Release();
         }
     }
 
@@ -185,9 +192,9 @@ public class AesEncryptionService : IEncryptionService
     {
         using var aes = Aes.Create();
         aes.Key = key;
-        aes.IV = iv;
 
         await using var fileStream = File.OpenRead(filePath);
+        aes.IV = ReadFileIv(fileStream, iv);
         await using var cryptoStream = new CryptoStream(fileStream, aes.CreateDecryptor(), CryptoStreamMode.Read);
         using var memoryStream = new MemoryStream();
         await cryptoStream.CopyToAsync(memoryStream).ConfigureAwait(false);
@@ -198,13 +205,24 @@ public class AesEncryptionService : IEncryptionService
     {
         using var aes = Aes.Create();
         aes.Key = key;
-        aes.IV = iv;
 
         await using var fileStream = File.OpenRead(filePath);
+        aes.IV = ReadFileIv(fileStream, iv);
         await using var cryptoStream = new CryptoStream(fileStream, aes.CreateDecryptor(), CryptoStreamMode.Read);
         await using var outputStream = File.Create(tempPath);
 
         await cryptoStream.CopyToAsync(outputStream).ConfigureAwait(false);
+    }
+
+    private static byte[] ReadFileIv(FileStream fileStream, byte[] deviceIv)
+    {
+        var head = new byte[FileHeader.Length + 16];
+        if (fileStream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false) == head.Length &&
+            head.AsSpan(0, FileHeader.Length).SequenceEqual(FileHeader))
+            return head[FileHeader.Length..];
+
+        fileStream.Position = 0;
+        return deviceIv;
     }
 
     /// <summary>نشست نوشتن رمزگذاری‌شده در فایل موقت و جابه‌جایی آن به مسیر نهایی پس از تکمیل.</summary>
@@ -218,14 +236,16 @@ public class AesEncryptionService : IEncryptionService
         private bool _completed;
         private bool _disposed;
 
-        public EncryptWriteSession(string filePath, byte[] key, byte[] iv)
+        public EncryptWriteSession(string filePath, byte[] key)
         {
             _filePath = filePath;
             _tempPath = filePath + ".tmp";
+            // Aes.Create gives each file its own random IV, written after the header.
             _aes = Aes.Create();
             _aes.Key = key;
-            _aes.IV = iv;
             _fileStream = File.Create(_tempPath);
+            _fileStream.Write(FileHeader);
+            _fileStream.Write(_aes.IV);
             _cryptoStream = new CryptoStream(_fileStream, _aes.CreateEncryptor(), CryptoStreamMode.Write);
         }
 

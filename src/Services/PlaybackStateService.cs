@@ -7,10 +7,10 @@ namespace MobApp.Services
     {
         private int? _activeProductId;
         /// <summary>
-        /// Held weakly so the service does not keep the player alive; once the player is collected
-        /// the state reads as not playing.
+        /// Held until the session ends, so a provider that only the service references is not
+        /// collected while its player lives.
         /// </summary>
-        private WeakReference<Func<MediaElementState?>>? _stateProvider;
+        private Func<MediaElementState?>? _stateProvider;
 
         public event Action? PlaybackChanged;
 
@@ -38,7 +38,7 @@ namespace MobApp.Services
         public void RegisterSession(int productId, Func<MediaElementState?> stateProvider)
         {
             _activeProductId = productId;
-            _stateProvider = new WeakReference<Func<MediaElementState?>>(stateProvider);
+            _stateProvider = stateProvider;
             RaiseChanged();
         }
 
@@ -80,7 +80,7 @@ namespace MobApp.Services
                 return;
             }
 
-            // A collected provider, a null state or a throwing provider also clears the session.
+            // A null state or a throwing provider also clears the session.
             if (!TryGetLiveState(out var state))
             {
                 _activeProductId = null;
@@ -99,7 +99,8 @@ namespace MobApp.Services
         private bool TryGetLiveState(out MediaElementState? state)
         {
             state = null;
-            if (_stateProvider?.TryGetTarget(out var provider) != true || provider is null)
+            var provider = _stateProvider;
+            if (provider is null)
             {
                 return false;
             }

@@ -262,7 +262,7 @@ public partial class PlayerPage : BannerContentPage
         if (_playbackStateService == null)
             return;
 
-        // The page holds the provider, since the service keeps it only through a weak reference.
+        // The page keeps one provider, so a repeated registration hands the service the same one.
         _playbackStateService.RegisterSession(_productId, _playbackStateProvider ??= () => AudioPlayer.CurrentState);
     }
 

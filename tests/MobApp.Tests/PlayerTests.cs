@@ -131,8 +131,8 @@ public class PlayerTests
         OnMain(() => _ = Shell.Current.GoToAsync("StorageManagementPage"));
 
         var screen = AppSession.Expect("در حال پخش");
-        Assert.Matches("\"390.7 KB\"[^#]*\"نور امید\"\\s*Label \"203.2 KB\"", screen);
-        Assert.Matches("\\[disabled\\][^#]*\"بازگشت به خود\"\\s*Label \"187.5 KB\"\\s*Label \"در حال پخش\"", screen);
+        Assert.Matches("\"390.8 KB\"[^#]*\"نور امید\"\\s*Label \"203.2 KB\"", screen);
+        Assert.Matches("\\[disabled\\][^#]*\"بازگشت به خود\"\\s*Label \"187.6 KB\"\\s*Label \"در حال پخش\"", screen);
 
         Assert.Contains("CheckBox [checked]", Phone.Tap("نور امید"));
         Assert.DoesNotContain("CheckBox [checked]", Phone.Tap("انتخاب همه"));   // all selectable were selected: clears
@@ -145,7 +145,7 @@ public class PlayerTests
         Assert.Contains("نور امید", Phone.Screen());
         Phone.Tap("BtnDeleteSelected");
         Phone.Tap("بله");
-        screen = AppSession.Expect("\"187.5 KB\"\n    Button");
+        screen = AppSession.Expect("\"187.6 KB\"\n    Button");
         Assert.DoesNotContain("نور امید", screen);
         Assert.False(File.Exists(Path.Combine(app.DeviceDir, "files", "product_8.enc")));
         Assert.True(File.Exists(Path.Combine(app.DeviceDir, "files", "product_7.enc")));
@@ -276,4 +276,56 @@ public class PlayerTests
     });
 
     private static void OnMain(Action action) => DeviceHost.MainLooper.Current!.Run(action);
+
+    [Fact]
+    public async Task FilesEncryptedTogetherOnAFreshDeviceShareOneKeyAndALateSessionOpensOnTheMainThread()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var first = Audio(40_000);
+        var second = Audio(60_000);
+        var aes = new AesEncryptionService();
+        await Task.WhenAll(aes.SaveEncryptedFileAsync(new MemoryStream(first), "first"), aes.SaveEncryptedFileAsync(new MemoryStream(second), "second"));
+
+        var late = new AesEncryptionService();   // its keys are not loaded yet
+        Assert.True(Task.Run(() => OnMain(() => late.CreateEncryptWriteSession("third").DisposeAsync().AsTask().Wait())).Wait(5000));
+        Assert.Equal(first, await late.LoadAndDecryptFileAsync("first"));
+        Assert.Equal(second, await late.LoadAndDecryptFileAsync("second"));
+    }
+
+    [Fact]
+    public async Task EachEncryptedFileHasItsOwnIvAndFilesWrittenWithTheDeviceIvStillDecrypt()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var audio = Audio(50_000);
+        var aes = new AesEncryptionService();
+        await aes.SaveEncryptedFileAsync(new MemoryStream(audio), "a");
+        await aes.SaveEncryptedFileAsync(new MemoryStream(audio), "b");
+        var files = Path.Combine(app.DeviceDir, "files");
+        Assert.NotEqual(await File.ReadAllBytesAsync(Path.Combine(files, "a.enc")), await File.ReadAllBytesAsync(Path.Combine(files, "b.enc")));
+        Assert.Equal(audio, await new AesEncryptionService().LoadAndDecryptFileAsync("b"));
+
+        using var device = System.Security.Cryptography.Aes.Create();
+        device.Key = Convert.FromBase64String((await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync("media_aes_key_v1"))!);
+        var iv = Convert.FromBase64String((await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync("media_aes_iv_v1"))!);
+        await File.WriteAllBytesAsync(Path.Combine(files, "older.enc"), device.EncryptCbc(audio, iv));
+        Assert.Equal(audio, await aes.LoadAndDecryptFileAsync("older"));
+    }
+
+    [Fact]
+    public void PlaybackStateKeepsAnInlineStateProviderThroughACollection()
+    {
+        var playback = new PlaybackStateService();
+        var state = CommunityToolkit.Maui.Core.Primitives.MediaElementState.Playing;
+        Register();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.Equal(8, playback.CurrentlyPlayingProductId);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void Register() => playback.RegisterSession(8, () => state);
+    }
+
+    private static byte[] Audio(int length) => System.Security.Cryptography.RandomNumberGenerator.GetBytes(length);
 }

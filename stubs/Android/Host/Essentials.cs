@@ -127,8 +127,9 @@ sealed class DeviceSecureStorage(string path) : ISecureStorage
 {
     readonly JsonStore _store = new(path);
 
-    public Task<string?> GetAsync(string key) => Task.FromResult(_store.Get("", key));
-    public Task SetAsync(string key, string value) { _store.Set("", key, value); return Task.CompletedTask; }
+    // Android's SecureStorage reads and writes on a worker thread.
+    public Task<string?> GetAsync(string key) => Task.Run(() => _store.Get("", key));
+    public Task SetAsync(string key, string value) => Task.Run(() => _store.Set("", key, value));
     public bool Remove(string key) => _store.Remove("", key);
     public void RemoveAll() => _store.Clear("");
 }
