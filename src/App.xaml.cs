@@ -105,15 +105,21 @@ public partial class App : Application
                     return;
                 }
 
-                await Application.Current!.MainPage!.ShowPopupAsync(
-                    popup,
-                    new CommunityToolkit.Maui.PopupOptions
-                    {
-                        PageOverlayColor = Colors.Black.WithAlpha(0.7f)
-                    });
-
-                // The flag is cleared only after the popup has been dismissed.
-                _popupIsShowing = false;
+                try
+                {
+                    await Application.Current!.MainPage!.ShowPopupAsync(
+                        popup,
+                        new CommunityToolkit.Maui.PopupOptions
+                        {
+                            PageOverlayColor = Colors.Black.WithAlpha(0.7f)
+                        });
+                }
+                finally
+                {
+                    // The flag is cleared once the popup has been dismissed, or when showing it
+                    // threw.
+                    _popupIsShowing = false;
+                }
             });
         };
 
@@ -498,9 +504,13 @@ public partial class App : Application
 
         if (cancellationToken.CanBeCanceled)
         {
-            // Cancelling only removes the entry from the dictionary; the returned task is
-            // completed only by TrySetResult in ProcessPaymentDeepLinkCore.
-            cancellationToken.Register(() => _pendingPayments.TryRemove(saleOrderId, out _));
+            // Cancelling removes this waiter, not a newer one for the same order, and cancels the
+            // returned task.
+            cancellationToken.Register(() =>
+            {
+                _pendingPayments.TryRemove(KeyValuePair.Create(saleOrderId, tcs));
+                tcs.TrySetCanceled(cancellationToken);
+            });
         }
 
         return tcs.Task;

@@ -104,8 +104,9 @@ public class MellatPaymentFlowService
         }
         catch (Exception ex)
         {
-            // The browser never opened, so no result can come back, and the pending session is
-            // dropped at once.
+            // The browser never opened, so no result can come back: the wait and the polling stop,
+            // and the pending session is dropped at once.
+            flowCts.Cancel();
             AppStartupState.SetPaymentInProgress(false);
             PendingPaymentStore.Clear();
             return new MellatPaymentFlowResult
@@ -122,9 +123,9 @@ public class MellatPaymentFlowService
             PaymentDeepLinkResult? deepLink;
             try
             {
-                // A poll that runs out of time returns null rather than throwing, so a
-                // cancellation here comes from the redirect wait.
-                deepLink = await completed;
+                // A poll that runs out of time returns null rather than throwing; the redirect
+                // wait then goes on until the flow timeout, which cancels it.
+                deepLink = await completed ?? await waitTask;
             }
             catch (OperationCanceledException)
             {
@@ -135,7 +136,7 @@ public class MellatPaymentFlowService
                 };
             }
 
-            // A null means polling stopped without a final status.
+            // A null means neither the poll nor the redirect gave a final status.
             if (deepLink is not null)
             {
                 flowCts.Cancel();

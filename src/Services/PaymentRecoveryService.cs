@@ -57,10 +57,9 @@ public class PaymentRecoveryService
             await EnsureApiReadyAsync();
             await WaitForShellReadyAsync();
 
-            // Falls back to any pending session if none matches this order, so the payment type
-            // and products may come from another order.
-            var session = PendingPaymentStore.LoadForOrder(deepLink.SaleOrderId)
-                ?? PendingPaymentStore.Load();
+            // Only this order's pending session gives the payment type and products; another
+            // order's session stays for its own link.
+            var session = PendingPaymentStore.LoadForOrder(deepLink.SaleOrderId);
 
             var paymentType = string.IsNullOrWhiteSpace(deepLink.PaymentType)
                 ? session?.PaymentType ?? string.Empty
@@ -122,7 +121,8 @@ public class PaymentRecoveryService
 
             // Reached only when no exception occurred; after a failure the session stays for a
             // later try.
-            PendingPaymentStore.Clear();
+            if (session is not null)
+                PendingPaymentStore.Clear();
         }
         catch
         {

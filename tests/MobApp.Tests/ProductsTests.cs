@@ -187,5 +187,37 @@ public class ProductsTests
         AppSession.Expect("Popup PurchasePopup");
     }
 
+    [Fact]
+    public async Task ReturnLinkOfOneOrderLeavesAnotherOrdersPendingSessionAlone()
+    {
+        await using var app = await AppSession.StartAsync();
+        var token = await app.SignedInAsync("09121230007");
+        OpenCatalogue();
 
+        // An earlier order for صدای سکوت (5) is settled late, while the app waits on another order, for گام‌های نخست (3).
+        using var http = new HttpClient { BaseAddress = new Uri(app.Server.BaseUrl + "/") };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var earlier = await (await http.PostAsJsonAsync("api/mellat/initiate", new Shared.Payments.MellatInitiateRequest { Amount = 120_000, PaymentType = "purchase", ProductIds = [5] }))
+            .Content.ReadFromJsonAsync<Shared.Payments.MellatInitiateResponse>();
+        Assert.True(app.Server.MarkOrderPaid(earlier!.SaleOrderId!));
+        Services.PendingPaymentStore.Save(new Models.PendingPaymentSession { SaleOrderId = "999999", PaymentType = "purchase", ProductIdsCsv = "3", StartedUtc = DateTime.UtcNow });
+
+        await SeeAsync(() => Phone.OpenLink($"fenrovia://paymentresult?status=success&saleOrderId={earlier.SaleOrderId}&type=purchase"), "خرید با موفقیت انجام شد");
+        Assert.DoesNotMatch("\"گام‌های نخست\"\\s*Label #PurchasedBadge", AppSession.Expect("Page ProductsPage"));
+        Assert.Equal("999999", Services.PendingPaymentStore.Load()?.SaleOrderId);
+    }
+
+    [Fact]
+    public async Task CancelledPaymentLinkWaitEndsAndLeavesTheNewerWaiterOfItsOrder()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        using var cts = new CancellationTokenSource();
+        var first = App.WaitForPaymentDeepLinkAsync("700001", cts.Token);
+        var newer = App.WaitForPaymentDeepLinkAsync("700001");
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first.WaitAsync(TimeSpan.FromSeconds(5)));
+        Phone.OpenLink("fenrovia://paymentresult?status=failed&saleOrderId=700001&type=purchase");
+        Assert.Equal("failed", (await newer.WaitAsync(TimeSpan.FromSeconds(5))).Status);
+    }
 }
