@@ -506,8 +506,12 @@ namespace MobApp.Services
                 var newHeight = Math.Max(1, origInfo.Height / sampleSize);
 
                 var newInfo = new SKImageInfo(newWidth, newHeight, origInfo.ColorType, origInfo.AlphaType);
-                var result = new SKBitmap(newInfo);
-                var scanlineResult = codec.GetPixels(newInfo, result.GetPixels());
+                // The codec decodes only at the sizes it supports (a PNG only at full size), and
+                // the bitmap is then resized to the sampled size.
+                var scaled = codec.GetScaledDimensions(1f / sampleSize);
+                var decodeInfo = newInfo.WithSize(scaled.Width, scaled.Height);
+                var result = new SKBitmap(decodeInfo);
+                var scanlineResult = codec.GetPixels(decodeInfo, result.GetPixels());
 
                 // IncompleteInput still returns the bitmap, so a partly written or truncated file
                 // shows what could be decoded instead of nothing.
@@ -517,7 +521,15 @@ namespace MobApp.Services
                     return null;
                 }
 
-                return result;
+                if (decodeInfo.Size == newInfo.Size)
+                {
+                    return result;
+                }
+
+                using (result)
+                {
+                    return result.Resize(newInfo, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+                }
             }
             catch
             {
@@ -702,10 +714,14 @@ namespace MobApp.Services
             string filePath,
             CancellationToken cancellationToken)
         {
+            // Written under a name of its own and moved into place whole, so a cancelled or
+            // concurrent write never leaves a partial file at the cached path.
+            var tempPath = $"{filePath}.{Guid.NewGuid():N}.tmp";
             try
             {
                 var bytes = await _httpClient.GetByteArrayAsync(url, cancellationToken);
-                await File.WriteAllBytesAsync(filePath, bytes, cancellationToken);
+                await File.WriteAllBytesAsync(tempPath, bytes, cancellationToken);
+                File.Move(tempPath, filePath, true);
                 return filePath;
             }
             catch (HttpRequestException)
@@ -723,6 +739,13 @@ namespace MobApp.Services
             catch
             {
                 return null;
+            }
+            finally
+            {
+                if (File.Exists(tempPath))
+                {
+                    File.Delete(tempPath);
+                }
             }
         }
 

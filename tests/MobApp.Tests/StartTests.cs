@@ -131,4 +131,19 @@ public class StartTests
         Phone.Tap("باشه");
         AppSession.Expect("Page LoginPage");
     }
+
+    [Fact]
+    public async Task ALargePngCoverIsDecodedDownsampled()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var path = Path.Combine(app.DeviceDir, "cache", "product_99_cover.png");
+        using (var cover = new SkiaSharp.SKBitmap(2000, 1500))
+        using (var png = cover.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+            await File.WriteAllBytesAsync(path, png.ToArray());
+
+        var source = await new ProductImageCacheService().GetImageSourceAsync(path, 160);
+        var bitmap = Assert.IsType<SkiaSharp.Views.Maui.Controls.SKBitmapImageSource>(source).Bitmap!;
+        Assert.Equal((500, 375), (bitmap.Width, bitmap.Height));   // 160 dip at 2.5 px per dip
+    }
 }
