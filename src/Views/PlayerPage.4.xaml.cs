@@ -468,14 +468,15 @@ namespace MobApp.Views
 						sampleSize *= 2;
 				}
 
-				// The codec decodes only to the sizes it supports for a scale (JPEG in eighths,
-				// PNG at full size), so the size is asked of it.
-				var scaledSize = codec.GetScaledDimensions(1f / sampleSize);
-				var width = Math.Max(1, scaledSize.Width);
-				var height = Math.Max(1, scaledSize.Height);
+				var width = Math.Max(1, info.Width / sampleSize);
+				var height = Math.Max(1, info.Height / sampleSize);
 				var scaledInfo = new SKImageInfo(width, height, info.ColorType, info.AlphaType);
-				var bitmap = new SKBitmap(scaledInfo);
-				var result = codec.GetPixels(scaledInfo, bitmap.GetPixels());
+				// The codec decodes only at the sizes it supports (a PNG only at full size), and
+				// the bitmap is then resized to the sampled size.
+				var supported = codec.GetScaledDimensions(1f / sampleSize);
+				var decodeInfo = scaledInfo.WithSize(supported.Width, supported.Height);
+				var bitmap = new SKBitmap(decodeInfo);
+				var result = codec.GetPixels(decodeInfo, bitmap.GetPixels());
 				// Partially decoded images are still accepted; any other failure returns null so
 				// the caller can fall back to the raw bytes.
 				if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput)
@@ -484,7 +485,11 @@ namespace MobApp.Views
 					return null;
 				}
 
-				return bitmap;
+				if (decodeInfo.Size == scaledInfo.Size)
+					return bitmap;
+
+				using (bitmap)
+					return bitmap.Resize(scaledInfo, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
 			}
 			catch
 			{
