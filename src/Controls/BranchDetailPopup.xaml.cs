@@ -42,9 +42,9 @@ public partial class BranchDetailPopup : Popup
 
     private async void Popup_Opened(object sender, EventArgs e)
     {
-        // Slides the sheet from its hidden offset of 400 up to 385, not to 0, so only 15 units of
-        // movement show; a sheet at 0 would sit fully in its layout position.
-        await SheetContent.TranslateTo(0, 385, easing: Easing.SinIn);
+        // Slides the sheet from its hidden offset of 400 up to 0, where it sits fully in its layout
+        // position.
+        await SheetContent.TranslateTo(0, 0, easing: Easing.SinIn);
     }
 
     private void Popup_Closed(object sender, EventArgs e)
@@ -57,9 +57,12 @@ public partial class BranchDetailPopup : Popup
 
     private async void OnNavigation_Tapped(object sender, TappedEventArgs e)
     {
-        // A missing latitude or longitude becomes 0, so directions open to that coordinate instead
-        // of failing.
-        var location = new Location(_branchInfo.Latitude ?? 0, _branchInfo.Longitude ?? 0);
+        // Without a latitude and longitude there is no place to give directions to, so the tap does
+        // nothing.
+        if (_branchInfo.Latitude is not double latitude || _branchInfo.Longitude is not double longitude)
+            return;
+
+        var location = new Location(latitude, longitude);
         var options = new MapLaunchOptions { Name = _branchInfo.BranchName };
 
         await Map.Default.OpenAsync(location,options);

@@ -251,10 +251,13 @@ public class PurchaseHistoryViewModel : BindableObject
                 return;
             }
 
-            if (_allPagesLoaded || _connectivityState.IsOffline)
+            // While the background loop fetches the remaining pages, it asks for the next page
+            // itself; a second request would take the same page number.
+            if (_allPagesLoaded || _connectivityState.IsOffline || _isFetchingRemainingPages)
                 return;
 
-            if (await FetchNextApiPageAsync())
+            // The page is fetched for the current load, so a refresh started meanwhile drops it.
+            if (await FetchNextApiPageAsync(_loadGeneration))
             {
                 ApplyClientFilter();
             }

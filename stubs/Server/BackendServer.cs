@@ -43,6 +43,9 @@ public sealed class BackendServer : IAsyncDisposable
     /// <summary>Raised with the sale order id each time a gateway payment is initiated (before the app gets the payment URL).</summary>
     public event Action<string>? OrderInitiated;
 
+    /// <summary>Raised with the page number each time a page of transactions is asked for (before it is answered).</summary>
+    public event Action<int>? TransactionsPageRequested;
+
     private BackendServer(WebApplication app, Store store)
     {
         _app = app;
@@ -121,6 +124,18 @@ public sealed class BackendServer : IAsyncDisposable
                 t.Status = "success";
             _store.Save();
             return true;
+        }
+    }
+
+    /// <summary>A news item published on the backend, as its editors would; the app gets it with the latest news.</summary>
+    public void PublishNews(string title, string body, string color = "#8E44AD")
+    {
+        lock (_store.Gate)
+        {
+            var n = new NewsRec { Id = _store.State.News.Max(x => x.Id) + 1, Title = title, Body = body, Color = color };
+            _images[$"news_{n.Id}.png"] = Media.Png(96, R(n.Color), G(n.Color), B(n.Color));
+            _store.State.News.Add(n);
+            _store.Save();
         }
     }
 
@@ -485,6 +500,7 @@ public sealed class BackendServer : IAsyncDisposable
         {
             int p = Math.Max(1, page ?? 1);
             int size = Math.Clamp(pageSize ?? 10, 1, 50);
+            TransactionsPageRequested?.Invoke(p);
             lock (_store.Gate)
             {
                 var user = CurrentUser(ctx);

@@ -288,4 +288,59 @@ public class ProfileTests
             (DeviceState.Manufacturer, DeviceState.Brand, DeviceState.SdkInt) = ("generic", "generic", Android.OS.BuildVersionCodes.UpsideDownCake);
         }
     }
+
+    [Fact]
+    public async Task BranchDetailSheetSlidesIntoItsPlace()
+    {
+        await using var app = await OpenProfileAsync();
+        Phone.Tap("نمایندگی‌ها");
+        AppSession.Expect("شعبه شیراز");
+        Phone.Tap("شعبه شیراز");
+        AppSession.Expect("07136345678");
+        var popup = CommunityToolkit.Maui.Views.PopupStack.Shown[^1];
+        Assert.Equal(0, popup.FindByName<Microsoft.Maui.Controls.Border>("SheetContent").TranslationY, 3);
+        Phone.Back();
+        AppSession.Expect("Page BranchesPage");
+    }
+
+    [Fact]
+    public async Task ScrollingToTheEndWhileTheRemainingPagesLoadLeavesNoPageOut()
+    {
+        await using var app = await AppSession.StartAsync();
+        var auth = await app.RegisterAsync(User, "pass1234");
+        for (var i = 1; i <= 21; i++) await app.TopUpAsync(auth.Token!, 100000 * i);
+        using var pageTwoAsked = new ManualResetEventSlim();
+        using var pageTwoAnswered = new ManualResetEventSlim();
+        app.Server.TransactionsPageRequested += page =>
+        {
+            // The first ask for page 2 (the background loop's) is held until the user has tapped.
+            if (page == 2 && !pageTwoAsked.IsSet) { pageTwoAsked.Set(); pageTwoAnswered.Wait(10000); }
+        };
+        app.Boot();
+        AppSession.SignIn(User, "pass1234");
+        AppSession.Expect("HomePage");
+        Phone.Tap("پروفایل");
+        Phone.Tap("تاریخچه خرید و تراکنش‌ها");
+        AppSession.Expect("\"2,100,000 ریال\"");
+        Assert.True(pageTwoAsked.Wait(10000));
+        Phone.Scroll("2,100,000 ریال");
+        pageTwoAnswered.Set();
+        Phone.Wait(1000);
+        Phone.Scroll("2,100,000 ریال");
+        Phone.Scroll("2,100,000 ریال");
+        AppSession.Expect("\"100,000 ریال\"");
+    }
+
+    [Fact]
+    public async Task NoticeRaisedAgainWhileTheLastFadesOutStaysShown()
+    {
+        await using var app = await OpenProfileAsync();
+        Phone.Tap("تغییر رمز عبور");
+        Phone.Type("NewPasswordEntry", "رمز");
+        AppSession.Expect("فقط عدد و حروف انگلیسی مجاز است.");
+        var notice = Microsoft.Maui.Controls.Shell.Current.CurrentPage.FindByName<Microsoft.Maui.Controls.View>("TopSnackbar");
+        Assert.True(SpinWait.SpinUntil(() => notice.Opacity < 0.9, 10000)); // fading out
+        Phone.Type("ConfirmPasswordEntry", "رمز");
+        AppSession.Expect("فقط عدد و حروف انگلیسی مجاز است.", 1000);
+    }
 }

@@ -14,7 +14,7 @@ public partial class TopSnackbar : ContentView
         // Cancelling the previous token makes an earlier Show skip its fade-out and hide, so a new
         // message keeps the banner visible instead of being hidden mid-display.
         _cts?.Cancel();
-        _cts = new CancellationTokenSource();
+        var cts = _cts = new CancellationTokenSource();
 
         MessageLabel.Text = text;
         
@@ -26,10 +26,13 @@ public partial class TopSnackbar : ContentView
         try
         {
             // ShowTime is in milliseconds; a new Show cancels this wait, throwing
-            // TaskCanceledException, which is swallowed.
-            await Task.Delay(ShowTime, _cts.Token);
+            // TaskCanceledException, which is swallowed. This call's own token is read, so a Show
+            // made during the fade-in cancels it too.
+            await Task.Delay(ShowTime, cts.Token);
             await this.FadeTo(0, 250);
-            IsVisible = false;
+            // A Show made during the fade-out keeps the banner for its own message.
+            if (!cts.IsCancellationRequested)
+                IsVisible = false;
         }
         catch (TaskCanceledException) { }
     }
