@@ -73,7 +73,9 @@ public partial class NewsFeed : ContentView
 
 		// With a single item, looping, swiping and the timer are all switched off.
 		var canLoop = _carouselItems.Count > 1;
-		NewsCarousel.ItemsSource = _carouselItems;
+		// A copy is assigned, since the same list raises no change and the carousel would keep its
+		// old items.
+		NewsCarousel.ItemsSource = _carouselItems.ToList();
 		NewsCarousel.Loop = canLoop;
 		NewsCarousel.IsSwipeEnabled = canLoop;
 		NewsCarousel.Position = 0;

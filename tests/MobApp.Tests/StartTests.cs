@@ -131,4 +131,17 @@ public class StartTests
         Phone.Tap("باشه");
         AppSession.Expect("Page LoginPage");
     }
+
+    [Fact]
+    public async Task NewsPublishedMeanwhileShowWhenHomeAppearsAgain()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.SignedInAsync("09121111111");
+        AppSession.Expect("افتتاح شعبه مشهد");
+        app.Server.PublishNews("ساعات کاری تابستان", "شعبه‌ها از ساعت ۸ تا ۱۴ باز هستند.");
+        Phone.Tap("پروفایل");
+        Phone.Tap("خانه");
+        var home = AppSession.Expect("ساعات کاری تابستان");
+        Assert.Contains("افتتاح شعبه مشهد", home);
+    }
 }
