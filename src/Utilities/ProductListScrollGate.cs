@@ -45,7 +45,7 @@ public static class ProductListScrollGate
             if (token.IsCancellationRequested || generation != _flushGeneration || IsScrolling)
             {
                 // Items from i onwards go back to the queue, where later updates for the same
-                // product already queued are overwritten by these.
+                // product already queued win over these.
                 Requeue(batch, i);
                 return;
             }
@@ -135,7 +135,7 @@ public static class ProductListScrollGate
                 {
                     if (!ReferenceEquals(Pending[j].product, item.product))
                         continue;
-                    Pending[j] = item;
+                    // The entry queued since this batch was taken is newer, so it stays.
                     replaced = true;
                     break;
                 }

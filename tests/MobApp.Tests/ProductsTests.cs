@@ -187,5 +187,24 @@ public class ProductsTests
         AppSession.Expect("Popup PurchasePopup");
     }
 
-
+    [Fact]
+    public async Task ImageQueuedDuringAStaggeredFlushWinsOverTheFlushsOlderOne()
+    {
+        await using var app = await AppSession.StartAsync();
+        app.Boot();
+        var products = Enumerable.Range(1, 4).Select(i => new Shared.Products.ProductsDto { ProductId = i, HasCustomImage = true, ResolvedImageSource = "placeholder" }).ToList();
+        MobApp.Utilities.ProductListScrollGate.BeginScroll();
+        foreach (var p in products) Assert.True(MobApp.Utilities.ProductListScrollGate.TryDefer(p, $"old{p.ProductId}", 48));
+        Task flush = Task.CompletedTask;
+        Phone.Do(() =>
+        {
+            // The flush applies its first chunk and pauses; meanwhile the list scrolls again and a newer image comes for the last product.
+            flush = MobApp.Utilities.ProductListScrollGate.EndScrollAndFlushStaggeredAsync();
+            MobApp.Utilities.ProductListScrollGate.BeginScroll();
+            MobApp.Utilities.ProductListScrollGate.TryDefer(products[3], "new4", 48);
+        });
+        await flush;
+        Phone.Do(MobApp.Utilities.ProductListScrollGate.EndScrollAndFlush);
+        Assert.Equal(["old1", "old2", "old3", "new4"], products.Select(p => p.ResolvedImageSource));
+    }
 }
