@@ -46,7 +46,14 @@ public partial class CustomNavBarMenu : ContentView
 		InitializeComponent();
 		
 		// Dinamik margin'i ayarla
-		Loaded += (_, _) => UpdateLayoutMargins();
+		// A bar loaded again attaches to the insets event again; unsubscribing first keeps it to one
+		// handler.
+		Loaded += (_, _) =>
+		{
+			SafeAreaInsetsHelper.InsetsChanged -= OnSafeAreaInsetsChanged;
+			SafeAreaInsetsHelper.InsetsChanged += OnSafeAreaInsetsChanged;
+			UpdateLayoutMargins();
+		};
 		// Detaches from the static insets event so an unloaded bar is not kept alive or updated by
 		// it.
 		Unloaded += (_, _) => SafeAreaInsetsHelper.InsetsChanged -= OnSafeAreaInsetsChanged;

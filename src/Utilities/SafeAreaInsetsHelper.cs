@@ -12,22 +12,19 @@ public static class SafeAreaInsetsHelper
 {
     private static double _topInset;
     private static double _bottomInset;
-    private static bool _attached;
+    private static Android.Views.View? _attachedDecor;
 
     public static event Action? InsetsChanged;
 
     public static void Attach()
     {
-        // Attaches once per process; a null DecorView leaves it unattached so a later call can
-        // retry.
-        if (_attached)
-            return;
-
+        // Attaches once per DecorView, so a recreated activity's new window gets the listener too;
+        // a null DecorView leaves it unattached so a later call can retry.
         var decor = Platform.CurrentActivity?.Window?.DecorView;
-        if (decor is null)
+        if (decor is null || ReferenceEquals(decor, _attachedDecor))
             return;
 
-        _attached = true;
+        _attachedDecor = decor;
         ViewCompat.SetOnApplyWindowInsetsListener(decor, new InsetsListener());
         ViewCompat.RequestApplyInsets(decor);
 

@@ -201,12 +201,17 @@ namespace MobApp.ViewModels
                 var newsTask = _apiService.TryGetAsync<List<AppNewsItem>>("api/AppNews/GetLatest");
 
                 // Both sections load concurrently and each sets its own state. Any exception from
-                // either one is swallowed, and IsBusy is still reset.
+                // either one is caught below, and IsBusy is still reset.
                 await Task.WhenAll(LoadProductsSectionAsync(productsTask), LoadNewsSectionAsync(newsTask));
             }
             catch
             {
-                // Silent fail
+                // A failure marks the sections not loaded yet as unavailable, so their loading
+                // indicators stop.
+                if (!IsProductsReady)
+                    IsProductsUnavailable = true;
+                if (!IsNewsReady)
+                    IsNewsUnavailable = true;
             }
             finally
             {
