@@ -343,4 +343,46 @@ public class ProfileTests
         Phone.Type("ConfirmPasswordEntry", "رمز");
         AppSession.Expect("فقط عدد و حروف انگلیسی مجاز است.", 1000);
     }
+
+    [Fact]
+    public async Task PullWhileAPageIsLoadingLeavesThatPageOut()
+    {
+        await using var app = await AppSession.StartAsync();
+        var auth = await app.RegisterAsync(User, "pass1234");
+        for (var i = 1; i <= 21; i++) await app.TopUpAsync(auth.Token!, 100000 * i);
+        // Held asks (page, nth ask for it): the background loop's page 2, the scroll's page 3, the pull's page 1.
+        var held = new Dictionary<(int, int), ManualResetEventSlim> { [(2, 1)] = new(), [(3, 1)] = new(), [(1, 2)] = new() };
+        var asks = new Dictionary<int, int>();
+        using var asked = new SemaphoreSlim(0);
+        app.Server.TransactionsPageRequested += page =>
+        {
+            int n;
+            lock (asks) n = asks[page] = asks.GetValueOrDefault(page) + 1;
+            if (held.TryGetValue((page, n), out var gate)) { asked.Release(); gate.Wait(10000); }
+        };
+        app.Boot();
+        AppSession.SignIn(User, "pass1234");
+        AppSession.Expect("HomePage");
+        Phone.Tap("پروفایل");
+        Phone.Tap("تاریخچه خرید و تراکنش‌ها");
+        AppSession.Expect("\"2,100,000 ریال\"");
+        Assert.True(asked.Wait(10000));
+        Offline(() =>
+        {
+            held[(2, 1)].Set(); // page 2 comes in offline, and the background loop stops
+            Phone.Wait(500);
+            Phone.Tap("تلاش مجدد");
+        });
+        Phone.Scroll("2,100,000 ریال");
+        Phone.Scroll("2,100,000 ریال");
+        Assert.True(asked.Wait(10000));
+        Phone.Pull("2,100,000 ریال");
+        Assert.True(asked.Wait(10000));
+        held[(3, 1)].Set(); // the scroll's page comes back while the pull waits for its first page
+        Phone.Wait(500);
+        held[(1, 2)].Set();
+        Phone.Wait(1000);
+        Phone.Scroll("2,100,000 ریال");
+        AppSession.Expect("\"1,100,000 ریال\"");
+    }
 }
