@@ -143,5 +143,6 @@ public class StartTests
         Phone.Tap("خانه");
         var home = AppSession.Expect("ساعات کاری تابستان");
         Assert.Contains("افتتاح شعبه مشهد", home);
+        MobApp.Utilities.JwtAccess.Invalidate(); // the app's in-memory token ends with its process
     }
 }
