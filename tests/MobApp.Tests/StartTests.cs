@@ -146,4 +146,18 @@ public class StartTests
         var bitmap = Assert.IsType<SkiaSharp.Views.Maui.Controls.SKBitmapImageSource>(source).Bitmap!;
         Assert.Equal((500, 375), (bitmap.Width, bitmap.Height));   // 160 dip at 2.5 px per dip
     }
+
+    [Fact]
+    public async Task NewsPublishedMeanwhileShowWhenHomeAppearsAgain()
+    {
+        await using var app = await AppSession.StartAsync();
+        await app.SignedInAsync("09121111111");
+        AppSession.Expect("افتتاح شعبه مشهد");
+        app.Server.PublishNews("ساعات کاری تابستان", "شعبه‌ها از ساعت ۸ تا ۱۴ باز هستند.");
+        Phone.Tap("پروفایل");
+        Phone.Tap("خانه");
+        var home = AppSession.Expect("ساعات کاری تابستان");
+        Assert.Contains("افتتاح شعبه مشهد", home);
+        MobApp.Utilities.JwtAccess.Invalidate(); // the app's in-memory token ends with its process
+    }
 }
