@@ -34,14 +34,7 @@ public class SignInTests
     public async Task OneTimeCodeSignInRefusesWrongCodeAndTakesTheSmsOnTheDevice()
     {
         await using var app = await AppSession.StartAsync();
-        await app.RegisterAsync(User, "pass1234");
-        app.Boot();
-        Phone.Tap("lblOtp");
-        AppSession.Expect("Page OtpPage");
-        Phone.Type("PhoneNumberEntry", User);
-        Phone.Tap("btnFirstStep");
-        Phone.Tap("btnConfirm");
-        AppSession.Expect("#HiddenOtpEntry");
+        await RequestCodeAsync(app);
         Assert.True(Phone.WaitFor("#TimerLabel"));
 
         var code = app.LastCode(User);
@@ -56,6 +49,16 @@ public class SignInTests
     public async Task OneTimeCodeStartingWithZeroSignsIn()
     {
         await using var app = await AppSession.StartAsync();
+        await RequestCodeAsync(app);
+
+        await app.EditServerDataAsync(data => data["Codes"]![0]!["Code"] = "0123");
+        Phone.Type("HiddenOtpEntry", "0123");
+        AppSession.Expect("Page HomePage");
+    }
+
+    /// <summary>An account, and the OTP page asking for its sign-in code.</summary>
+    private static async Task RequestCodeAsync(AppSession app)
+    {
         await app.RegisterAsync(User, "pass1234");
         app.Boot();
         Phone.Tap("lblOtp");
@@ -64,10 +67,6 @@ public class SignInTests
         Phone.Tap("btnFirstStep");
         Phone.Tap("btnConfirm");
         AppSession.Expect("#HiddenOtpEntry");
-
-        await app.EditServerDataAsync(data => data["Codes"]![0]!["Code"] = "0123");
-        Phone.Type("HiddenOtpEntry", "0123");
-        AppSession.Expect("Page HomePage");
     }
 
     [Fact]
