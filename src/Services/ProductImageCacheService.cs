@@ -506,34 +506,41 @@ namespace MobApp.Services
                 var newHeight = Math.Max(1, origInfo.Height / sampleSize);
 
                 var newInfo = new SKImageInfo(newWidth, newHeight, origInfo.ColorType, origInfo.AlphaType);
-                // The codec decodes only at the sizes it supports (a PNG only at full size), and
-                // the bitmap is then resized to the sampled size.
-                var scaled = codec.GetScaledDimensions(1f / sampleSize);
-                var decodeInfo = newInfo.WithSize(scaled.Width, scaled.Height);
-                var result = new SKBitmap(decodeInfo);
-                var scanlineResult = codec.GetPixels(decodeInfo, result.GetPixels());
-
-                // IncompleteInput still returns the bitmap, so a partly written or truncated file
-                // shows what could be decoded instead of nothing.
-                if (scanlineResult != SKCodecResult.Success && scanlineResult != SKCodecResult.IncompleteInput)
-                {
-                    result.Dispose();
-                    return null;
-                }
-
-                if (decodeInfo.Size == newInfo.Size)
-                {
-                    return result;
-                }
-
-                using (result)
-                {
-                    return result.Resize(newInfo, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
-                }
+                return DecodeSampled(codec, newInfo, sampleSize);
             }
             catch
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Decodes at 1/sampleSize. The codec decodes only at the sizes it supports (a PNG only at
+        /// full size), so the bitmap is then resized to sampledInfo's size.
+        /// </summary>
+        internal static SKBitmap? DecodeSampled(SKCodec codec, SKImageInfo sampledInfo, int sampleSize)
+        {
+            var scaled = codec.GetScaledDimensions(1f / sampleSize);
+            var decodeInfo = sampledInfo.WithSize(scaled.Width, scaled.Height);
+            var result = new SKBitmap(decodeInfo);
+            var scanlineResult = codec.GetPixels(decodeInfo, result.GetPixels());
+
+            // IncompleteInput still returns the bitmap, so a partly written or truncated file
+            // shows what could be decoded instead of nothing.
+            if (scanlineResult != SKCodecResult.Success && scanlineResult != SKCodecResult.IncompleteInput)
+            {
+                result.Dispose();
+                return null;
+            }
+
+            if (decodeInfo.Size == sampledInfo.Size)
+            {
+                return result;
+            }
+
+            using (result)
+            {
+                return result.Resize(sampledInfo, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
             }
         }
 

@@ -471,25 +471,9 @@ namespace MobApp.Views
 				var width = Math.Max(1, info.Width / sampleSize);
 				var height = Math.Max(1, info.Height / sampleSize);
 				var scaledInfo = new SKImageInfo(width, height, info.ColorType, info.AlphaType);
-				// The codec decodes only at the sizes it supports (a PNG only at full size), and
-				// the bitmap is then resized to the sampled size.
-				var supported = codec.GetScaledDimensions(1f / sampleSize);
-				var decodeInfo = scaledInfo.WithSize(supported.Width, supported.Height);
-				var bitmap = new SKBitmap(decodeInfo);
-				var result = codec.GetPixels(decodeInfo, bitmap.GetPixels());
 				// Partially decoded images are still accepted; any other failure returns null so
 				// the caller can fall back to the raw bytes.
-				if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput)
-				{
-					bitmap.Dispose();
-					return null;
-				}
-
-				if (decodeInfo.Size == scaledInfo.Size)
-					return bitmap;
-
-				using (bitmap)
-					return bitmap.Resize(scaledInfo, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+				return ProductImageCacheService.DecodeSampled(codec, scaledInfo, sampleSize);
 			}
 			catch
 			{
