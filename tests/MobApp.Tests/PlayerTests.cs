@@ -369,8 +369,7 @@ public class PlayerTests
     {
         await using var app = await AppSession.StartAsync();
         app.Boot();
-        var file = new byte[9 * 1024 * 1024 + 12_345];   // past the proxy's 8 MiB fetches
-        new Random(17).NextBytes(file);
+        var file = Audio(9 * 1024 * 1024 + 12_345);   // past the proxy's 8 MiB fetches
         using var upstream = Serve(ctx => ServeFile(ctx, file, honourRange: false), out var url);
 
         var done = new TaskCompletionSource();
@@ -392,8 +391,7 @@ public class PlayerTests
     {
         await using var app = await AppSession.StartAsync();
         app.Boot();
-        var file = new byte[300_000];
-        new Random(34).NextBytes(file);
+        var file = Audio(300_000);
         var gets = 0;
         using var upstream = Serve(async ctx =>
         {
@@ -414,8 +412,7 @@ public class PlayerTests
     {
         await using var app = await AppSession.StartAsync();
         app.Boot();
-        var file = new byte[100_000];
-        new Random(49).NextBytes(file);
+        var file = Audio(100_000);
         using var upstream = Serve(ctx => ServeFile(ctx, file, honourRange: true), out var url);
         var other = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 49200);
         try { other.Start(); } catch (System.Net.Sockets.SocketException) { }   // or someone else holds it already

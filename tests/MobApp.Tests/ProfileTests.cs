@@ -25,6 +25,19 @@ public class ProfileTests
         return app;
     }
 
+    /// <summary>An account with 21 wallet top-ups, signed in with its history open on the first page.</summary>
+    static async Task OpenHistoryOfTopUpsAsync(AppSession app)
+    {
+        var auth = await app.RegisterAsync(User, "pass1234");
+        for (var i = 1; i <= 21; i++) await app.TopUpAsync(auth.Token!, 100000 * i);
+        app.Boot();
+        AppSession.SignIn(User, "pass1234");
+        AppSession.Expect("HomePage");
+        Phone.Tap("پروفایل");
+        Phone.Tap("تاریخچه خرید و تراکنش‌ها");
+        AppSession.Expect("\"2,100,000 ریال\"");
+    }
+
     /// <summary>The phone goes offline (the app's no-internet popup comes up) and back online after the steps.</summary>
     static void Offline(Action steps)
     {
@@ -307,8 +320,6 @@ public class ProfileTests
     public async Task ScrollingToTheEndWhileTheRemainingPagesLoadLeavesNoPageOut()
     {
         await using var app = await AppSession.StartAsync();
-        var auth = await app.RegisterAsync(User, "pass1234");
-        for (var i = 1; i <= 21; i++) await app.TopUpAsync(auth.Token!, 100000 * i);
         using var pageTwoAsked = new ManualResetEventSlim();
         using var pageTwoAnswered = new ManualResetEventSlim();
         app.Server.TransactionsPageRequested += page =>
@@ -316,12 +327,7 @@ public class ProfileTests
             // The first ask for page 2 (the background loop's) is held until the user has tapped.
             if (page == 2 && !pageTwoAsked.IsSet) { pageTwoAsked.Set(); pageTwoAnswered.Wait(10000); }
         };
-        app.Boot();
-        AppSession.SignIn(User, "pass1234");
-        AppSession.Expect("HomePage");
-        Phone.Tap("پروفایل");
-        Phone.Tap("تاریخچه خرید و تراکنش‌ها");
-        AppSession.Expect("\"2,100,000 ریال\"");
+        await OpenHistoryOfTopUpsAsync(app);
         Assert.True(pageTwoAsked.Wait(10000));
         Phone.Scroll("2,100,000 ریال");
         pageTwoAnswered.Set();
@@ -348,8 +354,6 @@ public class ProfileTests
     public async Task PullWhileAPageIsLoadingLeavesThatPageOut()
     {
         await using var app = await AppSession.StartAsync();
-        var auth = await app.RegisterAsync(User, "pass1234");
-        for (var i = 1; i <= 21; i++) await app.TopUpAsync(auth.Token!, 100000 * i);
         // Held asks (page, nth ask for it): the background loop's page 2, the scroll's page 3, the pull's page 1.
         var held = new Dictionary<(int, int), ManualResetEventSlim> { [(2, 1)] = new(), [(3, 1)] = new(), [(1, 2)] = new() };
         var asks = new Dictionary<int, int>();
@@ -360,12 +364,7 @@ public class ProfileTests
             lock (asks) n = asks[page] = asks.GetValueOrDefault(page) + 1;
             if (held.TryGetValue((page, n), out var gate)) { asked.Release(); gate.Wait(10000); }
         };
-        app.Boot();
-        AppSession.SignIn(User, "pass1234");
-        AppSession.Expect("HomePage");
-        Phone.Tap("پروفایل");
-        Phone.Tap("تاریخچه خرید و تراکنش‌ها");
-        AppSession.Expect("\"2,100,000 ریال\"");
+        await OpenHistoryOfTopUpsAsync(app);
         Assert.True(asked.Wait(10000));
         Offline(() =>
         {
