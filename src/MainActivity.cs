@@ -263,9 +263,9 @@ public class MainActivity : MauiAppCompatActivity
         if (requestCode == OtpRequestCode && resultCode == Result.Ok)
         {
             // جستجوی ۴ رقم در پیامک پیدا شده
-            var customMsg = data.GetStringExtra(SmsRetriever.ExtraSmsMessage);
+            var smsMessage = data.GetStringExtra(SmsRetriever.ExtraSmsMessage);
             // Takes the first run of four digits; longer numbers yield their first four digits.
-            var match = Regex.Match(customMsg!, @"\d{4}");
+            var match = Regex.Match(smsMessage!, @"\d{4}");
 
             if (match.Success)
             {
