@@ -569,14 +569,13 @@ public sealed class LocalMediaProxyServer : IDisposable
             }
 
             // Обработка запроса в фоне, чтобы сразу принимать следующее подключение.
-            var accepted = context;
             // Each request runs on its own task, so a long-running body does not block accepting
             // the player's next range request.
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    await HandleRequestAsync(accepted, ct).ConfigureAwait(false);
+                    await HandleRequestAsync(context, ct).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -1100,8 +1099,7 @@ public sealed class LocalMediaProxyServer : IDisposable
     private void ReportCacheProgress()
     {
         var length = _contentLength > 0 ? _contentLength : 0L;
-        long cached;
-        cached = GetCachedByteCount();
+        var cached = GetCachedByteCount();
         // The encryption cursor counts only bytes read from cache, so this Max normally equals the
         // cached count; it keeps progress from going backwards.
         cached = Math.Max(cached, _encryptionCursor);
