@@ -437,7 +437,7 @@ public sealed partial class AndroidPlaybackWaveformProbe : IPlaybackWaveformProb
                 }
 
                 var outputIndex = codec.DequeueOutputBuffer(bufferInfo, CodecWaitUs);
-                if (outputIndex == (int)MediaCodec.InfoOutputFormatChanged)
+                if (outputIndex == MediaCodec.InfoOutputFormatChanged)
                 {
                     var newFormat = codec.OutputFormat;
                     if (newFormat is not null)
