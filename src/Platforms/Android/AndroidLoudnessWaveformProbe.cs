@@ -171,10 +171,9 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
 
         try
         {
-            var ct = cts.Token;
             // Cancellation completes the wait with false instead of throwing; the result then
             // comes from whatever envelope exists.
-            using var reg = ct.Register(() => firstReady.TrySetResult(false));
+            using var reg = cts.Token.Register(() => firstReady.TrySetResult(false));
             await firstReady.Task.ConfigureAwait(false);
             // A newer prepare or a Stop happened while waiting, so this call reports failure.
             if (version != _prepareVersion)
@@ -229,27 +228,27 @@ public sealed class AndroidLoudnessWaveformProbe : MobApp.Services.IPlaybackWave
         var raw = env[lo] + (env[hi] - env[lo]) * blend;
         var envPrev = _smoothedLoudness;
         var a = raw > envPrev ? AttackAlpha : ReleaseAlpha;
-        var env2 = envPrev + (raw - envPrev) * a;
+        var loudness = envPrev + (raw - envPrev) * a;
         // Below 0.008 the value is squared relative to the threshold (0.004 becomes 0.002), which
         // pushes near-silence toward zero.
-        if (env2 < 0.008f)
-            env2 *= env2 / 0.008f;
-        _smoothedLoudness = env2;
+        if (loudness < 0.008f)
+            loudness *= loudness / 0.008f;
+        _smoothedLoudness = loudness;
 
         var barsToProcess = Math.Min(levels.Length, _barCount);
         // Below the silence level every bar is zeroed, but true is still returned because the
         // position is covered.
-        if (env2 < SilenceUi)
+        if (loudness < SilenceUi)
         {
             for (var i = 0; i < barsToProcess; i++)
                 levels[i] = 0f;
             return true;
         }
 
-        var transientBias = env2;
+        var transientBias = loudness;
         for (var i = 0; i < barsToProcess; i++)
         {
-            var baseEnergy = env2 * _spatialGain[i];
+            var baseEnergy = loudness * _spatialGain[i];
             var variationAmp = _variationAmp[i];
             // Variation grows with loudness, so louder passages spread the bars further apart; the
             // result is clamped to the range 0 to 1.
