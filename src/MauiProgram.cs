@@ -43,11 +43,11 @@ namespace MobApp
                     MobApp.Platforms.Android.SliderHandlerExtensions.Configure();
 #endif
                 })
-                .ConfigureFonts(Fonts =>
+                .ConfigureFonts(fonts =>
                 {
-                    Fonts.AddFont("MaterialIcons-Regular.ttf", "GoogleMaterialFont");
-                    Fonts.AddFont("tabler-icons.ttf", "TablerIcons");
-                    Fonts.AddFont("tabler-icons-filled.ttf", "TablerIconsFilled");
+                    fonts.AddFont("MaterialIcons-Regular.ttf", "GoogleMaterialFont");
+                    fonts.AddFont("tabler-icons.ttf", "TablerIcons");
+                    fonts.AddFont("tabler-icons-filled.ttf", "TablerIconsFilled");
                 });
 #if ANDROID
             builder.ConfigureLifecycleEvents(events =>
