@@ -118,8 +118,7 @@ namespace MobApp
             containerBuilder.AddTransient<StorageManagementPage>();
             #endregion
 
-            var app = builder.Build();
-            return app;
+            return builder.Build();
         }
     }
 }
