@@ -482,8 +482,7 @@ namespace MobApp.Services
                     density = 2.5;
                 }
 
-                var density_dip = density;
-                var targetPx = targetSizeDip * density_dip;
+                var targetPx = targetSizeDip * density;
 
                 var maxSide = Math.Max(origInfo.Width, origInfo.Height);
                 // Worked example: a 2000x1500 file with a 160 dip target at density 2.5 gives
