@@ -121,9 +121,8 @@ namespace MobApp.Services
                 return;
             }
 
-            var now = DateTime.UtcNow;
             // Handlers get the UTC time of the failure.
-            NoInternet?.Invoke(now);
+            NoInternet?.Invoke(DateTime.UtcNow);
         }
     }
 }
