@@ -153,7 +153,7 @@ public class FileStorageService : IFileStorageService
     public async Task ReconcileManifestWithFilesystemAsync()
     {
         var userId = await GetCurrentUserIdAsync().ConfigureAwait(false);
-        var cache = await _jsonCacheService.LoadAsync<PurchasedProductsCache>("purchased_products").ConfigureAwait(false);
+        var cache = await _jsonCacheService.LoadAsync<PurchasedProductsCache>(OfflineCacheKeys.PurchasedProducts).ConfigureAwait(false);
         if (userId is not > 0 || cache is null || cache.UserId != userId)
             return;
 

@@ -15,8 +15,8 @@ public static class UserSessionCleanup
         var cache = App.Services?.GetService<IJsonCacheService>();
         if (cache is not null)
         {
-            await cache.DeleteAsync("purchased_products").ConfigureAwait(false);
-            await cache.DeleteAsync("branches_list").ConfigureAwait(false);
+            await cache.DeleteAsync(OfflineCacheKeys.PurchasedProducts).ConfigureAwait(false);
+            await cache.DeleteAsync(OfflineCacheKeys.Branches).ConfigureAwait(false);
         }
 
         BranchesLocalCache.Clear();
