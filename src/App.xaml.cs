@@ -449,7 +449,7 @@ public partial class App : Application
                     transitionBg = innerBg;
             }
 
-            var activeWindow = Application.Current.Windows.FirstOrDefault() as Window;
+            var activeWindow = Application.Current.Windows.FirstOrDefault();
             // The window's page is painted with the target page's colour, so a mismatched root
             // background is not visible while the new page fades in.
             if (activeWindow?.Page is Page wp
