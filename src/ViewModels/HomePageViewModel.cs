@@ -137,19 +137,18 @@ namespace MobApp.ViewModels
             if (e.PropertyName != nameof(ConnectivityStateService.IsOffline))
                 return;
 
-            // Despite its name, this is true when the service is now offline.
-            var goNowOnline = _connectivityState.IsOffline;
+            var isNowOffline = _connectivityState.IsOffline;
             // Going from offline to online clears the unavailable flags and reloads. Going from
             // online to offline marks only the sections not yet loaded, so shown content stays
             // visible.
-            if (_wasOffline && !goNowOnline)
+            if (_wasOffline && !isNowOffline)
             {
                 IsProductsUnavailable = false;
                 IsNewsUnavailable = false;
                 // LoadAsync is started on the main thread because it updates bound properties.
                 MainThread.BeginInvokeOnMainThread(() => _ = LoadAsync());
             }
-            else if (!_wasOffline && goNowOnline)
+            else if (!_wasOffline && isNowOffline)
             {
                 if (!IsProductsReady)
                     IsProductsUnavailable = true;
@@ -159,7 +158,7 @@ namespace MobApp.ViewModels
 
             // Store the current state so only real transitions act next time. Repeated identical
             // notifications do nothing.
-            _wasOffline = goNowOnline;
+            _wasOffline = isNowOffline;
         }
 
         public async Task LoadAsync()
