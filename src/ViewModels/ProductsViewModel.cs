@@ -985,9 +985,9 @@ namespace MobApp.ViewModels
 
                 // These tabs load quickly from local data, so the full-screen loader is suppressed
                 // to avoid a flash.
-                var shouldShowOverlay = mode is SortMode.Purchased or SortMode.Downloaded
+                var silentSwap = mode is SortMode.Purchased or SortMode.Downloaded
                     || (mode == SortMode.Newest && _productsCatalog.HasCachedItems);
-                _silentListSwap = shouldShowOverlay;
+                _silentListSwap = silentSwap;
                 try
                 {
                     await LoadProductsAsync(CancellationToken.None, versionAtStart);
