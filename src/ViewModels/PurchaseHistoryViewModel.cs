@@ -537,7 +537,7 @@ public class PurchaseHistoryViewModel : BindableObject
     {
         try
         {
-            var tasks = new List<(ProductsDto Product, Action<ImageSource?> Apply)>();
+            var pairs = new List<(ProductsDto Product, Action<ImageSource?> Apply)>();
             foreach (var item in items)
             {
                 if (item.Type != TransactionType.Purchase ||
@@ -554,20 +554,20 @@ public class PurchaseHistoryViewModel : BindableObject
 
                 // The lambda captures this item, so the image ends up on the matching row even if
                 // it arrives later.
-                tasks.Add((product, source => item.ThumbnailSource = source));
+                pairs.Add((product, source => item.ThumbnailSource = source));
             }
 
-            if (tasks.Count == 0)
+            if (pairs.Count == 0)
                 return;
 
-            foreach (var task in tasks)
+            foreach (var pair in pairs)
             {
-                var handler = ProductThumbnailHelper.WireThumbnailUpdates(task.Product, task.Apply);
+                var handler = ProductThumbnailHelper.WireThumbnailUpdates(pair.Product, pair.Apply);
                 // The handler is kept so ClearThumbnailBridges can unhook it on the next reload.
-                _thumbnailBridges.Add((task.Product, handler));
+                _thumbnailBridges.Add((pair.Product, handler));
             }
 
-            await ProductThumbnailHelper.ApplyThumbnailsAsync(_productImageCache, tasks);
+            await ProductThumbnailHelper.ApplyThumbnailsAsync(_productImageCache, pairs);
         }
         catch
         {
