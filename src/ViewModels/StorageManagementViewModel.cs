@@ -304,7 +304,7 @@ public class StorageManagementViewModel : BindableObject
         await ProductThumbnailHelper.PrepareThumbnailPathsAsync(
             _productImageCache,
             buildResult.ThumbnailPairs,
-            56,
+            ProductThumbnailHelper.ListThumbnailSizeDip,
             token).ConfigureAwait(false);
 
         if (IsLoadStale(loadGen, token))
@@ -391,7 +391,7 @@ public class StorageManagementViewModel : BindableObject
                     ProductThumbnailHelper.ScheduleThumbnailImages(
                         _productImageCache,
                         [pairs[index]],
-                        56);
+                        ProductThumbnailHelper.ListThumbnailSizeDip);
                 }).ConfigureAwait(false);
 
                 if (i + 1 < pairs.Count)
@@ -418,7 +418,7 @@ public class StorageManagementViewModel : BindableObject
             ProductThumbnailHelper.ScheduleThumbnailImages(
                 _productImageCache,
                 pairs,
-                56);
+                ProductThumbnailHelper.ListThumbnailSizeDip);
         }).ConfigureAwait(false);
     }
 
