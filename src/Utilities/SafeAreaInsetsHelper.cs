@@ -118,7 +118,7 @@ public static class SafeAreaInsetsHelper
 
         // Android 11 and below always prefer the resource height when it exists, ignoring the
         // reported value.
-        if ((int)Android.OS.Build.VERSION.SdkInt <= (int)Android.OS.BuildVersionCodes.R)
+        if (Android.OS.Build.VERSION.SdkInt <= Android.OS.BuildVersionCodes.R)
         {
             if (resourceTopDp > 0)
                 return resourceTopDp;
@@ -150,8 +150,7 @@ public static class SafeAreaInsetsHelper
         if (IsGestureNavigation(context))
         {
             // Gesture navigation keeps at most 24dp for the handle area.
-            var cappedGesture = Math.Min(reported, 24);
-            return cappedGesture;
+            return Math.Min(reported, 24);
         }
 
         if (navResourceDp <= 0)
@@ -161,7 +160,7 @@ public static class SafeAreaInsetsHelper
             return navResourceDp;
 
         // A report beyond the tolerance falls back to the resource height itself, not the cap.
-        var maxExtra = navResourceDp + ((int)Android.OS.Build.VERSION.SdkInt <= (int)Android.OS.BuildVersionCodes.R ? 4.0 : 8.0);
+        var maxExtra = navResourceDp + (Android.OS.Build.VERSION.SdkInt <= Android.OS.BuildVersionCodes.R ? 4.0 : 8.0);
         if (reported > maxExtra)
             return navResourceDp;
 
@@ -211,7 +210,7 @@ public static class SafeAreaInsetsHelper
 
             // На ColorOS 10/11 Shell уже сдвигает весь контент (merged padding).
             // Дополнительный inset для Grid-станиц приводит к сдвигу header/минуса вверх.
-            if (IsColorOsFamily() && (int)Android.OS.Build.VERSION.SdkInt <= (int)Android.OS.BuildVersionCodes.R)
+            if (IsColorOsFamily() && Android.OS.Build.VERSION.SdkInt <= Android.OS.BuildVersionCodes.R)
             {
                 topDp = 0;
                 bottomDp = 0;

@@ -17,7 +17,7 @@ public static class SystemBarsAppearanceHelper
 
         // Anything except an explicit Dark theme, including no application, counts as light.
         var lightTheme = Application.Current?.RequestedTheme != AppTheme.Dark;
-        var colorOsOld = IsColorOsFamily() && (int)Build.VERSION.SdkInt <= (int)BuildVersionCodes.R;
+        var colorOsOld = IsColorOsFamily() && Build.VERSION.SdkInt <= BuildVersionCodes.R;
 
         var controller = WindowCompat.GetInsetsController(window, decor);
         if (controller is not null)
@@ -36,13 +36,13 @@ public static class SystemBarsAppearanceHelper
         {
             // Alpha 179 of 255 is about 70% opacity over dark gray.
             window.SetNavigationBarColor(Android.Graphics.Color.Argb(179, 32, 32, 32));
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.Q)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                 window.NavigationBarContrastEnforced = false;
         }
         else
         {
             window.SetNavigationBarColor(Android.Graphics.Color.Transparent);
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.Q)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
                 window.NavigationBarContrastEnforced = false;
         }
     }
@@ -77,7 +77,7 @@ public static class SystemBarsAppearanceHelper
 
     private static void ApplyLegacySystemUiFlags(Android.Views.View decor, bool lightTheme, bool colorOsOld)
     {
-        if ((int)Build.VERSION.SdkInt < (int)BuildVersionCodes.M)
+        if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             return;
 
         try
@@ -93,7 +93,7 @@ public static class SystemBarsAppearanceHelper
                 flags &= ~SystemUiFlags.LightStatusBar;
 
             // The light navigation bar flag exists only from Android 8.0.
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 if (lightTheme && !colorOsOld)
                     flags |= SystemUiFlags.LightNavigationBar;
