@@ -181,7 +181,7 @@ public class MainTabsViewModel : INotifyPropertyChanged
     };
 
     public Brush InactiveBackground =>
-    (Brush)Colors.Transparent; 
+    Colors.Transparent; 
 
     public ICommand HomeTap { get; }
     public ICommand ProductsTap { get; }
