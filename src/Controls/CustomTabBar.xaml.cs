@@ -4,6 +4,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
 using Microsoft.Extensions.DependencyInjection;
+using MobApp.Models;
 using MobApp.Utilities;
 using System.ComponentModel;
 
@@ -179,10 +180,10 @@ public partial class CustomTabBar : ContentView
         var active = GetActiveColor();
         var inactive = GetInactiveColor();
 
-        SetIconGlyph(HomeIcon, vm.IsHomeActive, "\uEAC0", "𐇗");
-        SetIconGlyph(ProductsIcon, vm.IsProductsActive, "\uEA90", "\uD800\uDC3E");
-        SetIconGlyph(BranchesIcon, vm.IsBranchesActive, "\uEAE8", "\uF680");
-        SetIconGlyph(ProfileIcon, vm.IsProfileActive, "\uEB4D", "ﴙ");
+        SetIconGlyph(HomeIcon, vm.IsHomeActive, TablerIcon.Home, TablerIcon.HomeFilled);
+        SetIconGlyph(ProductsIcon, vm.IsProductsActive, TablerIcon.Disc, TablerIcon.DiscFilled);
+        SetIconGlyph(BranchesIcon, vm.IsBranchesActive, TablerIcon.MapPin, TablerIcon.MapPinFilled);
+        SetIconGlyph(ProfileIcon, vm.IsProfileActive, TablerIcon.User, TablerIcon.UserFilled);
 
         HomeLabel.FontFamily = vm.IsHomeActive ? "IRANSansBold-Edit" : "IRANSans-Edit";
         ProductsLabel.FontFamily = vm.IsProductsActive ? "IRANSansBold-Edit" : "IRANSans-Edit";
