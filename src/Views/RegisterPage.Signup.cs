@@ -41,7 +41,7 @@ public partial class RegisterPage : ContentPage
 
                 btnSelectLegion.Text = $"لژیون شماره {selected.LegionNumber}";
                 btnSelectLegion.BackgroundColor = LightColor;
-                btnSecondNext.BackgroundColor = Color1;
+                btnSecondNext.BackgroundColor = ActiveButtonColor;
                 btnSecondNext.TextColor = WhiteColor;
 
                 btnSecondNext.IsEnabled = true;
@@ -137,7 +137,7 @@ public partial class RegisterPage : ContentPage
         AnimateOnce(PhoneNumberEntry);
 
         btnSignup.IsEnabled = false;
-        btnSignup.BackgroundColor = Color3;
+        btnSignup.BackgroundColor = InactiveButtonColor;
         _validPhoneNumber = false;
     }
 
@@ -469,8 +469,8 @@ public partial class RegisterPage : ContentPage
     /// </summary>
     private void DeActiveSignupButton()
     {
-        btnSignup.BackgroundColor = Color3;
-        btnSignup.TextColor = Color4;
+        btnSignup.BackgroundColor = InactiveButtonColor;
+        btnSignup.TextColor = InactiveButtonTextColor;
         btnSignup.IsEnabled = false;
         _activeSignupEffect = false;
 
@@ -484,7 +484,7 @@ public partial class RegisterPage : ContentPage
     /// </summary>
     private void ActiveSignupButton()
     {
-        btnSignup.BackgroundColor = Color1;
+        btnSignup.BackgroundColor = ActiveButtonColor;
         btnSignup.TextColor = WhiteColor;
         btnSignup.IsEnabled = true;
 

@@ -28,10 +28,10 @@ public partial class RegisterPage : ContentPage
     Color selectedColor = Application.Current.RequestedTheme == AppTheme.Light ? Color.FromArgb("#FF5D189F") : (Color)Application.Current.Resources["Secondary"];
     Color deSelectColor = Color.FromArgb("#FFBBBBBB");
     Color WhiteColor = Color.FromArgb("#FFFFFFFF");
-    Color Color1 = Application.Current.RequestedTheme == AppTheme.Light ? (Color)Application.Current.Resources["Primary"] : (Color)Application.Current.Resources["Secondary"];
-    Color Color2 = Color.FromArgb("#FF333333");
-    Color Color3 = Application.Current.RequestedTheme == AppTheme.Light ? Color.FromArgb("#FFAAAAAA") : Color.FromArgb("#FF333333");
-    Color Color4 = Application.Current.RequestedTheme == AppTheme.Light ? Color.FromArgb("#FFFFFFFF") : Color.FromArgb("#FF666666");
+    Color ActiveButtonColor = Application.Current.RequestedTheme == AppTheme.Light ? (Color)Application.Current.Resources["Primary"] : (Color)Application.Current.Resources["Secondary"];
+    Color DeselectedTextColor = Color.FromArgb("#FF333333");
+    Color InactiveButtonColor = Application.Current.RequestedTheme == AppTheme.Light ? Color.FromArgb("#FFAAAAAA") : Color.FromArgb("#FF333333");
+    Color InactiveButtonTextColor = Application.Current.RequestedTheme == AppTheme.Light ? Color.FromArgb("#FFFFFFFF") : Color.FromArgb("#FF666666");
     Color StrokeColor = Application.Current.RequestedTheme == AppTheme.Light ? (Color)Application.Current.Resources["Gray100"] : (Color)Application.Current.Resources["Secondary"];
     Color PlaceholderColor = Color.FromArgb("FF888888");
     Color LightColor = Color.FromArgb("FF8A2BE2");
@@ -100,8 +100,8 @@ public partial class RegisterPage : ContentPage
         // enable the first step.
         var valid = NameEntry.Text?.Length >= 3;
         BtnFirstStep.IsEnabled = valid;
-        BtnFirstStep.BackgroundColor = valid ? Color1 : Color3;
-        BtnFirstStep.TextColor = valid ? WhiteColor : Color4;
+        BtnFirstStep.BackgroundColor = valid ? ActiveButtonColor : InactiveButtonColor;
+        BtnFirstStep.TextColor = valid ? WhiteColor : InactiveButtonTextColor;
 
         // فقط یک‌بار انیمیشن بزن
         if (valid && !_nameAnimatedOnce)
@@ -192,7 +192,7 @@ public partial class RegisterPage : ContentPage
         btnWithCongress.BackgroundColor = selectedColor;
         btnWithCongress.TextColor = WhiteColor;
         btnWithoutCongress.BackgroundColor = deSelectColor;
-        btnWithoutCongress.TextColor = Color2;
+        btnWithoutCongress.TextColor = DeselectedTextColor;
         // This flag is shared with the name step; clearing it here lets the next "without" choice
         // replay the activation animation on the second-step Next button.
         _nameAnimatedOnce = false;
@@ -201,8 +201,8 @@ public partial class RegisterPage : ContentPage
         // "with" path.
         if (!memberCode.Complete)
         {
-            btnSecondNext.BackgroundColor = Color3;
-            btnSecondNext.TextColor = Color4;
+            btnSecondNext.BackgroundColor = InactiveButtonColor;
+            btnSecondNext.TextColor = InactiveButtonTextColor;
             btnSecondNext.IsEnabled = false;
             BtnDeactiveAnimation(btnSecondBack, btnSecondNext);
 
@@ -228,10 +228,10 @@ public partial class RegisterPage : ContentPage
         btnWithoutCongress.BackgroundColor = selectedColor;
         btnWithoutCongress.TextColor = WhiteColor;
         btnWithCongress.BackgroundColor = deSelectColor;
-        btnWithCongress.TextColor = Color2;
+        btnWithCongress.TextColor = DeselectedTextColor;
 
         // 🔑 همیشه اینجا دکمه را فعال کن و رنگ بده
-        btnSecondNext.BackgroundColor = Color1;           // رنگ فعال
+        btnSecondNext.BackgroundColor = ActiveButtonColor;           // رنگ فعال
         btnSecondNext.TextColor = WhiteColor;             // متن سفید
         btnSecondNext.IsEnabled = true;
         // Animate only on the first activation; later taps while already active just repaint the
