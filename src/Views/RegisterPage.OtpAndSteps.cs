@@ -368,7 +368,7 @@ namespace MobApp.Views
 
             // The temporary entry needs a Layout root to attach to; if Content is not a Layout,
             // focus is attempted on an entry that was never added.
-            var layout = this.Content as Layout ?? ((ContentPage)this).Content as Layout;
+            var layout = this.Content as Layout;
             layout?.Children.Add(entry);
 
             // Moving focus to an invisible 1x1 entry and then unfocusing it makes the soft
