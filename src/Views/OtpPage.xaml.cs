@@ -154,8 +154,7 @@ public partial class OtpPage : ContentPage
         PhoneNumberLayout.IsVisible = false;
 
         NumberConfirm.Opacity = 0;
-        string PhoneNumberEntryText = PhoneNumberEntry.Text;
-        lblNumberConfirmation.Text = PhoneNumberEntryText.Insert(4, "-");
+        lblNumberConfirmation.Text = PhoneNumberEntry.Text.Insert(4, "-");
 
         NumberConfirm.IsVisible = true;
         await NumberConfirm.FadeTo(1, 250);
