@@ -113,14 +113,14 @@ public partial class RegisterPage : ContentPage
 #if ANDROID
             var activity = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
 
-            var cm = activity?
+            var imm = activity?
                 .GetSystemService(Android.Content.Context.InputMethodService)
                 as Android.Views.InputMethods.InputMethodManager;
 
             var token = activity?
                 .Window?.DecorView?.WindowToken;
 
-            cm?.HideSoftInputFromWindow(token, Android.Views.InputMethods.HideSoftInputFlags.None);
+            imm?.HideSoftInputFromWindow(token, Android.Views.InputMethods.HideSoftInputFlags.None);
 #endif
         }
         catch
