@@ -218,7 +218,7 @@ public partial class LoginPage : ContentPage
             lblRegister.IsEnabled = true;
         }
     }
-    private void OnPtpTapped(object sender, TappedEventArgs e)
+    private void OnOtpTapped(object sender, TappedEventArgs e)
     {
         if (!lblOtp.IsEnabled) return;
         try
