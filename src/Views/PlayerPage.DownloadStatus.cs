@@ -162,7 +162,7 @@ public partial class PlayerPage : BannerContentPage
             return;
 
         _initialLoadingWaveTimer = Dispatcher.CreateTimer();
-        _initialLoadingWaveTimer.Interval = TimeSpan.FromMilliseconds(40);
+        _initialLoadingWaveTimer.Interval = TimeSpan.FromMilliseconds(InitialLoadingWaveIntervalMs);
         _initialLoadingWaveTimer.Tick += OnInitialLoadingWaveTick;
         _initialLoadingWaveTimer.Start();
     }
@@ -285,7 +285,7 @@ public partial class PlayerPage : BannerContentPage
             _downloadRateSamples.Enqueue((now, downloadedBytes));
             // Samples older than 3 seconds are dropped, so the rate is measured over a sliding
             // window of at most about 3 s ending at this callback.
-            while (_downloadRateSamples.Count > 0 && (now - _downloadRateSamples.Peek().UtcTime).TotalMilliseconds > 3000)
+            while (_downloadRateSamples.Count > 0 && (now - _downloadRateSamples.Peek().UtcTime).TotalMilliseconds > DownloadRateWindowMs)
                 _downloadRateSamples.Dequeue();
 
             if (_downloadRateSamples.Count < 2)
@@ -302,7 +302,7 @@ public partial class PlayerPage : BannerContentPage
             var bytesPerSecond = byteDelta / elapsedSec;
             // 56,320 bytes per second is 55 × 1024. For example, 100,000 bytes gained over 2 s
             // gives 50,000 B/s, which counts as low.
-            var isLow = bytesPerSecond < 56_320;
+            var isLow = bytesPerSecond < SlowDownloadThresholdBytesPerSecond;
 
             if (isLow)
             {
@@ -310,7 +310,7 @@ public partial class PlayerPage : BannerContentPage
                 // Slowness must persist for 2.5 s before it is reported, and only once per slow
                 // stretch; a single fast sample clears both the start time and the flag, so the
                 // next slow stretch has to wait the full 2.5 s again.
-                if ((now - _slowDownloadSinceUtc.Value).TotalMilliseconds >= 2500 && !_downloadMarkedSlow)
+                if ((now - _slowDownloadSinceUtc.Value).TotalMilliseconds >= SlowDownloadSustainMs && !_downloadMarkedSlow)
                 {
                     _downloadMarkedSlow = true;
                     shouldNotify = true;
@@ -777,7 +777,7 @@ public partial class PlayerPage : BannerContentPage
         // If no activity was ever recorded, the stall is treated as having lasted 12 s, which
         // passes the 2.5 s threshold immediately.
         var elapsedMs = lastTicks <= 0
-            ? 12_000L
+            ? DownloadStallAbortMs
             : (DateTime.UtcNow.Ticks - lastTicks) / TimeSpan.TicksPerMillisecond;
 
         if (elapsedMs < 2_500L)

@@ -183,7 +183,7 @@ namespace MobApp.Views
         {
             // Retries up to 40 times, AutoStartRetryDelay apart, because Play can be ignored
             // before the media is ready; the loop ends as soon as the state reads Playing.
-            for (var attempt = 0; attempt < 40; attempt++)
+            for (var attempt = 0; attempt < MaxAutoStartAttempts; attempt++)
             {
                 if (cancellationToken.IsCancellationRequested || _isDisappearing)
                 {
@@ -256,7 +256,7 @@ namespace MobApp.Views
                 // one second away from the saved one, so the jump to the saved position is not
                 // heard mid-play.
                 var savedDiffersFromCurrent =
-                    Math.Abs(AudioPlayer.Position.TotalSeconds - _pendingRestoreSeconds) > 1;
+                    Math.Abs(AudioPlayer.Position.TotalSeconds - _pendingRestoreSeconds) > PositionMatchToleranceSeconds;
                 if (AudioPlayer.CurrentState == MediaElementState.Playing && savedDiffersFromCurrent)
                 {
                     AudioPlayer.Pause();
@@ -343,7 +343,7 @@ namespace MobApp.Views
 
             // Within one second of the target the seek is skipped, for example saved 120.4 s with
             // the player at 120.0 s.
-            if (Math.Abs(AudioPlayer.Position.TotalSeconds - positionSeconds) <= 1.0)
+            if (Math.Abs(AudioPlayer.Position.TotalSeconds - positionSeconds) <= PositionMatchToleranceSeconds)
             {
                 _savedPositionApplied = true;
                 return true;
@@ -865,7 +865,7 @@ namespace MobApp.Views
                 _keepScreenOnIdleTimer = Dispatcher.CreateTimer();
                 // The screen stays awake for 120 s after the last interaction; each new
                 // interaction restarts this one-shot timer.
-                _keepScreenOnIdleTimer.Interval = TimeSpan.FromMilliseconds(120000);
+                _keepScreenOnIdleTimer.Interval = TimeSpan.FromMilliseconds(KeepScreenOnIdleMs);
                 _keepScreenOnIdleTimer.IsRepeating = false;
                 _keepScreenOnIdleTimer.Tick += OnKeepScreenOnIdleTimerTick;
             }
@@ -954,7 +954,7 @@ namespace MobApp.Views
             }
 
             _positionUiTimer = Dispatcher.CreateTimer();
-            _positionUiTimer.Interval = TimeSpan.FromMilliseconds(200);
+            _positionUiTimer.Interval = TimeSpan.FromMilliseconds(PositionUiIntervalMs);
             _positionUiTimer.Tick += OnPositionUiTimerTick;
             _positionUiTimer.Start();
         }

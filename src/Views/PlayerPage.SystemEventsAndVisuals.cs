@@ -527,7 +527,7 @@ namespace MobApp.Views
 			var toDegrees = fromDegrees + 360d;
 			// One full turn takes 35.7 seconds; each turn starts the next one from its completion
 			// callback.
-			var durationMs = (uint)Math.Max(1d, 35700d);
+			var durationMs = (uint)Math.Max(1d, CoverRotationSeconds * 1000d);
 
 			new Animation(value =>
 			{
