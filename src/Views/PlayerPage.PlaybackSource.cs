@@ -40,64 +40,64 @@ public partial class PlayerPage : BannerContentPage
             {
                 UpsertPlayerProductMetadataAsync();
 
-                var _services = Microsoft.Maui.Controls.Application.Current.Handler.MauiContext.Services;
-                ApiService _apiService = _services.GetRequiredService<ApiService>();
-                var _configService = _services.GetRequiredService<ConfigService>();
+                var services = Microsoft.Maui.Controls.Application.Current.Handler.MauiContext.Services;
+                ApiService apiService = services.GetRequiredService<ApiService>();
+                var configService = services.GetRequiredService<ConfigService>();
 
-                var _fileInfoTask = _apiService.GetJsonAsync($"api/Products/{_productId}/fileinfo", false, default(CancellationToken), ApiService.ApiAuthMode.Authorized);
-                var _streamTokenTask = _apiService.GetJsonAsync($"api/Products/{_productId}/stream-token", false, default(CancellationToken), ApiService.ApiAuthMode.Authorized);
+                var fileInfoTask = apiService.GetJsonAsync($"api/Products/{_productId}/fileinfo", false, default(CancellationToken), ApiService.ApiAuthMode.Authorized);
+                var streamTokenTask = apiService.GetJsonAsync($"api/Products/{_productId}/stream-token", false, default(CancellationToken), ApiService.ApiAuthMode.Authorized);
 
                 // Both requests run at the same time. The awaits below only read results that are
                 // already complete. A fault in either request surfaces here and reaches the catch
                 // below.
-                var _apiResults = await Task.WhenAll(_fileInfoTask, _streamTokenTask);
-                var _fileInfoJson = await _fileInfoTask;
-                var _tokenJson = await _streamTokenTask;
+                var apiResults = await Task.WhenAll(fileInfoTask, streamTokenTask);
+                var fileInfoJson = await fileInfoTask;
+                var tokenJson = await streamTokenTask;
 
-                if (string.IsNullOrWhiteSpace(_fileInfoJson) || string.IsNullOrWhiteSpace(_tokenJson))
+                if (string.IsNullOrWhiteSpace(fileInfoJson) || string.IsNullOrWhiteSpace(tokenJson))
                 {
                     await HandleMediaFailureAsync();
                 }
                 else
                 {
-                    var _fileRoot = JsonSerializer.Deserialize<ProductFileRoot>(_fileInfoJson);
-                    var _file = _fileRoot?.Files?.FirstOrDefault();
+                    var fileRoot = JsonSerializer.Deserialize<ProductFileRoot>(fileInfoJson);
+                    var file = fileRoot?.Files?.FirstOrDefault();
 
-                    if (_file == null)
+                    if (file == null)
                     {
                         await MainThread.InvokeOnMainThreadAsync(HideInitialLoadingImmediate);
                         await HandleMediaFailureAsync();
                         return;
                     }
 
-                    var _tokenResult = JsonSerializer.Deserialize<StreamTokenResponse>(_tokenJson);
+                    var tokenResult = JsonSerializer.Deserialize<StreamTokenResponse>(tokenJson);
 
-                    if (_tokenResult?.Token == null)
+                    if (tokenResult?.Token == null)
                     {
                         throw new Exception("Failed to obtain stream token");
                     }
 
-                    var _apiBaseUrl = _configService.CurrentApiBaseUrl.TrimEnd('/');
-                    var _fileName = _file.FileName;
-                    var _apiSize = _file.Size;
+                    var apiBaseUrl = configService.CurrentApiBaseUrl.TrimEnd('/');
+                    var fileName = file.FileName;
+                    var apiSize = file.Size;
 
                     // A size of zero or less is stored as 0, meaning unknown, and that skips the
                     // storage check below.
-                    _totalFileSize = _apiSize > 0 ? _apiSize : 0;
+                    _totalFileSize = apiSize > 0 ? apiSize : 0;
                     _downloadedBytes = 0;
 
                     if (_totalFileSize > 0)
                     {
-                        var _availableSpace = GetAvailableFreeSpace();
+                        var availableSpace = GetAvailableFreeSpace();
                         // A free-space reading of zero or less counts as unknown and does not
                         // block streaming. Only a known shortfall stops here. Example: 300 MB
                         // required and 120 MB free shows the alert and returns.
-                        if (_availableSpace > 0 && _availableSpace < _totalFileSize)
+                        if (availableSpace > 0 && availableSpace < _totalFileSize)
                         {
                             await MainThread.InvokeOnMainThreadAsync(HideInitialLoadingImmediate);
                             await MainThread.InvokeOnMainThreadAsync(async () =>
                                 await DisplayAlertAsync("Error",
-                                    $"Insufficient storage. Required: {_totalFileSize / (1024 * 1024)} MB, Available: {_availableSpace / (1024 * 1024)} MB",
+                                    $"Insufficient storage. Required: {_totalFileSize / (1024 * 1024)} MB, Available: {availableSpace / (1024 * 1024)} MB",
                                     "OK"));
                             return;
                         }
@@ -105,19 +105,19 @@ public partial class PlayerPage : BannerContentPage
 
                     // The file name and token are escaped so reserved characters cannot break the
                     // path or the query string.
-                    var _mediaUri = $"{_apiBaseUrl}/api/products/stream/{Uri.EscapeDataString(_fileName)}?token={Uri.EscapeDataString(_tokenResult.Token)}";
+                    var mediaUri = $"{apiBaseUrl}/api/products/stream/{Uri.EscapeDataString(fileName)}?token={Uri.EscapeDataString(tokenResult.Token)}";
 
                     _fileStorageService.SaveLastPlayedProduct(_productId);
 
-                    var _localPlaybackUrl = await StartLocalMediaProxyAsync(_mediaUri, _apiSize);
+                    var localPlaybackUrl = await StartLocalMediaProxyAsync(mediaUri, apiSize);
 
                     // This is read after the proxy has started. It stays null if no proxy exists.
                     _playbackAudioPath = _localMediaProxy?.CacheFilePath;
 
-                    var _source = new UriMediaSource { Uri = new Uri(_localPlaybackUrl) };
+                    var source = new UriMediaSource { Uri = new Uri(localPlaybackUrl) };
                     await MainThread.InvokeOnMainThreadAsync(() =>
                     {
-                        AudioPlayer.Source = _source;
+                        AudioPlayer.Source = source;
                         RequestAutoStartPlayback(refreshPosition: false);
                     });
                 }
@@ -159,38 +159,38 @@ internal sealed class InitialLoadingWaveDrawable : IDrawable
             return;
         }
 
-        float _baseY = dirtyRect.Height * 0.5f;
+        float baseY = dirtyRect.Height * 0.5f;
         // The amplitude is capped at 2.2. A 4-high view gets 1.68, and anything taller than about
         // 5.2 gets 2.2.
-        float _amplitude = Math.Min(dirtyRect.Height * 0.42f, 2.2f);
+        float amplitude = Math.Min(dirtyRect.Height * 0.42f, 2.2f);
         // This aims for about seven cycles across the width, with a wavelength of at least 16. A
         // 70-wide view gets 16, and a 350-wide view gets 50.
-        float _waveLength = Math.Max(16f, dirtyRect.Width / 7f);
-        var _path = new Microsoft.Maui.Graphics.PathF();
-        bool _started = false;
+        float waveLength = Math.Max(16f, dirtyRect.Width / 7f);
+        var path = new Microsoft.Maui.Graphics.PathF();
+        bool started = false;
         // Points are sampled every 1.5 units, so the last point can fall short of the right edge
         // by less than one step.
-        const float _step = 1.5f;
+        const float step = 1.5f;
 
-        for (float _x = 0f; _x <= dirtyRect.Width; _x += _step)
+        for (float x = 0f; x <= dirtyRect.Width; x += step)
         {
             // Phase shifts the wave sideways, so advancing it between redraws animates the wave.
-            float _y = _baseY + MathF.Sin(_x / _waveLength * MathF.PI * 2f + Phase) * _amplitude;
+            float y = baseY + MathF.Sin(x / waveLength * MathF.PI * 2f + Phase) * amplitude;
 
-            if (!_started)
+            if (!started)
             {
-                _path.MoveTo(_x, _y);
-                _started = true;
+                path.MoveTo(x, y);
+                started = true;
             }
             else
             {
-                _path.LineTo(_x, _y);
+                path.LineTo(x, y);
             }
         }
 
         canvas.StrokeColor = WaveColor;
         canvas.StrokeSize = StrokeSize;
         canvas.StrokeLineCap = Microsoft.Maui.Graphics.LineCap.Round;
-        canvas.DrawPath(_path);
+        canvas.DrawPath(path);
     }
 }
