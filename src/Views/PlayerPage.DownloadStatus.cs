@@ -26,7 +26,7 @@ public partial class PlayerPage : BannerContentPage
         // shown. This also guards against dividing by zero.
         var rawProgress = total <= 0
             ? "در حال ذخیره روی حافظه..."
-            : $"در حال ذخیره روی حافظه {(int)Math.Clamp(downloaded * 100L / total, 0L, 100L)}٪";
+            : $"در حال ذخیره روی حافظه {Math.Clamp(downloaded * 100L / total, 0L, 100L)}٪";
 
         MainThread.BeginInvokeOnMainThread(async () =>
         {

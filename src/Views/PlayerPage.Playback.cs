@@ -477,8 +477,7 @@ namespace MobApp.Views
         private void SetPlayIcon(bool isPlaying)
         {
             // Material Symbols: play_arrow = U+E037, pause = U+E034
-            var icon = isPlaying ? "\uE034" : "\uE037";
-            BtnPlayPause.Text = icon;
+            BtnPlayPause.Text = isPlaying ? "\uE034" : "\uE037";
         }
 
         private void OnSeekMinus10Clicked(object? sender, EventArgs e) => Seek(-10);
@@ -651,8 +650,7 @@ namespace MobApp.Views
 
                     if (AudioPlayer.Duration > TimeSpan.Zero)
                     {
-                        var durationText = FormatTime(AudioPlayer.Duration);
-                        LblDuration.Text = durationText;
+                        LblDuration.Text = FormatTime(AudioPlayer.Duration);
                         _notificationService?.UpdatePosition(AudioPlayer.Position, AudioPlayer.Duration);
                     }
 

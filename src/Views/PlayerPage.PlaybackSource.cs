@@ -50,7 +50,7 @@ public partial class PlayerPage : BannerContentPage
                 // Both requests run at the same time. The awaits below only read results that are
                 // already complete. A fault in either request surfaces here and reaches the catch
                 // below.
-                var apiResults = await Task.WhenAll(fileInfoTask, streamTokenTask);
+                await Task.WhenAll(fileInfoTask, streamTokenTask);
                 var fileInfoJson = await fileInfoTask;
                 var tokenJson = await streamTokenTask;
 

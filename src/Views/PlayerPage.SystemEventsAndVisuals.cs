@@ -457,7 +457,7 @@ namespace MobApp.Views
 				if (maxSizePixels.HasValue && maxSizePixels.Value > 0)
 					target = Math.Min(target, maxSizePixels.Value);
 
-				var ratio = (double)Math.Max(info.Width, info.Height) / target;
+				var ratio = Math.Max(info.Width, info.Height) / target;
 				var sampleSize = 1;
 				// The sample size is the largest power of two not above the ratio. For example, a
 				// 3000 px image with a 700 px target gives ratio 4.28 and sample size 4, which
