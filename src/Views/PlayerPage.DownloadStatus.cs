@@ -24,7 +24,7 @@ public partial class PlayerPage : BannerContentPage
 
         // A total of zero or less means the size is unknown, so a text without a percentage is
         // shown. This also guards against dividing by zero.
-        var rawProgress = total <= 0
+        var progressText = total <= 0
             ? "در حال ذخیره روی حافظه..."
             : $"در حال ذخیره روی حافظه {Math.Clamp(downloaded * 100L / total, 0L, 100L)}٪";
 
@@ -38,7 +38,7 @@ public partial class PlayerPage : BannerContentPage
 
             var displayAccent = GetEffectiveAccentColor(ResolveDominantColor());
             ApplySavingBadgeColors(displayAccent);
-            SavingBadgeLabel.Text = rawProgress;
+            SavingBadgeLabel.Text = progressText;
 
             // While a poor-connection or media-error badge owns the status area, only the text is
             // updated and the badge is marked as shown. HidePoorConnectionBadgeAsync then knows to

@@ -560,8 +560,8 @@ namespace MobApp.Views
             var isDark = Application.Current?.RequestedTheme == AppTheme.Dark;
             var pageBg = PageLayoutHelper.GetThemePageBackground();
             var inactiveFill = Colors.Transparent;
-            var tabTextInactive = isDark ? Color.FromArgb("#E1E1E1") : Color.FromArgb("#404040");
-            var tabTextActiveFill = pageBg;
+            var inactiveLabel = isDark ? Color.FromArgb("#E1E1E1") : Color.FromArgb("#404040");
+            var activeFill = pageBg;
             var activeLabel = isDark ? Colors.White : _speedAccentColor;
 
             foreach (var child in bar.Children)
@@ -579,8 +579,8 @@ namespace MobApp.Views
                 // the stored speed exactly.
                 var active = Math.Abs(speed - _playbackSpeed) < 0.001;
 
-                chip.BackgroundColor = active ? tabTextActiveFill : inactiveFill;
-                label.TextColor = active ? activeLabel : tabTextInactive;
+                chip.BackgroundColor = active ? activeFill : inactiveFill;
+                label.TextColor = active ? activeLabel : inactiveLabel;
                 label.Opacity = active ? 1.0 : 0.9;
                 label.Scale = active ? 1.02 : 1.0;
             }

@@ -282,7 +282,7 @@ namespace MobApp.Views
 			var layerEndRatio = GetCoverLayerEndRatio();
 			// The gradient reaches the solid page colour before the cover layer ends. For example,
 			// with ratio 0.5 in the light theme the stop is min(0.58, 0.46) = 0.46.
-			var stop45Ratio = isDark ? Math.Min(0.46f, layerEndRatio * 0.88f) : Math.Min(0.58f, layerEndRatio * 0.92f);
+			var solidStopRatio = isDark ? Math.Min(0.46f, layerEndRatio * 0.88f) : Math.Min(0.58f, layerEndRatio * 0.92f);
 
 			var stops = new GradientStopCollection
 			{
@@ -290,7 +290,7 @@ namespace MobApp.Views
 				new GradientStop(
 					PlayerColorHelper.Blend(gradientTint, fadeTarget, isDark ? 0.62f : 0.45f).WithAlpha(isDark ? 0.22f : 0.35f),
 					isDark ? 0.28f : 0.38f),
-				new GradientStop(fadeTarget, stop45Ratio),
+				new GradientStop(fadeTarget, solidStopRatio),
 				new GradientStop(fadeTarget, 1f)
 			};
 
