@@ -183,7 +183,7 @@ namespace MobApp.Views
         {
             // Retries up to 40 times, AutoStartRetryDelay apart, because Play can be ignored
             // before the media is ready; the loop ends as soon as the state reads Playing.
-            for (var attempt = 0; attempt < 40; attempt++)
+            for (var attempt = 0; attempt < MaxAutoStartAttempts; attempt++)
             {
                 if (cancellationToken.IsCancellationRequested || _isDisappearing)
                 {
@@ -256,7 +256,7 @@ namespace MobApp.Views
                 // one second away from the saved one, so the jump to the saved position is not
                 // heard mid-play.
                 var savedDiffersFromCurrent =
-                    Math.Abs(AudioPlayer.Position.TotalSeconds - _pendingRestoreSeconds) > 1;
+                    Math.Abs(AudioPlayer.Position.TotalSeconds - _pendingRestoreSeconds) > PositionMatchToleranceSeconds;
                 if (AudioPlayer.CurrentState == MediaElementState.Playing && savedDiffersFromCurrent)
                 {
                     AudioPlayer.Pause();
@@ -343,7 +343,7 @@ namespace MobApp.Views
 
             // Within one second of the target the seek is skipped, for example saved 120.4 s with
             // the player at 120.0 s.
-            if (Math.Abs(AudioPlayer.Position.TotalSeconds - positionSeconds) <= 1.0)
+            if (Math.Abs(AudioPlayer.Position.TotalSeconds - positionSeconds) <= PositionMatchToleranceSeconds)
             {
                 _savedPositionApplied = true;
                 return true;
@@ -477,8 +477,7 @@ namespace MobApp.Views
         private void SetPlayIcon(bool isPlaying)
         {
             // Material Symbols: play_arrow = U+E037, pause = U+E034
-            var icon = isPlaying ? "\uE034" : "\uE037";
-            BtnPlayPause.Text = icon;
+            BtnPlayPause.Text = isPlaying ? "\uE034" : "\uE037";
         }
 
         private void OnSeekMinus10Clicked(object? sender, EventArgs e) => Seek(-10);
@@ -561,8 +560,8 @@ namespace MobApp.Views
             var isDark = Application.Current?.RequestedTheme == AppTheme.Dark;
             var pageBg = PageLayoutHelper.GetThemePageBackground();
             var inactiveFill = Colors.Transparent;
-            var tabTextInactive = isDark ? Color.FromArgb("#E1E1E1") : Color.FromArgb("#404040");
-            var tabTextActiveFill = pageBg;
+            var inactiveLabel = isDark ? Color.FromArgb("#E1E1E1") : Color.FromArgb("#404040");
+            var activeFill = pageBg;
             var activeLabel = isDark ? Colors.White : _speedAccentColor;
 
             foreach (var child in bar.Children)
@@ -580,8 +579,8 @@ namespace MobApp.Views
                 // the stored speed exactly.
                 var active = Math.Abs(speed - _playbackSpeed) < 0.001;
 
-                chip.BackgroundColor = active ? tabTextActiveFill : inactiveFill;
-                label.TextColor = active ? activeLabel : tabTextInactive;
+                chip.BackgroundColor = active ? activeFill : inactiveFill;
+                label.TextColor = active ? activeLabel : inactiveLabel;
                 label.Opacity = active ? 1.0 : 0.9;
                 label.Scale = active ? 1.02 : 1.0;
             }
@@ -651,8 +650,7 @@ namespace MobApp.Views
 
                     if (AudioPlayer.Duration > TimeSpan.Zero)
                     {
-                        var durationText = FormatTime(AudioPlayer.Duration);
-                        LblDuration.Text = durationText;
+                        LblDuration.Text = FormatTime(AudioPlayer.Duration);
                         _notificationService?.UpdatePosition(AudioPlayer.Position, AudioPlayer.Duration);
                     }
 
@@ -865,7 +863,7 @@ namespace MobApp.Views
                 _keepScreenOnIdleTimer = Dispatcher.CreateTimer();
                 // The screen stays awake for 120 s after the last interaction; each new
                 // interaction restarts this one-shot timer.
-                _keepScreenOnIdleTimer.Interval = TimeSpan.FromMilliseconds(120000);
+                _keepScreenOnIdleTimer.Interval = TimeSpan.FromMilliseconds(KeepScreenOnIdleMs);
                 _keepScreenOnIdleTimer.IsRepeating = false;
                 _keepScreenOnIdleTimer.Tick += OnKeepScreenOnIdleTimerTick;
             }
@@ -954,7 +952,7 @@ namespace MobApp.Views
             }
 
             _positionUiTimer = Dispatcher.CreateTimer();
-            _positionUiTimer.Interval = TimeSpan.FromMilliseconds(200);
+            _positionUiTimer.Interval = TimeSpan.FromMilliseconds(PositionUiIntervalMs);
             _positionUiTimer.Tick += OnPositionUiTimerTick;
             _positionUiTimer.Start();
         }

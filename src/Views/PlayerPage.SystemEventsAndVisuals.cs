@@ -282,7 +282,7 @@ namespace MobApp.Views
 			var layerEndRatio = GetCoverLayerEndRatio();
 			// The gradient reaches the solid page colour before the cover layer ends. For example,
 			// with ratio 0.5 in the light theme the stop is min(0.58, 0.46) = 0.46.
-			var stop45Ratio = isDark ? Math.Min(0.46f, layerEndRatio * 0.88f) : Math.Min(0.58f, layerEndRatio * 0.92f);
+			var solidStopRatio = isDark ? Math.Min(0.46f, layerEndRatio * 0.88f) : Math.Min(0.58f, layerEndRatio * 0.92f);
 
 			var stops = new GradientStopCollection
 			{
@@ -290,7 +290,7 @@ namespace MobApp.Views
 				new GradientStop(
 					PlayerColorHelper.Blend(gradientTint, fadeTarget, isDark ? 0.62f : 0.45f).WithAlpha(isDark ? 0.22f : 0.35f),
 					isDark ? 0.28f : 0.38f),
-				new GradientStop(fadeTarget, stop45Ratio),
+				new GradientStop(fadeTarget, solidStopRatio),
 				new GradientStop(fadeTarget, 1f)
 			};
 
@@ -457,7 +457,7 @@ namespace MobApp.Views
 				if (maxSizePixels.HasValue && maxSizePixels.Value > 0)
 					target = Math.Min(target, maxSizePixels.Value);
 
-				var ratio = (double)Math.Max(info.Width, info.Height) / target;
+				var ratio = Math.Max(info.Width, info.Height) / target;
 				var sampleSize = 1;
 				// The sample size is the largest power of two not above the ratio. For example, a
 				// 3000 px image with a 700 px target gives ratio 4.28 and sample size 4, which
@@ -527,7 +527,7 @@ namespace MobApp.Views
 			var toDegrees = fromDegrees + 360d;
 			// One full turn takes 35.7 seconds; each turn starts the next one from its completion
 			// callback.
-			var durationMs = (uint)Math.Max(1d, 35700d);
+			var durationMs = (uint)Math.Max(1d, CoverRotationSeconds * 1000d);
 
 			new Animation(value =>
 			{
