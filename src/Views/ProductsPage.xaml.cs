@@ -10,7 +10,7 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Shared.Products;
-using DorroRiaProductsSortMode = MobApp.ViewModels.ProductsViewModel.SortMode;
+using ProductsSortMode = MobApp.ViewModels.ProductsViewModel.SortMode;
 
 namespace MobApp.Views;
 public partial class ProductsPage : BannerContentPage
@@ -30,7 +30,7 @@ public partial class ProductsPage : BannerContentPage
     private CollectionView? _activeProductsView;
     private bool _themeHooked;
     private ProductsViewModel.SortMode _detachedSort;
-    private readonly HashSet<DorroRiaProductsSortMode> _boundSorts = new();
+    private readonly HashSet<ProductsSortMode> _boundSorts = new();
 
     public ProductsPage(
         ProductsViewModel viewModel,
@@ -50,7 +50,7 @@ public partial class ProductsPage : BannerContentPage
         HookThemeChanged();
     }
 
-    private void OnAfterSortCollectionMutated(DorroRiaProductsSortMode mode)
+    private void OnAfterSortCollectionMutated(ProductsSortMode mode)
     {
         try
         {
@@ -70,7 +70,7 @@ public partial class ProductsPage : BannerContentPage
         }
     }
 
-    private void OnBeforeSortCollectionReset(DorroRiaProductsSortMode mode)
+    private void OnBeforeSortCollectionReset(ProductsSortMode mode)
     {
         try
         {
@@ -301,21 +301,21 @@ public partial class ProductsPage : BannerContentPage
         yield return DownloadedGridView;
     }
 
-    private (CollectionView List, CollectionView Grid) ViewsForSort(DorroRiaProductsSortMode mode) =>
+    private (CollectionView List, CollectionView Grid) ViewsForSort(ProductsSortMode mode) =>
         mode switch
         {
-            DorroRiaProductsSortMode.Purchased => (PurchasedListView, PurchasedGridView),
-            DorroRiaProductsSortMode.Downloaded => (DownloadedListView, DownloadedGridView),
+            ProductsSortMode.Purchased => (PurchasedListView, PurchasedGridView),
+            ProductsSortMode.Downloaded => (DownloadedListView, DownloadedGridView),
             _ => (NewestListView, NewestGridView)
         };
 
     private static ObservableCollection<ProductsDto> CollectionForSort(
         ProductsViewModel vm,
-        DorroRiaProductsSortMode mode) =>
+        ProductsSortMode mode) =>
         mode switch
         {
-            DorroRiaProductsSortMode.Purchased => vm.PurchasedProducts,
-            DorroRiaProductsSortMode.Downloaded => vm.DownloadedProducts,
+            ProductsSortMode.Purchased => vm.PurchasedProducts,
+            ProductsSortMode.Downloaded => vm.DownloadedProducts,
             _ => vm.NewestProducts
         };
 
@@ -329,7 +329,7 @@ public partial class ProductsPage : BannerContentPage
         {
             bool grid = BindingContext is ProductsViewModel vm && vm.IsGridView;
             var pair = ViewsForSort(
-                BindingContext is ProductsViewModel vm2 ? vm2.CurrentSort : DorroRiaProductsSortMode.Newest);
+                BindingContext is ProductsViewModel vm2 ? vm2.CurrentSort : ProductsSortMode.Newest);
             _activeProductsView = grid ? pair.Grid : pair.List;
 
             foreach (CollectionView cv in AllProductViews())
@@ -360,7 +360,7 @@ public partial class ProductsPage : BannerContentPage
                 _itemsSourceDetachedForReload = true;
                 _detachedSort = BindingContext is ProductsViewModel vm3
                     ? vm3.CurrentSort
-                    : DorroRiaProductsSortMode.Newest;
+                    : ProductsSortMode.Newest;
             }
         }
         catch
@@ -375,7 +375,7 @@ public partial class ProductsPage : BannerContentPage
             item.EnsureCardPresentation();
     }
 
-    private void DetachSortItemsSource(DorroRiaProductsSortMode mode)
+    private void DetachSortItemsSource(ProductsSortMode mode)
     {
         try
         {
@@ -408,7 +408,7 @@ public partial class ProductsPage : BannerContentPage
         }
     }
 
-    private void EnsureSortBoundIfReady(ProductsViewModel vm, DorroRiaProductsSortMode mode)
+    private void EnsureSortBoundIfReady(ProductsViewModel vm, ProductsSortMode mode)
     {
         try
         {
@@ -443,7 +443,7 @@ public partial class ProductsPage : BannerContentPage
 
     private void ScheduleImagesForSort(
         ProductsViewModel vm,
-        DorroRiaProductsSortMode mode,
+        ProductsSortMode mode,
         bool schedulePrewarm = true)
     {
         try
@@ -478,7 +478,7 @@ public partial class ProductsPage : BannerContentPage
 
     private async Task ScheduleMissingImagesAfterSortSettleAsync(
         ProductsViewModel vm,
-        DorroRiaProductsSortMode mode)
+        ProductsSortMode mode)
     {
         try
         {
@@ -504,14 +504,14 @@ public partial class ProductsPage : BannerContentPage
         if (_primaryBindInFlight || _itemsSourceDetachedForReload)
             return;
 
-        DorroRiaProductsSortMode[] allSorts = new[]
+        ProductsSortMode[] allSorts = new[]
         {
-            DorroRiaProductsSortMode.Newest,
-            DorroRiaProductsSortMode.Purchased,
-            DorroRiaProductsSortMode.Downloaded
+            ProductsSortMode.Newest,
+            ProductsSortMode.Purchased,
+            ProductsSortMode.Downloaded
         };
 
-        foreach (DorroRiaProductsSortMode mode in allSorts)
+        foreach (ProductsSortMode mode in allSorts)
         {
             if (mode == vm.CurrentSort || _boundSorts.Contains(mode))
                 continue;
@@ -524,7 +524,7 @@ public partial class ProductsPage : BannerContentPage
 
     private void BindSortNow(
         ProductsViewModel vm,
-        DorroRiaProductsSortMode mode,
+        ProductsSortMode mode,
         bool scheduleImages)
     {
         ObservableCollection<ProductsDto> collection = CollectionForSort(vm, mode);
