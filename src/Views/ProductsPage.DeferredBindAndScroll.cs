@@ -92,16 +92,16 @@ public partial class ProductsPage : BannerContentPage
                     }
                 }
 
-                var (collectionView, listView) = ViewsForSort(mode);
+                var (listView, gridView) = ViewsForSort(mode);
                 // A threshold of -1 disables RemainingItemsThresholdReached, so swapping the
                 // source cannot start an incremental load.
-                collectionView.RemainingItemsThreshold = -1;
                 listView.RemainingItemsThreshold = -1;
+                gridView.RemainingItemsThreshold = -1;
 
                 // The grid and the list of one sort share the same collection, so switching the
                 // view mode needs no rebind.
-                collectionView.ItemsSource = collection;
                 listView.ItemsSource = collection;
+                gridView.ItemsSource = collection;
                 _boundSorts.Add(mode);
                 _itemsSourceDetachedForReload = false;
                 SyncActiveProductsView("deferred-bind");
@@ -476,7 +476,7 @@ public partial class ProductsPage : BannerContentPage
     {
         if (MainThread.IsMainThread)
         {
-            var focused = SearchEntry?.IsFocused == true ? SearchEntry : (Microsoft.Maui.Controls.View?)null;
+            var focused = SearchEntry?.IsFocused == true ? SearchEntry : null;
             if (focused != null)
                 focused.Unfocus();
             return;
@@ -484,7 +484,7 @@ public partial class ProductsPage : BannerContentPage
 
         await MainThread.InvokeOnMainThreadAsync(() =>
         {
-            var focused = SearchEntry?.IsFocused == true ? SearchEntry : (Microsoft.Maui.Controls.View?)null;
+            var focused = SearchEntry?.IsFocused == true ? SearchEntry : null;
             if (focused != null)
                 focused.Unfocus();
         });
