@@ -143,13 +143,12 @@ namespace MobApp.Views
                 return;
             }
 
-            var selectBranch = new MobApp.Views.Popups.SelectBranch(_cachedBranches);
-            var popup = selectBranch;
+            var popup = new MobApp.Views.Popups.SelectBranch(_cachedBranches);
             var options = new PopupOptions { PageOverlayColor = Colors.Black.WithAlpha(0.7f) };
             var result = await this.ShowPopupAsync<MobApp.Models.BranchSelectedResult>(popup, options);
             // A null result means the popup was dismissed, and the previous branch choice is left
             // untouched.
-            var selected = result?.Result as MobApp.Models.BranchSelectedResult;
+            var selected = result?.Result;
             if (selected != null)
             {
                 _legionBranchCode = selected.BranchCode;
@@ -168,13 +167,12 @@ namespace MobApp.Views
 
         private async void OnSelectLegionNumTapped(object sender, EventArgs e)
         {
-            var selectLegionNum = new MobApp.Views.Popups.SelectLegionPopup();
-            var popup = selectLegionNum;
+            var popup = new MobApp.Views.Popups.SelectLegionPopup();
             var options = new PopupOptions { PageOverlayColor = Colors.Black.WithAlpha(0.7f) };
             var result = await this.ShowPopupAsync<MobApp.Models.LegionSelectionResult>(popup, options);
             // Dismissing the group number popup leaves the earlier number, and the preview,
             // unchanged.
-            var selected = result?.Result as MobApp.Models.LegionSelectionResult;
+            var selected = result?.Result;
             if (selected != null)
             {
                 _legionLegionNumber = selected.LegionNumber;
