@@ -335,10 +335,10 @@ public partial class ProfilePage : BannerContentPage
         // The form is reset before the branch check, so a failed branch load still leaves no stale
         // selections from an earlier edit.
         ResetLegionForm();
-        var branchesOk = await EnsureBranchesCachedAsync();
-        if (branchesOk != ApiCallOutcome.Success)
+        var branchesOutcome = await EnsureBranchesCachedAsync();
+        if (branchesOutcome != ApiCallOutcome.Success)
         {
-            await TopSnackbar.Show(ApiErrorMessages.FromOutcomeForDisplay(branchesOk), 2500, LayoutOptions.Center);
+            await TopSnackbar.Show(ApiErrorMessages.FromOutcomeForDisplay(branchesOutcome), 2500, LayoutOptions.Center);
             return;
         }
 
@@ -519,10 +519,10 @@ public partial class ProfilePage : BannerContentPage
         // The list is stored in both BranchesLocalCache and the JSON cache; the second write is
         // skipped when no IJsonCacheService is registered.
         BranchesLocalCache.Set(_cachedBranches);
-        var c = App.Services?.GetService<IJsonCacheService>();
-        if (c != null)
+        var jsonCache = App.Services?.GetService<IJsonCacheService>();
+        if (jsonCache != null)
         {
-            await c.SaveAsync("branches_list", _cachedBranches);
+            await jsonCache.SaveAsync("branches_list", _cachedBranches);
         }
 
         return ApiCallOutcome.Success;
