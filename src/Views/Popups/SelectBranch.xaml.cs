@@ -98,7 +98,6 @@ public partial class SelectBranch : Popup<BranchSelectedResult>
 
             // Clear selection visual if needed
             ((CollectionView)sender).SelectedItem = null;
-            await Task.CompletedTask;
         }
     }
 

@@ -39,8 +39,7 @@ public partial class WifiCheck : Popup
         // popup just closes and the session stays offline.
         if (online)
         {
-            var sp = App.Services;
-            sp?.GetService<ConnectivityStateService>()?.SetOfflineSession(false);
+            App.Services?.GetService<ConnectivityStateService>()?.SetOfflineSession(false);
             NetworkEvents.AbandonNoInternetPopupAttempt();
             return;
         }
