@@ -78,7 +78,7 @@ public partial class AppUpdatePopup : CommunityToolkit.Maui.Views.Popup
 
                 // A negative value means the total size is unknown, so only the indeterminate text
                 // is shown and the bar keeps its last value. Otherwise p is a 0..1 fraction, e.g.
-                // 0.437 shows "37%" rounded to 44.
+                // 0.437 shows "44%".
                 var progress = new Progress<double>(p =>
                 {
                     // Progress callbacks may arrive off the UI thread, so every control update is
